@@ -167,8 +167,7 @@ namespace PrePayBLL
             {
                 sql = sql + " and  OperatorNo='" + EscapeSql(_collector) + "'";
             }
-            // The cost column reads PAI.Fee, but no PAI source is joined in this query.
-            string safeSql = "select Name as '名字',退预缴金金额,isnull(PAI.Fee,0) as '住院费用' from ( select PatientID,sum(Cost) as '退预缴金金额',HospitalID from (" + sql + ")T group by PatientID,T.HospitalID )M "
+            string safeSql = "select Name as '名字',退预缴金金额,住院费用 from ( select PatientID,sum(Cost) as '退预缴金金额',(select sum(Fee) from Pat_Cost_Detail where PatientID=T.PatientID and HospitalID=T.HospitalID) as '住院费用',HospitalID from (" + sql + ")T group by PatientID,T.HospitalID )M "
                 + "left join Pat_Master_Info P on M.PatientID = P.PatientID and M.HospitalID=P.HospitalID where 1=1 ";
             
             return GetRefundInfosBySql(safeSql);

@@ -530,7 +530,9 @@ namespace BLL.Prepay
 
         public static DataSet GetData_From_Prepay_Checkout_payment(ArrayList AL)
         {
-            DataSet dt = AdminBLL.PrePay.PrePay_CheckOut_Query.GetData_From_Prepay_Checkout_payment(AL);
+            string[] strTable = { " prepay_checkout_payment " };
+            string[] strInfo = { GetData_From_Prepay_Checkout_payment_SQL() };
+            DataSet dt = DBSelect.SeletMutDS(strTable, strInfo, AL, null, true);
             return dt;
         }
         protected static string GetData_From_Prepay_Checkout_payment_SQL()
@@ -543,7 +545,9 @@ namespace BLL.Prepay
 
         public static DataSet GetData_From_Prepay_CheckOut(ArrayList AL)
         {
-            DataSet dt = AdminBLL.PrePay.PrePay_CheckOut_Query.GetData_From_Prepay_CheckOut(AL);
+            string[] strTable = { " Prepay_Checkout " };
+            string[] strInfo = { GetData_From_Prepay_CheckOut_SQL() };
+            DataSet dt = DBSelect.SeletMutDS(strTable, strInfo, AL, null, true);
             return dt;
         }
 
@@ -969,7 +973,9 @@ namespace BLL.Prepay
         public static DataSet GetData_Prepay_List_MinMaxCountSum_New(ArrayList AL)
         {
 
-            DataSet ds = AdminBLL.PrePay.PrePay_CheckOut_Query.GetData_Prepay_List_MinMaxCountSum_New(AL);
+            string[] strTable = { " Prepay_list " };
+            string[] strInfo = { GetData_Prepay_List_MinMaxCountSum_New_SQL() };
+            DataSet ds = DBSelect.SeletMutDS(strTable, strInfo, AL, null, true);
             return ds;
 
         }
@@ -997,7 +1003,10 @@ namespace BLL.Prepay
         /// <returns></returns>
         public static DataSet GetData_Prepay_List_Payment_New(ArrayList ArrCondition)
         {
-            DataSet ds = AdminBLL.PrePay.PrePay_CheckOut_Query.GetData_Prepay_List_Payment_New(ArrCondition);
+            string strWhereInfo = ArrCondition == null ? "" : string.Join(" and ", ArrCondition.ToArray());
+            string[] strTable = { "( " + GetData_Prepay_List_Payment_New_SQL() + " WHERE " + strWhereInfo + " GROUP BY PaymentType  ) AS tmp" };
+            string[] strInfo = { " PaymentType, 支付方式,金额 " };
+            DataSet ds = DBSelect.SeletMutDS(strTable, strInfo, null, null, false);
             return ds;
         }
 
@@ -1349,7 +1358,6 @@ namespace BLL.Prepay
         {
             string strSQL = "";
             CBase tran = new CBase();
-            tran.BeginTransaction();
             try
             {
                 tran.BeginTransaction();
@@ -1539,7 +1547,7 @@ namespace BLL.Prepay
         public static DataSet GetData_CancelCheck_CheckOutMasterInfo(string ChkNo, string OperatorID, string Hid)
         {
             ArrayList AL = new ArrayList();
-            AL.Add("CheckOut='" + SqlText(ChkNo) + "'");
+            AL.Add("CheckoutNo='" + SqlText(ChkNo) + "'");
             AL.Add("operatorNo='" + SqlText(OperatorID) + "'");
             AL.Add("HospitalID='" + SqlText(Hid) + "' ORDER BY CheckOutDate DESC ");
 

@@ -120,7 +120,7 @@ namespace BLL.Prepay
                     foreach (XmlElement fee in xnodeList)
                     {
 
-                        strsql += "@deducno = @deducno+1 ;";
+                        strsql += "set @deducno = @deducno+1 ;";
                         strsql += "insert into Prepay_Deduction(PatientID,DeductionNo,VisitNo,Cost,Fee,HandleType,DeductionDate,OperatorNo,RecipeNo,RecipeSubNo,HospitalID) values(";
                         strsql += "'" + SqlText(strPatientID) + "',@deducno,'" + SqlText(strVisitNo) + "','" + SqlText(fee["cost"].InnerText.ToString().Trim()) + "','" + SqlText(fee["fee"].InnerText.ToString().Trim()) + "',"
                                 + "1,'" + SqlText(fee["operdate"].InnerText.ToString().Trim()) + "','" + SqlText(fee["operator"].InnerText.ToString().Trim()) + "','" + SqlText(fee["recipeno"].InnerText.ToString().Trim()) + "',"
@@ -164,7 +164,7 @@ namespace BLL.Prepay
 
                     foreach (XmlElement fee in xnodeList)
                     {
-                        strsql += "@rededucno = @rededucno+1 ;";
+                        strsql += "set @rededucno = @rededucno+1 ;";
                         strsql += "insert into Prepay_Deduction(PatientID,DeductionNo,VisitNo,Cost,Fee,HandleType,DeductionDate,OperatorNo,RecipeNo,RecipeSubNo,ReturnDeductionNo,HospitalID) select ";
                         strsql += "patientID,@rededucno,VisitNo,-Cost,-Fee,3,'" + SqlText(fee["operdate"].InnerText.ToString().Trim()) + "',"
                                 + "'" + SqlText(fee["operator"].InnerText.ToString().Trim()) + "','" + SqlText(fee["recipeno"].InnerText.ToString().Trim()) + "',";

@@ -2,9 +2,7 @@ using System;
 using System.Data;
 using System.Data.SqlClient;
 using System.Collections;
-using AdminBLL.Common;
 using DAL;
-using BLL.Common;
 
 
 namespace BLL.Prepay
@@ -318,9 +316,8 @@ namespace BLL.Prepay
             // written. The list query joins on that link.
             string Sql = "update PrePay_List set ReturnInvoiceNo='" + SqlValue(FeeInvoiceNo) + "' where InvoiceNo='" + SqlValue(Old_InvoiceNo) + "' and HospitalID='" + SqlValue(HospitalID) + "'";
             CBase.ExecuteNonQuery(Sql);
-            // The insert names no columns, so the values must follow PrePay_List's column order
-            // exactly. Cost is negated, so a deposit and its refund sum to zero.
-            Sql = "insert into PrePay_List select '" + SqlValue(FeeInvoiceNo) + "',-Cost,PaymentType,Bank,CheckNo,'3','" + SqlValue(PrintFlag) + "',getdate(),'" + SqlValue(Operator) + "',null,null,null,null,null,PatientID,'" + SqlValue(Memo) + "',HospitalID from PrePay_List where InvoiceNo='" + SqlValue(Old_InvoiceNo) + "' and HospitalID='" + SqlValue(HospitalID) + "'";
+            // Cost is negated, so a deposit and its refund sum to zero.
+            Sql = "insert into PrePay_List(InvoiceNo,Cost,PaymentType,Bank,CheckNo,HandleType,PrintFlag,HandleDate,OperatorNo,SettleDate,SettleOperNo,ReturnInvoiceNo,PatInvoiceNo,CheckoutNo,PatientID,Memo,HospitalID) select '" + SqlValue(FeeInvoiceNo) + "',-Cost,PaymentType,Bank,CheckNo,'3','" + SqlValue(PrintFlag) + "',getdate(),'" + SqlValue(Operator) + "',null,null,null,null,null,PatientID,'" + SqlValue(Memo) + "',HospitalID from PrePay_List where InvoiceNo='" + SqlValue(Old_InvoiceNo) + "' and HospitalID='" + SqlValue(HospitalID) + "'";
             CBase.ExecuteNonQuery(Sql);
         }
         /// <summary>
@@ -457,7 +454,7 @@ namespace BLL.Prepay
                 MaxInvoiceNo = Econ.Worker_Info.getInvoiceNo(OperatorNo, HospitalID, "Prepay");
 
                 if (MaxInvoiceNo.Length > 0)
-                    Sql = "insert into Prepay_List select '" + SqlValue(MaxInvoiceNo) + "',Cost,PaymentType,Bank,CheckNo,HandleType,PrintFlag,HandleDate,OperatorNo,SettleDate,SettleOperNo,ReturnInvoiceNo,CheckOutNo,CheckOutDate,PatientID,Memo,HospitalID from Prepay_List where PatientID='" + SqlValue(PatientID) + "' and InvoiceNo='" + SqlValue(InvoiceNo) + "' and HospitalID='" + SqlValue(HospitalID) + "' ";
+                    Sql = "insert into Prepay_List(InvoiceNo,Cost,PaymentType,Bank,CheckNo,HandleType,PrintFlag,HandleDate,OperatorNo,SettleDate,SettleOperNo,ReturnInvoiceNo,CheckOutNo,CheckOutDate,PatientID,Memo,HospitalID) select '" + SqlValue(MaxInvoiceNo) + "',Cost,PaymentType,Bank,CheckNo,HandleType,PrintFlag,HandleDate,OperatorNo,SettleDate,SettleOperNo,ReturnInvoiceNo,CheckOutNo,CheckOutDate,PatientID,Memo,HospitalID from Prepay_List where PatientID='" + SqlValue(PatientID) + "' and InvoiceNo='" + SqlValue(InvoiceNo) + "' and HospitalID='" + SqlValue(HospitalID) + "' ";
                 dbo.Execute(Sql);
                 dbo.Commit();
             }
