@@ -502,7 +502,7 @@ CREATE TABLE Insur_oBill (
     Source varchar(20) NULL,
     InsurXml nvarchar(max) NULL,
     PatXml nvarchar(max) NULL,
-    RollBack nvarchar(max) NULL,
+    RollBackText nvarchar(max) NULL,
     ItemList nvarchar(max) NULL,
     HospitalID varchar(20) NOT NULL
 )

@@ -12,7 +12,7 @@ namespace AdminBLL.InsInt
         /// </summary>
         public static string InsuroBill(CBase dbo, string InsurXml, string PatXml, string RollBack, string InsurType, string Flag, string FeeDate, string OperatorNo, string HospitalID, string Source, string ItemList)
         {
-            return "insert into Insur_oBill(InsurType,Flag,FeeDate,OperatorNo,Source,InsurXml,PatXml,RollBack,ItemList,HospitalID) values('"
+            return "insert into Insur_oBill(InsurType,Flag,FeeDate,OperatorNo,Source,InsurXml,PatXml,RollBackText,ItemList,HospitalID) values('"
                 + SqlText(InsurType) + "','" + SqlText(Flag) + "','" + SqlText(FeeDate) + "','" + SqlText(OperatorNo) + "','" + SqlText(Source) + "','"
                 + SqlText(InsurXml) + "','" + SqlText(PatXml) + "','" + SqlText(RollBack) + "','" + SqlText(ItemList) + "','" + SqlText(HospitalID) + "') ;";
         }

@@ -756,7 +756,7 @@ namespace BLL.Prepay
                     {
                         newPrePayInvoiceNo = (int.Parse(newPrePayInvoiceNo) - 1).ToString();
                         sqlHandleType = sqlHandleType + @"insert into Prepay_List(InvoiceNo,Cost,PaymentType,HandleType,PrintFlag,HandleDate,OperatorNo,ReturnInvoiceNo,PatientID,HospitalID,Memo,AdmissionFlag) 
-                        select '" + newPrePayInvoiceNo + "',Cost,PaymentType,'3','0','" + RecordDate + "','" + Operator + "',InvoiceNo,PatientID,HospitalID,'门诊预交金转为住院时退费',0 from\r\n" +
+                        select '" + newPrePayInvoiceNo + "',-Cost,PaymentType,'3','0','" + RecordDate + "','" + Operator + "',InvoiceNo,PatientID,HospitalID,'门诊预交金转为住院时退费',0 from\r\n" +
                         "Prepay_List where InvoiceNo=" + arrInvoiceNos[i] + " and HospitalID='" + HospitalID + "' ;";
                     }
                 }
@@ -773,7 +773,7 @@ namespace BLL.Prepay
                     {
                         newPrePayInvoiceNo = (int.Parse(newPrePayInvoiceNo) - 1).ToString();
                         sqlHandleType = sqlHandleType + @"insert into Prepay_List(InvoiceNo,Cost,PaymentType,HandleType,PrintFlag,HandleDate,OperatorNo,ReturnInvoiceNo,PatientID,HospitalID,Memo,AdmissionFlag,AdmissionID) 
-                        select '" + newPrePayInvoiceNo + "',Cost,PaymentType,'3','0','" + RecordDate + "','" + Operator + @"',InvoiceNo,PatientID,HospitalID,'住院预交金转为门诊时退费',1,'" + AdmissionID + @"' from
+                        select '" + newPrePayInvoiceNo + "',-Cost,PaymentType,'3','0','" + RecordDate + "','" + Operator + @"',InvoiceNo,PatientID,HospitalID,'住院预交金转为门诊时退费',1,'" + AdmissionID + @"' from
                         Prepay_List where InvoiceNo=" + arrInvoiceNos[i] + " and HospitalID='" + HospitalID + "' ;";
                     }
                 }
