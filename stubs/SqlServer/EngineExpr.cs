@@ -184,7 +184,7 @@ namespace SqlServerStandIn
                 case IntegerLiteral il:
                     {
                         var v = decimal.Parse(il.Value, CultureInfo.InvariantCulture);
-                        if (v <= int.MaxValue) return Lit((int)v, SqlType.Int);
+                        if (v <= int.MaxValue) return Lit((int)v, new SqlType(TK.Int, 0, il.Value.TrimStart('0').Length)); // a literal meets decimals as decimal(digits,0)
                         if (v <= long.MaxValue) return Lit((long)v, SqlType.BigInt);
                         return Lit(v, SqlType.Dec(il.Value.Length, 0));
                     }

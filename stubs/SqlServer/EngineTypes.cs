@@ -34,7 +34,7 @@ namespace SqlServerStandIn
         /// <summary>The type as an exact decimal (integers become decimal(10,0) and so on).</summary>
         public SqlType AsDecimal() => Kind switch
         {
-            TK.Decimal => this, TK.BigInt => Dec(19, 0), TK.Int or TK.Null => Dec(10, 0),
+            TK.Decimal => this, TK.BigInt => Dec(19, 0), TK.Int or TK.Null => Dec(Precision > 0 ? Precision : 10, 0),
             TK.SmallInt => Dec(5, 0), TK.TinyInt => Dec(3, 0), TK.Bit => Dec(1, 0), _ => Dec(38, 10)
         };
 
