@@ -94,10 +94,20 @@ namespace DAL
             }
         }
 
-        public void BeginTransaction()
+        public CBase()
         {
             conn = new SqlConnection(ConnectionString);
-            conn.Open();
+        }
+
+        /// <summary>
+        /// 在本实例的连接上开始事务；一个连接同时只能有一个事务
+        /// </summary>
+        public void BeginTransaction()
+        {
+            if (conn.State != ConnectionState.Open)
+            {
+                conn.Open();
+            }
             tran = conn.BeginTransaction();
         }
 
