@@ -135,7 +135,7 @@ namespace SqlServerStandIn
                 if (Val.StoredLength(s.TrimEnd(' '), col.Type) > len) throw new SqlServerError(8152, "String or binary data would be truncated.");
                 s = s.TrimEnd(' ');
             }
-            return col.Type.Fixed && len > 0 ? s.PadRight(len - (Val.StoredLength(s, col.Type) - s.Length)) : s;
+            return s;
         }
     }
 
@@ -239,24 +239,13 @@ namespace SqlServerStandIn
                     }
                 case SetVariableStatement sv:
                     {
-                        if (sv.Expression == null) throw NotSupported(sv);
+                        if (sv.Expression == null || sv.AssignmentKind != AssignmentKind.Equals) throw NotSupported(sv);
                         var v = Var(sv.Variable.Name);
                         var e = Expr(sv.Expression, null);
-                        if (sv.AssignmentKind != AssignmentKind.Equals)
-                        {
-                            var op = sv.AssignmentKind switch
-                            {
-                                AssignmentKind.AddEquals => BinaryExpressionType.Add, AssignmentKind.SubtractEquals => BinaryExpressionType.Subtract,
-                                AssignmentKind.MultiplyEquals => BinaryExpressionType.Multiply, AssignmentKind.DivideEquals => BinaryExpressionType.Divide,
-                                _ => throw NotSupported(sv)
-                            };
-                            e = Arith(op, new Expr(v.Type, _ => v.Value), e);
-                        }
                         return new Act(x => { v.Value = Val.To(e.Eval(null), v.Type, e.Type); x.Done(); });
                     }
                 case PredicateSetStatement ps:
-                    return new Act(x => { if ((ps.Options & SetOptions.NoCount) != 0 && x.S != null) x.S.NoCount = ps.IsOn; });
-                case SetTransactionIsolationLevelStatement: return new Act(_ => { });
+                    return new Act(x => { if ((ps.Options & SetOptions.NoCount) != 0 && x.S != null) x.S.NoCount = ps.IsOn; x.Done(); });
                 case IfStatement ifs:
                     {
                         var cond = Cond(ifs.Predicate, null);
@@ -273,11 +262,6 @@ namespace SqlServerStandIn
                     {
                         var e = r.Expression == null ? null : Expr(r.Expression, null);
                         return new Act(x => { x.ReturnValue = e?.Eval(null); x.Returned = true; });
-                    }
-                case PrintStatement pr:
-                    {
-                        var e = Expr(pr.Expression, null);
-                        return new Act(x => { e.Eval(null); x.Done(); });
                     }
                 case ExecuteStatement ex: return Execute(ex);
                 case CreateTableStatement ct: return CreateTable(ct);
@@ -297,37 +281,6 @@ namespace SqlServerStandIn
                             x.Done();
                         });
                     }
-                case DropTableStatement dt:
-                    return new Act(x =>
-                    {
-                        foreach (var o in dt.Objects)
-                            if (!db.Tables.Remove(o.BaseIdentifier.Value) && !dt.IsIfExists)
-                                throw new SqlServerError(3701, $"Cannot drop the table '{o.BaseIdentifier.Value}', because it does not exist or you do not have permission.");
-                        x.Done();
-                    });
-                case DropFunctionStatement df:
-                    return new Act(x =>
-                    {
-                        foreach (var o in df.Objects)
-                            if (!db.Functions.Remove(o.BaseIdentifier.Value) && !df.IsIfExists)
-                                throw new SqlServerError(3701, $"Cannot drop the function '{o.BaseIdentifier.Value}', because it does not exist or you do not have permission.");
-                        x.Done();
-                    });
-                case BeginTransactionStatement: return new Act(x => { x.S?.BeginTransaction(); x.Done(); });
-                case CommitTransactionStatement:
-                    return new Act(x =>
-                    {
-                        if (x.S == null || !x.S.InTransaction)
-                            throw new SqlServerError(3902, "The COMMIT TRANSACTION request has no corresponding BEGIN TRANSACTION.");
-                        x.S.Commit(); x.Done();
-                    });
-                case RollbackTransactionStatement:
-                    return new Act(x =>
-                    {
-                        if (x.S == null || !x.S.InTransaction)
-                            throw new SqlServerError(3903, "The ROLLBACK TRANSACTION request has no corresponding BEGIN TRANSACTION.");
-                        x.S.Rollback(); x.Done();
-                    });
             }
             throw NotSupported(st);
         }
@@ -527,14 +480,8 @@ namespace SqlServerStandIn
                 var cn = a.Column.MultiPartIdentifier.Identifiers[^1].Value;
                 int ci = t.IndexOf(cn);
                 if (ci < 0) throw new SqlServerError(207, $"Invalid column name '{cn}'.");
-                var e = Expr(a.NewValue, sc);
-                if (a.AssignmentKind == AssignmentKind.AddEquals)
-                {
-                    int slot = target.Offset + ci;
-                    e = Arith(BinaryExpressionType.Add, new Expr(t.Cols[ci].Type, f => f.Row[slot]), e);
-                }
-                else if (a.AssignmentKind != AssignmentKind.Equals) throw NotSupported(clause);
-                sets.Add((ci, e));
+                if (a.AssignmentKind != AssignmentKind.Equals) throw NotSupported(clause);
+                sets.Add((ci, Expr(a.NewValue, sc)));
             }
             var where = spec.WhereClause == null ? null : Cond(spec.WhereClause.SearchCondition, sc);
             int width = sc.Width, refSlot = target.RefSlot;

@@ -49,7 +49,6 @@ namespace SqlServerStandIn
 
     sealed class WindowDef
     {
-        public List<Expr> Part = new();
         public List<(Expr e, bool desc)> Order = new();
     }
 
@@ -107,7 +106,7 @@ namespace SqlServerStandIn
         }
 
         public static bool IsAggregate(string name) =>
-            name.ToLowerInvariant() is "sum" or "count" or "min" or "max" or "avg" or "count_big" or "grouping";
+            name.ToLowerInvariant() is "sum" or "count" or "min" or "max" or "grouping";
 
         Variable Var(string name)
         {
@@ -184,7 +183,7 @@ namespace SqlServerStandIn
                 case IntegerLiteral il:
                     {
                         var v = decimal.Parse(il.Value, CultureInfo.InvariantCulture);
-                        if (v <= int.MaxValue) return Lit((int)v, new SqlType(TK.Int, 0, il.Value.TrimStart('0').Length)); // a literal meets decimals as decimal(digits,0)
+                        if (v <= int.MaxValue) return Lit((int)v, new SqlType(TK.Int, 0, Math.Max(1, il.Value.TrimStart('0').Length))); // a literal meets decimals as decimal(digits,0)
                         if (v <= long.MaxValue) return Lit((long)v, SqlType.BigInt);
                         return Lit(v, SqlType.Dec(il.Value.Length, 0));
                     }
@@ -228,20 +227,8 @@ namespace SqlServerStandIn
                         return Case(sc2.WhenClauses.Select(w => (Compare(BooleanComparisonType.Equals, input, Expr(w.WhenExpression, sc)), Expr(w.ThenExpression, sc))).ToList(),
                             sc2.ElseExpression == null ? null : Expr(sc2.ElseExpression, sc));
                     }
-                case IIfCall iif: return Case(new() { (Cond(iif.Predicate, sc), Expr(iif.ThenExpression, sc)) }, Expr(iif.ElseExpression, sc));
-                case CoalesceExpression co: return Coalesce(co.Expressions.Select(x => Expr(x, sc)).ToList(), null);
-                case NullIfExpression ni:
-                    {
-                        var a = Expr(ni.FirstExpression, sc);
-                        var eq = Compare(BooleanComparisonType.Equals, a, Expr(ni.SecondExpression, sc));
-                        return new Expr(a.Type, f => eq.Eval(f) is true ? null : a.Eval(f));
-                    }
                 case ConvertCall cc: return Convert(SqlType.From(cc.DataType, true), Expr(cc.Parameter, sc), cc.Style == null ? null : Expr(cc.Style, sc));
-                case CastCall ca: return Convert(SqlType.From(ca.DataType, true), Expr(ca.Parameter, sc), null);
-                case LeftFunctionCall lf: return Builtin("left", lf.Parameters.Select(x => Expr(x, sc)).ToList(), lf);
-                case RightFunctionCall rf: return Builtin("right", rf.Parameters.Select(x => Expr(x, sc)).ToList(), rf);
-                case ParameterlessCall pc when pc.ParameterlessCallType == ParameterlessCallType.CurrentTimestamp:
-                    return new Expr(SqlType.DateTime, _ => Val.RoundDt(DateTime.Now));
+                case LeftFunctionCall lf: return Builtin("left", lf.Parameters.Select(x => Expr(x, sc)).ToList());
                 case FunctionCall fc: return Call(fc, sc);
                 case ScalarSubquery sq:
                     {
@@ -287,9 +274,9 @@ namespace SqlServerStandIn
             });
         }
 
-        static Expr Coalesce(List<Expr> args, SqlType type)
+        /// <summary>ISNULL: the first non-null argument, converted to the type given.</summary>
+        static Expr Coalesce(List<Expr> args, SqlType t)
         {
-            var t = type ?? args.Select(a => a.Type).Aggregate(SqlType.Null, SqlType.Unify);
             var conv = args.Select(a => Converter(a.Type, t)).ToArray();
             return new Expr(t, f =>
             {
@@ -354,7 +341,7 @@ namespace SqlServerStandIn
                 });
             }
             var t = ta.Kind >= tb.Kind ? ta : tb;
-            if (t.Kind == TK.Null || t.Kind == TK.Bit || t.Kind == TK.TinyInt || t.Kind == TK.SmallInt) t = SqlType.Int;
+            if (t.Kind is TK.Null or TK.Bit or TK.TinyInt or TK.SmallInt or TK.Int) t = SqlType.Int;
             if (t.IsString) throw NotSupportedOp(op, ta, tb);
             SqlType oa = OperandType(ta, t), ob = OperandType(tb, t);
             var ca = Converter(ta, oa); var cb = Converter(tb, ob);
@@ -525,16 +512,6 @@ namespace SqlServerStandIn
                         var run = Subquery(ex.Subquery.QueryExpression, sc, out _);
                         return new Expr(SqlType.Bit, f => Bool(run(f).Count > 0));
                     }
-                case LikePredicate lp:
-                    {
-                        var a = Expr(lp.FirstExpression, sc); var p = Expr(lp.SecondExpression, sc); bool not = lp.NotDefined;
-                        return new Expr(SqlType.Bit, f =>
-                        {
-                            var x = a.Eval(f); var y = p.Eval(f);
-                            if (x == null || y == null) return null;
-                            return Bool(Like(Val.Str(x).TrimEnd(' '), Val.Str(y).TrimEnd(' ')) != not);
-                        });
-                    }
             }
             throw NotSupported(e);
         }
@@ -580,29 +557,6 @@ namespace SqlServerStandIn
             });
         }
 
-        /// <summary>LIKE with %, _ and [...] classes, ignoring case.</summary>
-        static bool Like(string s, string p)
-        {
-            var re = new StringBuilder("^");
-            for (int i = 0; i < p.Length; i++)
-            {
-                char ch = p[i];
-                if (ch == '%') re.Append(".*");
-                else if (ch == '_') re.Append('.');
-                else if (ch == '[')
-                {
-                    int j = p.IndexOf(']', i + 1);
-                    if (j < 0) { re.Append("\\["); continue; }
-                    var body = p.Substring(i + 1, j - i - 1);
-                    re.Append('[').Append(body.StartsWith("^") ? "^" + body.Substring(1).Replace("\\", "\\\\") : body.Replace("\\", "\\\\")).Append(']');
-                    i = j;
-                }
-                else re.Append(System.Text.RegularExpressions.Regex.Escape(ch.ToString()));
-            }
-            return System.Text.RegularExpressions.Regex.IsMatch(s, re.Append('$').ToString(),
-                System.Text.RegularExpressions.RegexOptions.IgnoreCase | System.Text.RegularExpressions.RegexOptions.Singleline);
-        }
-
         // ---------------------------------------------------------------- function calls
 
         Expr Call(FunctionCall fc, Scope sc)
@@ -621,7 +575,7 @@ namespace SqlServerStandIn
                 if (name != "row_number") throw NotSupported(fc);
                 if (sc == null) throw new SqlServerError(4108, "Windowed functions can only appear in the SELECT or ORDER BY clauses.");
                 var w = new WindowDef();
-                foreach (var p in fc.OverClause.Partitions) w.Part.Add(Expr(p, sc));
+                if (fc.OverClause.Partitions.Count > 0) throw NotSupported(fc.OverClause);
                 if (fc.OverClause.OrderByClause == null)
                     throw new SqlServerError(4112, "The function 'ROW_NUMBER' must have an OVER clause with ORDER BY.");
                 foreach (var o in fc.OverClause.OrderByClause.OrderByElements)
@@ -631,16 +585,15 @@ namespace SqlServerStandIn
                 return new Expr(SqlType.BigInt, f => f.Win[idx]);
             }
             if (IsAggregate(name)) return Aggregate(name, fc, sc);
-            if (name is "datediff" or "dateadd" or "datepart")
+            if (name == "datediff")
             {
-                if (fc.Parameters.Count != (name == "datepart" ? 2 : 3))
-                    throw new SqlServerError(174, $"The {name} function requires {(name == "datepart" ? 2 : 3)} argument(s).");
+                if (fc.Parameters.Count != 3) throw new SqlServerError(174, "The datediff function requires 3 argument(s).");
                 var part = fc.Parameters[0] is IdentifierLiteral idl ? idl.Value.ToLowerInvariant()
                     : (fc.Parameters[0] as ColumnReferenceExpression)?.MultiPartIdentifier.Identifiers[0].Value.ToLowerInvariant();
                 var args = fc.Parameters.Skip(1).Select(p => Expr(p, sc)).ToList();
-                return DateFn(name, part, args);
+                return DateDiff(part, args);
             }
-            return Builtin(name, fc.Parameters.Select(p => Expr(p, sc)).ToList(), fc);
+            return Builtin(name, fc.Parameters.Select(p => Expr(p, sc)).ToList());
         }
 
         Expr Aggregate(string name, FunctionCall fc, Scope sc)
@@ -668,13 +621,12 @@ namespace SqlServerStandIn
             var arg = star ? null : Expr(fc.Parameters[0], sc);
             sc.InAgg = false;
             var at = arg?.Type ?? SqlType.Int;
-            if ((name is "sum" or "avg") && (at.IsString || at.Kind is TK.DateTime or TK.Bit))
+            if (name == "sum" && (at.IsString || at.Kind is TK.DateTime or TK.Bit))
                 throw new SqlServerError(8117, $"Operand data type {at.Name} is invalid for {name} operator.");
             SqlType rt = name switch
             {
-                "count" => SqlType.Int, "count_big" => SqlType.BigInt,
+                "count" => SqlType.Int,
                 "sum" => at.Kind == TK.Decimal ? SqlType.Dec(38, at.Scale) : at.Kind == TK.Float || at.Kind == TK.BigInt ? at : SqlType.Int,
-                "avg" => at.Kind == TK.Decimal ? SqlType.Dec(38, Math.Max(6, (int)at.Scale)) : at.Kind == TK.Float || at.Kind == TK.BigInt ? at : SqlType.Int,
                 _ => at.Kind == TK.Null ? SqlType.Int : at
             };
             return new Expr(rt, f =>
@@ -689,21 +641,15 @@ namespace SqlServerStandIn
                 switch (name)
                 {
                     case "count": return vals.Count;
-                    case "count_big": return (long)vals.Count;
                     case "min": return vals.Count == 0 ? null : vals.Aggregate((x, y) => Val.Cmp(x, y) <= 0 ? x : y);
                     case "max": return vals.Count == 0 ? null : vals.Aggregate((x, y) => Val.Cmp(x, y) >= 0 ? x : y);
                 }
                 if (vals.Count == 0) return null;
-                if (rt.Kind == TK.Float)
-                {
-                    double s = vals.Sum(v => System.Convert.ToDouble(v));
-                    return name == "avg" ? s / vals.Count : s;
-                }
+                if (rt.Kind == TK.Float) return vals.Sum(v => (double)v);
                 try
                 {
                     decimal sum = 0;
                     foreach (var v in vals) sum += System.Convert.ToDecimal(v);
-                    if (name == "avg") sum = rt.Kind == TK.Decimal ? sum / vals.Count : decimal.Truncate(sum / vals.Count);
                     return Val.To(sum, rt, SqlType.Dec(38, rt.Scale));
                 }
                 catch (OverflowException) { throw new SqlServerError(8115, $"Arithmetic overflow error converting expression to data type {rt.Name}."); }
@@ -716,43 +662,17 @@ namespace SqlServerStandIn
             public int GetHashCode(object o) => RowComparer.Instance.GetHashCode(new[] { o });
         }
 
-        Expr DateFn(string name, string part, List<Expr> args)
+        Expr DateDiff(string part, List<Expr> args)
         {
             part = part switch
             {
                 "yy" or "yyyy" or "year" => "year", "qq" or "q" or "quarter" => "quarter", "mm" or "m" or "month" => "month",
-                "dd" or "d" or "day" => "day", "dy" or "y" or "dayofyear" => "dayofyear", "wk" or "ww" or "week" => "week",
+                "dd" or "d" or "day" or "dy" or "y" or "dayofyear" => "day", "wk" or "ww" or "week" => "week",
                 "hh" or "hour" => "hour", "mi" or "n" or "minute" => "minute", "ss" or "s" or "second" => "second",
-                "ms" or "millisecond" => "millisecond", "dw" or "weekday" => "weekday",
-                _ => throw new SqlServerError(155, $"'{part}' is not a recognized {name} option.")
+                "ms" or "millisecond" => "millisecond",
+                _ => throw new SqlServerError(155, $"'{part}' is not a recognized datediff option.")
             };
             Func<object, DateTime> D = v => (DateTime)Val.To(v, SqlType.DateTime);
-            if (name == "datepart")
-                return new Expr(SqlType.Int, f =>
-                {
-                    var v = args[0].Eval(f); if (v == null) return null;
-                    var d = D(v);
-                    return part switch
-                    {
-                        "year" => d.Year, "quarter" => (d.Month - 1) / 3 + 1, "month" => d.Month, "day" => d.Day, "dayofyear" => d.DayOfYear,
-                        "week" => (d.DayOfYear + (int)new DateTime(d.Year, 1, 1).DayOfWeek - 1) / 7 + 1, "weekday" => (int)d.DayOfWeek + 1,
-                        "hour" => d.Hour, "minute" => d.Minute, "second" => d.Second, _ => (object)d.Millisecond
-                    };
-                });
-            if (name == "dateadd")
-                return new Expr(SqlType.DateTime, f =>
-                {
-                    var n = args[0].Eval(f); var v = args[1].Eval(f);
-                    if (n == null || v == null) return null;
-                    int k = (int)Val.To(n, SqlType.Int, args[0].Type);
-                    var d = D(v);
-                    return Val.RoundDt(part switch
-                    {
-                        "year" => d.AddYears(k), "quarter" => d.AddMonths(3 * k), "month" => d.AddMonths(k), "week" => d.AddDays(7 * k),
-                        "hour" => d.AddHours(k), "minute" => d.AddMinutes(k), "second" => d.AddSeconds(k),
-                        "millisecond" => d.AddMilliseconds(k), _ => d.AddDays(k)
-                    });
-                });
             return new Expr(SqlType.Int, f =>
             {
                 var x = args[0].Eval(f); var y = args[1].Eval(f);
@@ -763,7 +683,7 @@ namespace SqlServerStandIn
                     "year" => b.Year - a.Year,
                     "quarter" => (b.Year - a.Year) * 4 + (b.Month - 1) / 3 - (a.Month - 1) / 3,
                     "month" => (b.Year - a.Year) * 12 + b.Month - a.Month,
-                    "day" or "dayofyear" or "weekday" => (long)(b.Date - a.Date).TotalDays,
+                    "day" => (long)(b.Date - a.Date).TotalDays,
                     "week" => ((long)(b.Date - a.Date).TotalDays + (int)a.DayOfWeek - (int)b.DayOfWeek) / 7,
                     "hour" => b.Ticks / TimeSpan.TicksPerHour - a.Ticks / TimeSpan.TicksPerHour,
                     "minute" => b.Ticks / TimeSpan.TicksPerMinute - a.Ticks / TimeSpan.TicksPerMinute,
@@ -777,7 +697,7 @@ namespace SqlServerStandIn
         }
 
         /// <summary>Built-in scalar functions (NULL in, NULL out unless noted).</summary>
-        Expr Builtin(string name, List<Expr> a, TSqlFragment at)
+        Expr Builtin(string name, List<Expr> a)
         {
             int n = a.Count;
             void Args(params int[] counts)
@@ -792,7 +712,7 @@ namespace SqlServerStandIn
                 case "isnull":
                     Args(2);
                     return Coalesce(a, a[0].Type.Kind == TK.Null ? a[1].Type : a[0].Type);
-                case "getdate": case "sysdatetime": case "current_timestamp":
+                case "getdate":
                     Args(0);
                     return new Expr(SqlType.DateTime, _ => Val.RoundDt(DateTime.Now));
                 case "year": case "month": case "day":
@@ -804,9 +724,12 @@ namespace SqlServerStandIn
                         return name == "year" ? d.Year : name == "month" ? d.Month : d.Day;
                     });
                 case "len":
-                    Args(1);
-                    return new Expr(SqlType.Int, f => S(0)(f)?.TrimEnd(' ').Length);
-                case "left": case "right":
+                    {
+                        Args(1);
+                        var s = S(0);
+                        return new Expr(SqlType.Int, f => s(f)?.TrimEnd(' ').Length);
+                    }
+                case "left":
                     {
                         Args(2);
                         var s = S(0); var k = I(1);
@@ -814,9 +737,8 @@ namespace SqlServerStandIn
                         {
                             var x = s(f); var m = k(f);
                             if (x == null || m == null) return null;
-                            if (m < 0) throw new SqlServerError(536, $"Invalid length parameter passed to the {name} function.");
-                            int c = Math.Min(m.Value, x.Length);
-                            return name == "left" ? x.Substring(0, c) : x.Substring(x.Length - c);
+                            if (m < 0) throw new SqlServerError(537, "Invalid length parameter passed to the LEFT or SUBSTRING function.");
+                            return x.Substring(0, Math.Min(m.Value, x.Length));
                         });
                     }
                 case "substring":
@@ -830,43 +752,6 @@ namespace SqlServerStandIn
                             if (l < 0) throw new SqlServerError(537, "Invalid length parameter passed to the LEFT or SUBSTRING function.");
                             long from = Math.Max(b.Value, 1), to = Math.Min((long)b.Value + l.Value, x.Length + 1);
                             return to <= from ? "" : x.Substring((int)from - 1, (int)(to - from));
-                        });
-                    }
-                case "ltrim": case "rtrim": case "upper": case "lower":
-                    {
-                        Args(1);
-                        var s = S(0);
-                        return new Expr(strType, f =>
-                        {
-                            var x = s(f);
-                            return x == null ? null : name switch
-                            {
-                                "ltrim" => x.TrimStart(' '), "rtrim" => x.TrimEnd(' '), "upper" => x.ToUpperInvariant(), _ => x.ToLowerInvariant()
-                            };
-                        });
-                    }
-                case "replace":
-                    {
-                        Args(3);
-                        var s = S(0); var p = S(1); var r = S(2);
-                        return new Expr(SqlType.Str(strType.Kind == TK.NVarChar, 8000), f =>
-                        {
-                            var x = s(f); var y = p(f); var z = r(f);
-                            if (x == null || y == null || z == null) return null;
-                            return y.Length == 0 ? x : System.Text.RegularExpressions.Regex.Replace(x, System.Text.RegularExpressions.Regex.Escape(y),
-                                z.Replace("$", "$$"), System.Text.RegularExpressions.RegexOptions.IgnoreCase);
-                        });
-                    }
-                case "charindex":
-                    {
-                        Args(2, 3);
-                        var p = S(0); var s = S(1); var st = n == 3 ? I(2) : (_ => 1);
-                        return new Expr(SqlType.Int, f =>
-                        {
-                            var x = p(f); var y = s(f); var b = st(f);
-                            if (x == null || y == null || b == null) return null;
-                            int from = Math.Max(1, b.Value) - 1;
-                            return from > y.Length ? 0 : y.IndexOf(x, from, StringComparison.OrdinalIgnoreCase) + 1;
                         });
                     }
                 case "abs":
@@ -884,26 +769,9 @@ namespace SqlServerStandIn
                             };
                         });
                     }
-                case "round":
-                    {
-                        Args(2, 3);
-                        var t = a[0].Type.IsString ? SqlType.Float : a[0].Type;
-                        var c = Converter(a[0].Type, t); var k = I(1);
-                        return new Expr(t, f =>
-                        {
-                            var v = c(a[0].Eval(f)); var m = k(f);
-                            if (v == null || m == null) return null;
-                            if (v is decimal d) return Val.Rescale(m >= 0 ? Math.Round(d, Math.Min(m.Value, 28), MidpointRounding.AwayFromZero)
-                                : Math.Round(d / Pow(-m.Value), MidpointRounding.AwayFromZero) * Pow(-m.Value), Val.ScaleOf(d));
-                            if (v is double x) return m >= 0 ? Math.Round(x, Math.Min(m.Value, 15), MidpointRounding.AwayFromZero) : Math.Round(x / (double)Pow(-m.Value), MidpointRounding.AwayFromZero) * (double)Pow(-m.Value);
-                            return m >= 0 ? v : Val.To(Math.Round(System.Convert.ToDecimal(v) / Pow(-m.Value), MidpointRounding.AwayFromZero) * Pow(-m.Value), t);
-                        });
-                    }
             }
             throw new SqlServerError(195, $"'{name}' is not a recognized built-in function name.");
         }
-
-        static decimal Pow(int k) { decimal r = 1; while (k-- > 0) r *= 10; return r; }
 
         /// <summary>A call of one of the database's scalar functions: its body runs with its own variables.</summary>
         Expr UserCall(FunctionDef fd, List<Expr> args)

@@ -1,6 +1,6 @@
 // Stand-in for Microsoft SQL Server (see ../../README.md): not the real server. Queries of the T-SQL engine:
-// FROM with joins and derived tables, WHERE, GROUP BY (WITH ROLLUP), HAVING, ROW_NUMBER, ORDER BY, TOP, DISTINCT,
-// UNION and FOR XML PATH.
+// FROM with inner/left joins and derived tables, WHERE, GROUP BY (WITH ROLLUP), HAVING, ROW_NUMBER, ORDER BY, TOP,
+// DISTINCT, UNION [ALL] and FOR XML PATH.
 using System.Text;
 using Microsoft.SqlServer.TransactSql.ScriptDom;
 
@@ -75,7 +75,7 @@ namespace SqlServerStandIn
     sealed class JoinNode : FromNode
     {
         public FromNode Left, Right;
-        public QualifiedJoinType Kind = QualifiedJoinType.Inner;
+        public bool LeftOuter;
         public Expr On;
         public int RStart, REnd;
 
@@ -83,7 +83,6 @@ namespace SqlServerStandIn
         {
             var L = Left.Rows(outer, width); var R = Right.Rows(outer, width);
             var res = new List<object[]>();
-            var rMatched = new bool[R.Count];
             foreach (var l in L)
             {
                 bool matched = false;
@@ -92,12 +91,10 @@ namespace SqlServerStandIn
                     var c = (object[])l.Clone();
                     Array.Copy(R[i], RStart, c, RStart, REnd - RStart);
                     if (On != null && On.Eval(new Frame(c, outer)) is not true) continue;
-                    res.Add(c); matched = true; rMatched[i] = true;
+                    res.Add(c); matched = true;
                 }
-                if (!matched && Kind is QualifiedJoinType.LeftOuter or QualifiedJoinType.FullOuter) res.Add(l);
+                if (!matched && LeftOuter) res.Add(l);
             }
-            if (Kind is QualifiedJoinType.RightOuter or QualifiedJoinType.FullOuter)
-                for (int i = 0; i < R.Count; i++) if (!rMatched[i]) res.Add(R[i]);
             return res;
         }
     }
@@ -206,18 +203,10 @@ namespace SqlServerStandIn
             for (int w = 0; w < Windows.Count; w++)
             {
                 var def = Windows[w];
-                int np = def.Part.Count;
-                var items = frames.Select(f => (f, key: def.Part.Select(e => e.Eval(f)).Concat(def.Order.Select(o => o.e.Eval(f))).ToArray())).ToList();
-                Sort(items, it => it.key, Enumerable.Repeat(false, np).Concat(def.Order.Select(o => o.desc)).ToArray());
+                var items = frames.Select(f => (f, key: def.Order.Select(o => o.e.Eval(f)).ToArray())).ToList();
+                Sort(items, it => it.key, def.Order.Select(o => o.desc).ToArray());
                 long num = 0;
-                object[] prev = null;
-                foreach (var (f, key) in items)
-                {
-                    var part = key.Take(np).ToArray();
-                    if (prev == null || Val.CmpRows(prev, part) != 0) num = 0;
-                    prev = part;
-                    f.Win[w] = ++num;
-                }
+                foreach (var (f, _) in items) f.Win[w] = ++num;
             }
         }
 
@@ -246,7 +235,6 @@ namespace SqlServerStandIn
     sealed class UnionPlan : QueryPlan
     {
         public QueryPlan A, B;
-        public BinaryQueryExpressionType Op;
         public bool All;
         public List<(int idx, bool desc)> Order = new();
 
@@ -254,17 +242,8 @@ namespace SqlServerStandIn
         {
             List<object[]> Conv(QueryPlan q) => q.Run(outer).Select(r => r.Select((v, i) => Val.To(v, Types[i], q.Types[i])).ToArray()).ToList();
             var a = Conv(A); var b = Conv(B);
-            List<object[]> res;
-            if (Op == BinaryQueryExpressionType.Union)
-            {
-                res = a.Concat(b).ToList();
-                if (!All) res = res.Distinct(RowComparer.Instance).ToList();
-            }
-            else
-            {
-                var inB = new HashSet<object[]>(b, RowComparer.Instance);
-                res = a.Distinct(RowComparer.Instance).Where(r => inB.Contains(r) == (Op == BinaryQueryExpressionType.Intersect)).ToList();
-            }
+            var res = a.Concat(b).ToList();
+            if (!All) res = res.Distinct(RowComparer.Instance).ToList();
             if (Order.Count > 0) Sort(res, r => Order.Select(o => r[o.idx]).ToArray(), Order.Select(o => o.desc).ToArray());
             return res;
         }
@@ -280,8 +259,9 @@ namespace SqlServerStandIn
                 case QuerySpecification qs: return Select(qs, parent, allowOrder, false);
                 case BinaryQueryExpression b:
                     {
+                        if (b.BinaryQueryExpressionType != BinaryQueryExpressionType.Union) throw NotSupported(b);
                         if (b.OrderByClause != null && !allowOrder) throw OrderInvalid();
-                        var u = new UnionPlan { A = Query(b.FirstQueryExpression, parent, false), B = Query(b.SecondQueryExpression, parent, false), Op = b.BinaryQueryExpressionType, All = b.All };
+                        var u = new UnionPlan { A = Query(b.FirstQueryExpression, parent, false), B = Query(b.SecondQueryExpression, parent, false), All = b.All };
                         if (u.A.Names.Count != u.B.Names.Count)
                             throw new SqlServerError(205, "All queries combined using a UNION, INTERSECT or EXCEPT operator must have an equal number of expressions in their target lists.");
                         u.Names = u.A.Names;
@@ -388,10 +368,8 @@ namespace SqlServerStandIn
                         {
                             if (!assign) throw NotSupported(sv);
                             var v = Var(sv.Variable.Name);
-                            var e = Expr(sv.Expression, sc);
-                            if (sv.AssignmentKind == AssignmentKind.AddEquals) e = Arith(BinaryExpressionType.Add, new Expr(v.Type, _ => v.Value), e);
-                            else if (sv.AssignmentKind != AssignmentKind.Equals) throw NotSupported(sv);
-                            (p.Assign ??= new()).Add((v, e));
+                            if (sv.AssignmentKind != AssignmentKind.Equals) throw NotSupported(sv);
+                            (p.Assign ??= new()).Add((v, Expr(sv.Expression, sc)));
                             break;
                         }
                     default: throw NotSupported(el);
@@ -481,19 +459,12 @@ namespace SqlServerStandIn
                         if (q.Correlated) sc.Correlated = true;
                         return new DerivedNode(q, s.Offset);
                     }
-                case QualifiedJoin qj:
+                case QualifiedJoin qj when qj.QualifiedJoinType is QualifiedJoinType.Inner or QualifiedJoinType.LeftOuter:
                     {
                         var l = From(qj.FirstTableReference, sc);
                         int rs = sc.Width;
                         var r = From(qj.SecondTableReference, sc);
-                        return new JoinNode { Left = l, Right = r, Kind = qj.QualifiedJoinType, RStart = rs, REnd = sc.Width, On = Cond(qj.SearchCondition, sc) };
-                    }
-                case UnqualifiedJoin uj when uj.UnqualifiedJoinType == UnqualifiedJoinType.CrossJoin:
-                    {
-                        var l = From(uj.FirstTableReference, sc);
-                        int rs = sc.Width;
-                        var r = From(uj.SecondTableReference, sc);
-                        return new JoinNode { Left = l, Right = r, RStart = rs, REnd = sc.Width };
+                        return new JoinNode { Left = l, Right = r, LeftOuter = qj.QualifiedJoinType == QualifiedJoinType.LeftOuter, RStart = rs, REnd = sc.Width, On = Cond(qj.SearchCondition, sc) };
                     }
                 case JoinParenthesisTableReference jp: return From(jp.Join, sc);
             }

@@ -12,12 +12,11 @@ namespace SqlServerStandIn
     {
         public readonly TK Kind;
         public readonly int Length;
-        public readonly byte Precision, Scale;
-        public readonly bool Fixed;   // char/nchar: padded with spaces when stored
+        public readonly byte Precision, Scale;   // Precision of an Int: an integer literal's digit count
 
-        public SqlType(TK kind, int length = 0, int precision = 0, int scale = 0, bool isFixed = false)
+        public SqlType(TK kind, int length = 0, int precision = 0, int scale = 0)
         {
-            Kind = kind; Length = length; Precision = (byte)precision; Scale = (byte)scale; Fixed = isFixed;
+            Kind = kind; Length = length; Precision = (byte)precision; Scale = (byte)scale;
         }
 
         public static readonly SqlType Null = new(TK.Null), Bit = new(TK.Bit), TinyInt = new(TK.TinyInt),
@@ -70,6 +69,7 @@ namespace SqlServerStandIn
                 return Str(a.Kind == TK.NVarChar || b.Kind == TK.NVarChar,
                     a.Length < 0 || b.Length < 0 ? -1 : Math.Max(a.Length, b.Length));
             var hi = a.Kind >= b.Kind ? a : b;
+            if (hi.Kind == TK.Int) return Int;   // drops an integer literal's digit count
             if (hi.Kind != TK.Decimal || !a.IsNumeric || !b.IsNumeric) return hi;
             SqlType x = a.AsDecimal(), y = b.AsDecimal();
             int s = Math.Max(x.Scale, y.Scale), i = Math.Max(x.Precision - x.Scale, y.Precision - y.Scale);
@@ -85,10 +85,7 @@ namespace SqlServerStandIn
                 ? (ps[i] is Microsoft.SqlServer.TransactSql.ScriptDom.MaxLiteral ? -1 : int.Parse(ps[i].Value)) : dflt;
             switch (name)
             {
-                case "varchar": case "nvarchar": case "char": case "nchar": case "text": case "ntext": case "sysname":
-                    bool fixd = name == "char" || name == "nchar";
-                    int len = name.EndsWith("text") ? -1 : name == "sysname" ? 128 : P(0, inConvert ? 30 : 1);
-                    return new SqlType(name[0] == 'n' || name == "sysname" ? TK.NVarChar : TK.VarChar, len, 0, 0, fixd);
+                case "varchar": case "nvarchar": return Str(name[0] == 'n', P(0, inConvert ? 30 : 1));
                 case "int": return Int;
                 case "bigint": return BigInt;
                 case "smallint": return SmallInt;
@@ -96,9 +93,8 @@ namespace SqlServerStandIn
                 case "bit": return Bit;
                 case "decimal": case "numeric": return Dec(P(0, 18), P(1, 0));
                 case "money": return Dec(19, 4);
-                case "smallmoney": return Dec(10, 4);
-                case "float": case "real": return Float;
-                case "datetime": case "smalldatetime": case "date": case "datetime2": return DateTime;
+                case "float": return Float;
+                case "datetime": return DateTime;
             }
             throw new SqlServerError(2715, $"Column, parameter, or variable #1: Cannot find data type {dt.Name.BaseIdentifier.Value}.");
         }
@@ -286,17 +282,11 @@ namespace SqlServerStandIn
             return s.Substring(0, e) + "e" + sign + exp.TrimStart('+', '-').PadLeft(3, '0');
         }
 
-        /// <summary>Date to string by CONVERT style.</summary>
+        /// <summary>Date to string by CONVERT style (120 and 121 ODBC canonical; others as style 0).</summary>
         public static string DateStr(DateTime d, int style) => style switch
         {
             120 or 20 => d.ToString("yyyy-MM-dd HH:mm:ss", Inv),
-            121 or 21 or 126 => d.ToString(style == 126 ? "yyyy-MM-ddTHH:mm:ss.fff" : "yyyy-MM-dd HH:mm:ss.fff", Inv),
-            23 => d.ToString("yyyy-MM-dd", Inv),
-            112 => d.ToString("yyyyMMdd", Inv),
-            111 => d.ToString("yyyy/MM/dd", Inv),
-            102 => d.ToString("yyyy.MM.dd", Inv),
-            101 => d.ToString("MM/dd/yyyy", Inv),
-            108 or 8 => d.ToString("HH:mm:ss", Inv),
+            121 or 21 => d.ToString("yyyy-MM-dd HH:mm:ss.fff", Inv),
             _ => Str(d)
         };
 
