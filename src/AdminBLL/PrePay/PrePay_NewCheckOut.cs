@@ -186,24 +186,9 @@ namespace AdminBLL.PrePay
         {
             string checkNo = BLL.BLL.GetTempID("CheckOutNo", HospitalID);
             string checkDate = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
-            CBase dbo = new CBase();
-            try
-            {
-                dbo.BeginTransaction();
-                dbo.Execute(GetCheckMaster(strCheckMaster, checkNo, OperatorNo, checkDate, HospitalID)
-                    + GetCheckPayment(strCheckPayment, checkNo, OperatorNo, checkDate, HospitalID)
-                    + UpdatePrePayList(checkNo, checkDate, OperatorNo, HospitalID));
-                dbo.Commit();
-            }
-            catch (Exception ex)
-            {
-                dbo.RollBack();
-                throw new ApplicationException("中科友情提示：预交金结帐错误：" + ex.Message + ex.InnerException + "$\n" + ex.InnerException, ex);
-            }
-            finally
-            {
-                dbo.Dispose();
-            }
+            ExecuteInTransaction("预交金结帐错误：", GetCheckMaster(strCheckMaster, checkNo, OperatorNo, checkDate, HospitalID)
+                + GetCheckPayment(strCheckPayment, checkNo, OperatorNo, checkDate, HospitalID)
+                + UpdatePrePayList(checkNo, checkDate, OperatorNo, HospitalID));
             return checkNo + "," + checkDate;
         }
 
@@ -243,23 +228,32 @@ namespace AdminBLL.PrePay
             string sql = "delete from Prepay_Checkout where CheckoutNo=@CheckoutNo and HospitalID=@HospitalID" + (checkdate == "" ? "" : " and CheckoutDate=@CheckoutDate") + " ;"
                 + "delete from Prepay_Checkout_Payment where CheckoutNo=@CheckoutNo and HospitalID=@HospitalID ;"
                 + "update Prepay_List set CheckoutNo=null,CheckoutDate=null where CheckoutNo=@CheckoutNo and HospitalID=@HospitalID ;";
+            ExecuteInTransaction("取消预交金结帐错误：", sql, new SqlParameter("@CheckoutNo", checkNo), new SqlParameter("@HospitalID", HospitalID),
+                new SqlParameter("@CheckoutDate", checkdate));
+            return "1";
+        }
+
+        /// <summary>
+        /// 在一个事务中执行，出错时回滚并抛出带提示的异常
+        /// </summary>
+        private static void ExecuteInTransaction(string error, string sql, params SqlParameter[] parameters)
+        {
             CBase dbo = new CBase();
             try
             {
                 dbo.BeginTransaction();
-                dbo.Execute(sql, new SqlParameter("@CheckoutNo", checkNo), new SqlParameter("@HospitalID", HospitalID), new SqlParameter("@CheckoutDate", checkdate));
+                dbo.Execute(sql, parameters);
                 dbo.Commit();
             }
             catch (Exception ex)
             {
                 dbo.RollBack();
-                throw new ApplicationException("中科友情提示：取消预交金结帐错误：" + ex.Message + ex.InnerException + "$\n" + ex.InnerException, ex);
+                throw new ApplicationException("中科友情提示：" + error + ex.Message + ex.InnerException + "$\n" + ex.InnerException, ex);
             }
             finally
             {
                 dbo.Dispose();
             }
-            return "1";
         }
 
         /// <summary>
