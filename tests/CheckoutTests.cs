@@ -57,6 +57,9 @@ namespace PrePay.Tests
         public void Job15_DeductionCheckout_ThenCancelLeavesRowsAsBefore()
         {
             string h = SeedSettled();
+            PrePay_Deduc_Settle.UpdatePrintInvoiceNo("-200", "8801", h);
+            // A refund dated after the checkout time: the checkout stamps it, so it must count it.
+            Db.Exec("insert into Prepay_List(InvoiceNo,Cost,PaymentType,HandleType,PrintFlag,HandleDate,OperatorNo,PatientID,HospitalID,AdmissionFlag) values('-9',-250,N'现金',3,0,'" + DateTime.Now.AddMinutes(1).ToString("yyyy-MM-dd HH:mm:ss") + "','op','P1','" + h + "',0)");
             Assert.True(PrePay_CheckOut.ValidCheckOut("op", h));
             Assert.Equal(100m, PrePay_CheckOut.GetPrepayCheckInfo("op", h).Rows[0]["总收入"]);
             DataTable payment = PrePay_CheckOut.GetPrepayment("op", h);
@@ -66,13 +69,14 @@ namespace PrePay.Tests
             Assert.Equal(new object[] { "化验收入", 80m, "治疗收入", 20m, "合计", 100m },
                 classes.Rows.Cast<DataRow>().SelectMany(r => new[] { r["会计科目名称"], r["费用"] }).ToArray());
 
-            string result = PrePay_CheckOut.CheckOut("-200,2026-12-01 08:00:00,-200,2026-12-01 08:00:00,1,0,0,1,100,100,0,100,100", "A1,80,80|A2,20,20", "预交金,100", "op", h);
+            string result = PrePay_CheckOut.CheckOut("8801,2026-12-01 08:00:00,-200,2026-12-01 08:00:00,1,0,0,1,100,100,0,100,100", "A1,80,80|A2,20,20", "预交金,100", "op", h);
             string[] parts = result.Split('|');
             string checkNo = parts[0].Split(',')[0], checkDate = parts[0].Split(',')[1], prepayNo = parts[1].Split(',')[0];
             Assert.Equal("1", checkNo);
             Assert.Equal("2", prepayNo);
             Assert.False(PrePay_CheckOut.ValidCheckOut("op", h));
-            Assert.Equal(2, Count("Prepay_List", h, "CheckoutNo='2'"));
+            Assert.Equal(3, Count("Prepay_List", h, "CheckoutNo='2'"));
+            Assert.Equal(1, Count("oBill_Invoice", h, "CheckoutNo='1'"));
             Assert.Equal("1|2", PrePay_CheckOut.GetLastCheckOutNo("op", h));
             Assert.Equal("操作员", PrePay_CheckOut.GetCheckOutMasterInfoByNo("1", h).Rows[0]["结帐员姓名"]);
             Assert.Equal("A2", PrePay_CheckOut.GetCheckOutDetailInfoByNo("1", h).Rows[0]["会计科目代码"]);
@@ -86,7 +90,8 @@ namespace PrePay.Tests
             DataRow cost = PrePay_CheckOut.GetoBillCheckCost("2", "1", h).Rows[0];
             Assert.Equal(100m, cost["预交金支出"]);
             Assert.Equal(900m, cost["预交金总收入"]);
-            Assert.Equal(900m, PrePay_CheckOut.GetSumPayment("2", "1", h).Select("支付方式='合计'")[0]["金额"]);
+            Assert.Equal(-250m, cost["预交金总退费"]);
+            Assert.Equal(650m, PrePay_CheckOut.GetSumPayment("2", "1", h).Select("支付方式='合计'")[0]["金额"]);
 
             Assert.Equal("1", PrePay_CheckOut.CancelCheckOut(checkNo, checkDate, prepayNo, "op", h));
             Assert.True(PrePay_CheckOut.ValidCheckOut("op", h));
@@ -134,6 +139,11 @@ namespace PrePay.Tests
             Db.Exec("update Prepay_Checkout set TallyDate=getdate(),TallyOperator='acc' where CheckoutNo='" + tallied + "' and HospitalID='" + h + "'");
             Assert.False(PrePay_NewCheckOut.ValidCancelprePay(tallied, h));
             Assert.Equal("", PrePay_NewCheckOut.GetLastCheckOutNo("op", h));
+
+            // With 取消结帐天数 3, a checkout of two days ago can still be cancelled.
+            Db.Exec("insert into G_Parameter(HospitalID,ModuleID,ParamName,ParamValue) values('" + h + "','PrePay',N'取消结帐天数','3');"
+                + "insert into Prepay_Checkout(CheckoutNo,CheckoutDate,OperatorNo,HospitalID) values('C2','" + DateTime.Now.AddDays(-2).ToString("yyyy-MM-dd HH:mm:ss") + "','op','" + h + "')");
+            Assert.Equal("C2", PrePay_NewCheckOut.GetLastCheckOutNo("op", h));
         }
 
         [Fact]
@@ -217,7 +227,6 @@ namespace PrePay.Tests
         public void Job19_DeductionCheckoutStatementAndRecords()
         {
             string h = SeedSettled();
-            Db.Exec("insert into Prepay_Deduction_Settle_Payment(InvoiceNo,PaymentType,PaymentNo,Fee,RefundedFee,HospitalID) values('-200',N'预交金',1,100,0,'" + h + "')");
             ArrayList al = new ArrayList { "HospitalID='" + h + "'", "OperatorNo='op'" };
             Assert.Equal("-200", First(PrePay_CheckOut_Query.GetData_PrePay_Deduction_MinMax(al)).Rows[0]["最小发票号"]);
             Assert.Equal(0, First(PrePay_CheckOut_Query.GetData_PrePay_Deduction_ZFInvoinceCounts(new ArrayList(al) { "FeeFlag=5" })).Rows[0][0]);

@@ -1,5 +1,6 @@
 using System;
 using System.Data;
+using System.Linq;
 using BLL.Prepay;
 using DAL;
 using Newtonsoft.Json.Linq;
@@ -84,14 +85,16 @@ namespace PrePay.Tests
             Assert.Equal(0, Count("oBill_Recipe_Detail_Temp", h) + Count("oBill_Recipe_Master_Temp", h));
             Assert.Equal(400d, PrePay_Main.GetLeftFee("P1", h));
 
-            DataTable detail = PrePay_Deduc_Settle.GetSettleDeducDetail("-200", h);
-            Assert.Equal(3, detail.Rows.Count);
+            Assert.Equal(100m, Value("select sum(Cost) from Prepay_Deduction_Settle_Detail where InvoiceNo='-200' and HospitalID='" + h + "'"));
+            Assert.Equal(100m, Value("select Fee from Prepay_Deduction_Settle_Payment where InvoiceNo='-200' and PaymentType='预交金' and HospitalID='" + h + "'"));
             Assert.Equal("-201", PrePay_Deduc_Settle.GetMaxoBillInvoiceNo(h));
             Assert.Equal("-400", PrePay_Deduc_Settle.GetDeducMasterInvocieNo(h));
 
             PrePay_Deduc_Settle.UpdatePrintInvoiceNo("-200", "8001", h);
             Assert.Equal(1, Convert.ToInt32(Value("select InvoicePrintFlag from Prepay_Deduction_Settle_Master where InvoiceNo='8001' and HospitalID='" + h + "'")));
             Assert.Equal(2, Count("Prepay_Deduction", h, "InvoiceNo='8001'"));
+            Assert.Equal(1, Count("Prepay_Deduction_Settle_Payment", h, "InvoiceNo='8001'"));
+            Assert.Equal(3, PrePay_Deduc_Settle.GetSettleDeducDetail("8001", h).Rows.Count);
         }
 
         [Fact]
@@ -123,26 +126,27 @@ namespace PrePay.Tests
         {
             string h = SeedBill("0");
             Settle(h);
+            PrePay_Deduc_Settle.UpdatePrintInvoiceNo("-200", "8801", h);
             string feeDate = ((DateTime)Value("select FeeDate from oBill_Master where HospitalID='" + h + "'")).ToString("yyyy-MM-dd HH:mm:ss");
             string oBillID;
             using (CBase dbo = new CBase())
             {
                 dbo.BeginTransaction();
-                oBillID = PrePay_Deduc_Settle.GetoBillIDByInvoiceNo(dbo, "-200", feeDate, "op", h);
+                oBillID = PrePay_Deduc_Settle.GetoBillIDByInvoiceNo(dbo, "8801", feeDate, "op", h);
                 dbo.Commit();
             }
             Assert.Equal("1", oBillID);
 
-            Assert.Equal("-3|1", PrePay_Deduc_Settle.CancelDeduc("P1", "-200", "op", feeDate, "op", h, "100", oBillID, "V1"));
+            Assert.Equal("-3|1", PrePay_Deduc_Settle.CancelDeduc("P1", "8801", "op", feeDate, "op", h, "100", oBillID, "V1"));
             Assert.Equal(2, Count("Prepay_Deduction", h, "HandleType=1 and InvoiceNo is null"));
-            Assert.Equal(3, Convert.ToInt32(Value("select FeeFlag from Prepay_Deduction_Settle_Master where InvoiceNo='-200' and HospitalID='" + h + "'")));
-            Assert.Equal(-100m, Value("select Cost from Prepay_Deduction_Settle_Master where RefundInvoiceNo='-200' and HospitalID='" + h + "'"));
+            Assert.Equal(3, Convert.ToInt32(Value("select FeeFlag from Prepay_Deduction_Settle_Master where InvoiceNo='8801' and HospitalID='" + h + "'")));
+            Assert.Equal(-100m, Value("select Cost from Prepay_Deduction_Settle_Master where RefundInvoiceNo='8801' and HospitalID='" + h + "'"));
             Assert.Equal(-100m, Value("select sum(Cost) from oBill_Recipe_Detail where oBillID='2' and HospitalID='" + h + "'"));
             Assert.Equal(2, Count("oBill_Recipe_Master_Temp", h, "SourceFlag=12"));
             Assert.Equal(3, Count("oBill_Recipe_Detail_Temp", h));
             Assert.Equal(100m, Value("select Cost from Prepay_List where InvoiceNo='-3' and HospitalID='" + h + "'"));
 
-            Db.Exec(PrePay_Deduc_Settle.Insert_Cancel_Prepay2("P1", h, "-200"));
+            Db.Exec(PrePay_Deduc_Settle.Insert_Cancel_Prepay2("P1", h, "8801"));
             Assert.Equal(1, Convert.ToInt32(Value("select HandleType from Prepay_List where InvoiceNo='-1' and HospitalID='" + h + "'")));
         }
 
@@ -170,10 +174,16 @@ namespace PrePay.Tests
             string h = SeedBill();
             Db.Exec("insert into oDoct_Diag(VisitNo,DiagNo,DiagCode,DiagDesc,HospitalID) values('V1',1,'J06',N'感冒','" + h + "')");
             Assert.Equal("J06,感冒,D1,内科", PrePay_Deduc_Settle.GetInsurNeedData("V1,1|", h));
+            Assert.Equal("J06,感冒,D1,内科", PrePay_Deduc_Settle.GetInsurNeedData("V1,1|V1,2|", h));
 
             string[] items = PrePay_Deduc_Settle.GetInsurRecipeInfo("P1", "1,2", h).Split('|');
             Assert.Equal(3, items.Length);
             Assert.StartsWith("1,C1,X1,血常规,次,次,D1,", items[0]);
+            // Deductions of two visits: each item still ends with its line number.
+            Db.Exec("insert into oBill_Recipe_Master_Temp(VisitNo,RecipeNo,PatientID,OrderDept,ItemSet,SourceFlag,HospitalID) values('V2',1,'P1','D1',1,12,'" + h + "');"
+                + Detail(h, 1, 1, "X4", "复诊", 7).Replace("'V1'", "'V2'")
+                + "insert into Prepay_Deduction(PatientID,DeductionNo,VisitNo,Cost,Fee,HandleType,RecipeNo,HospitalID) values('P1',3,'V2',7,7,1,1,'" + h + "')");
+            Assert.Equal(new[] { "1", "2", "1", "1" }, PrePay_Deduc_Settle.GetInsurRecipeInfo("P1", "1,2,3", h).Split('|').Select(i => i.Split(',').Last()).ToArray());
             string[] priced = PrePay_Deduc_Settle.GetInsurRecipeInfo("P1", "1,2", h, "9").Split('|');
             Assert.Equal(3, priced.Length);
             Assert.StartsWith("C1,X3,次,次,21,", priced[2]);

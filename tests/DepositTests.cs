@@ -61,11 +61,12 @@ namespace PrePay.Tests
         public void Job2_DepositBalances()
         {
             string h = SeedBalances();
-            Assert.Equal(1100d, PrePay_Deduc.GetSumPrePay("P1", h));
+            // Deposits and their refunds net out, as in PM.GetLeftFee.
+            Assert.Equal(1050d, PrePay_Deduc.GetSumPrePay("P1", h));
             Assert.Equal(100d, PrePay_Deduc.GetSumoBillPreDedu("P1", h));
             Assert.Equal(40d, PrePay_Deduc.GetSumiBillPrePay("P1", h));
             Hashtable fee = PrePay_Deduc.GetPatientDeducFee("P1", h);
-            Assert.Equal(1000d, (double)fee["LeftFee"]);
+            Assert.Equal(PrePay_Main.GetLeftFee("P1", h), (double)fee["LeftFee"]);
             Assert.Equal(40d, (double)fee["SumiBillPrePay"]);
         }
 
@@ -102,6 +103,7 @@ namespace PrePay.Tests
             Assert.Equal(-100m, refund["Cost"]);
             Assert.Equal("-1", refund["ReturnInvoiceNo"]);
             Assert.Equal(3, Convert.ToInt32(refund["HandleType"]));
+            Assert.Equal("退", refund["Memo"]);
             Assert.Equal("-2", Row(h, "-5")["ReturnInvoiceNo"]);
 
             // The rest of the refunded receipt goes back in as a new deposit, numbered below the refund.
@@ -135,15 +137,20 @@ namespace PrePay.Tests
             string h = Db.NewHospital();
             PrePay_Main.PrePay("100,现金,,,P1,,0,0", "op", h);
             PrePay_Main.PrePay("50,现金,,,P1,,0,0", "op", h);
+            Db.Exec("insert into Prepay_Deduction(PatientID,DeductionNo,Cost,Fee,HandleType,HospitalID) values('P1',1,40,40,1,'" + h + "')");
+            // Voiding the 100 leaves 50 against the 40 deducted; voiding the 50 as well is refused.
             Assert.Equal(1, PrePay_Main.CancelFee("-1", "作废", "P1", h));
             Assert.Equal(9, Convert.ToInt32(Row(h, "-1")["HandleType"]));
             Assert.Equal("作废", Row(h, "-1")["Memo"]);
+            Assert.Equal(3, PrePay_Main.CancelFee("-2", "作废", "P1", h));
+            Assert.Equal(1, Convert.ToInt32(Row(h, "-2")["HandleType"]));
+            Assert.Equal(10d, PrePay_Main.GetLeftFee("P1", h));
             Assert.Equal("", PrePay_Main.CancelFees("-2", "op2", h));
             DataRow voided = Row(h, "-2");
             Assert.Equal(9, Convert.ToInt32(voided["HandleType"]));
             Assert.Equal("op2", voided["SettleOperNo"]);
             Assert.NotEqual(DBNull.Value, voided["SettleDate"]);
-            Assert.Equal(0d, PrePay_Main.GetLeftFee("P1", h));
+            Assert.Equal(-40d, PrePay_Main.GetLeftFee("P1", h));
         }
 
         [Fact]
@@ -151,31 +158,43 @@ namespace PrePay.Tests
         {
             string h = Db.NewHospital();
             Book(h, 1000, 1001);
+            Db.Exec("insert into G_B_Dept(DeptID,DeptName,HospitalID) values('D1',N'内科','" + h + "');"
+                + "insert into G_B_Dept(DeptID,DeptName,HospitalID) values('D2',N'外科','" + h + "');"
+                + "insert into Pat_In_Hospital(PatientID,AdmissionID,HospitalID,Dept,SettleFlag) values('P1',1,'" + h + "','D1',1);"
+                + "insert into Pat_In_Hospital(PatientID,AdmissionID,HospitalID,Dept,SettleFlag) values('P1',2,'" + h + "','D2',0)");
             PrePay_Main.PrePay("100,现金,,,P1,,0,0", "op", h);
-            PrePay_Main.PrePay("60,现金,,,P1,,0,0", "op", h);
+            PrePay_Main.PrePay("60,现金,,,P1,,2,1", "op", h);
 
             Assert.Equal("1000", PrePay_Main.Print("-1", "op", h));
             Assert.Equal(1, Convert.ToInt32(Row(h, "1000")["PrintFlag"]));
             Assert.Equal(0, Db.Rows("select * from Prepay_List where InvoiceNo='-1' and HospitalID='" + h + "'").Rows.Count);
 
-            // Void and reprint under the next number of the book.
+            // Void and reprint under the next number of the book: the deposit moves, the balance stays.
             Assert.Equal("1001", PrePay_Main.Print("1000", "op", "重打", "P1", h));
             Assert.Equal(9, Convert.ToInt32(Row(h, "1000")["HandleType"]));
+            Assert.Equal(1, Convert.ToInt32(Row(h, "1001")["HandleType"]));
             Assert.Equal(100m, Row(h, "1001")["Cost"]);
+            Assert.Equal(160d, PrePay_Main.GetLeftFee("P1", h));
 
-            // The book is used up: nothing is printed.
+            // The book is used up: nothing is printed, nothing is voided.
             Assert.Equal("", PrePay_Main.Print("-2", "op", h));
             Assert.Equal(0, Convert.ToInt32(Row(h, "-2")["PrintFlag"]));
+            Assert.Equal("", PrePay_Main.Print("1001", "op", "重打", "P1", h));
+            Assert.Equal(1, Convert.ToInt32(Row(h, "1001")["HandleType"]));
+            Assert.Equal(160d, PrePay_Main.GetLeftFee("P1", h));
 
             Book(h, 2000, 2010);
             Assert.Equal("2000", PrePay_Main.RePrint("-2", "op", h));
             Assert.Equal(-60m, Row(h, "-3")["Cost"]);
             Assert.Equal("-2", Row(h, "-3")["ReturnInvoiceNo"]);
             Assert.Equal(1, Convert.ToInt32(Row(h, "2000")["PrintFlag"]));
+            Assert.Equal(60m, (decimal)JObject.Parse(PrePay_Main.GetPatientInfo("P1", "2", h))["PatientInfo"][0]["Prepays"]);
 
+            // One receipt gives one row, with the department of its own stay.
             DataTable info = PrePay_Main.PrintInfo("2000", h);
             Assert.Single(info.Rows);
             Assert.Equal("病人", info.Rows[0]["Name"]);
+            Assert.Equal("外科", info.Rows[0]["DeptName"]);
             Assert.Equal(60m, info.Rows[0]["Cost"]);
             Assert.Equal(60m, info.Rows[0]["SumPre"]);
         }
@@ -196,6 +215,7 @@ namespace PrePay.Tests
             Assert.Equal("退费", refund["HandleTypeName"]);
             Assert.Equal("操作员", refund["OperatorName"]);
             Assert.Equal("门诊", refund["AdmissionFlag"]);
+            Assert.Equal("-4", all.Select("InvoiceNo='-1'")[0]["ReturnInvoiceNo"]);
             Assert.Equal(2, Db.Rows("select * from (" + sql + ") t where tempRowNumber between 2 and 3").Rows.Count);
 
             Db.Exec("insert into Prepay_Deduction(PatientID,DeductionNo,VisitNo,Cost,Fee,HandleType,DeductionDate,HospitalID) values('P1',1,'V1',20,20,1,'2026-01-02','" + h + "');"
@@ -223,6 +243,8 @@ namespace PrePay.Tests
             DataTable dt = PrePay_Main.getRecipeDetail("V1", "1", h, "", "");
             Assert.Equal(2, dt.Rows.Count);
             Assert.All(dt.Rows.Cast<DataRow>(), r => Assert.Equal("西药房", r["DeptName"]));
+            dt = PrePay_Main.getRecipeDetail("V1", "1", h, "Cost", "asc");
+            Assert.Equal(new[] { 8m, 12.5m }, dt.Rows.Cast<DataRow>().Select(r => (decimal)r["Cost"]).ToArray());
         }
 
         [Fact]

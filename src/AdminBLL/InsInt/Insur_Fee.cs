@@ -1,3 +1,4 @@
+using System.Data.SqlClient;
 using DAL;
 
 namespace AdminBLL.InsInt
@@ -8,21 +9,17 @@ namespace AdminBLL.InsInt
     public class Insur_Fee
     {
         /// <summary>
-        /// 返回记录门诊收费保险结算的插入语句，由调用者并入其事务中的批处理
+        /// 在调用者的事务中记录门诊收费的保险结算；返回 ""，调用者将其并入批处理
         /// </summary>
         public static string InsuroBill(CBase dbo, string InsurXml, string PatXml, string RollBack, string InsurType, string Flag, string FeeDate, string OperatorNo, string HospitalID, string Source, string ItemList)
         {
-            return "insert into Insur_oBill(InsurType,Flag,FeeDate,OperatorNo,Source,InsurXml,PatXml,RollBackText,ItemList,HospitalID) values('"
-                + SqlText(InsurType) + "','" + SqlText(Flag) + "','" + SqlText(FeeDate) + "','" + SqlText(OperatorNo) + "','" + SqlText(Source) + "','"
-                + SqlText(InsurXml) + "','" + SqlText(PatXml) + "','" + SqlText(RollBack) + "','" + SqlText(ItemList) + "','" + SqlText(HospitalID) + "') ;";
-        }
-
-        /// <summary>
-        /// 转义SQL字符串中的单引号
-        /// </summary>
-        private static string SqlText(string value)
-        {
-            return value == null ? null : value.Replace("'", "''");
+            dbo.Execute("insert into Insur_oBill(InsurType,Flag,FeeDate,OperatorNo,Source,InsurXml,PatXml,RollBackText,ItemList,HospitalID) "
+                + "values(@InsurType,@Flag,@FeeDate,@OperatorNo,@Source,@InsurXml,@PatXml,@RollBackText,@ItemList,@HospitalID)",
+                new SqlParameter("@InsurType", InsurType), new SqlParameter("@Flag", Flag), new SqlParameter("@FeeDate", FeeDate),
+                new SqlParameter("@OperatorNo", OperatorNo), new SqlParameter("@Source", Source), new SqlParameter("@InsurXml", InsurXml),
+                new SqlParameter("@PatXml", PatXml), new SqlParameter("@RollBackText", RollBack), new SqlParameter("@ItemList", ItemList),
+                new SqlParameter("@HospitalID", HospitalID));
+            return "";
         }
     }
 }

@@ -6,7 +6,7 @@ namespace AdminBLL.PrePay
     public class PrePay_CheckOut
     {
         /// <summary>
-        /// 扣款结帐时一并结掉操作员的预交金：有未结帐记录时返回预交金结帐的 "结帐号,结帐日期"，否则返回 ""
+        /// 扣款结帐时一并结掉操作员的预交金，结帐日期为扣款结帐的日期 OperDate：有未结帐记录时返回预交金结帐的 "结帐号,结帐日期"，否则返回 ""
         /// </summary>
         public static string PrepayCheckOut(string OperatorNo, string OperDate, string HospitalID)
         {
@@ -14,9 +14,7 @@ namespace AdminBLL.PrePay
             {
                 return "";
             }
-            string master = PrePay_NewCheckOut.prepayMasterByDeducCheck(OperatorNo, OperDate, HospitalID);
-            string payment = PrePay_NewCheckOut.GetpcPayment(PrePay_NewCheckOut.OperatorPayment(OperatorNo, OperDate, HospitalID));
-            return PrePay_NewCheckOut.CheckOut(master, payment, OperatorNo, HospitalID);
+            return PrePay_NewCheckOut.CheckOutOperator(OperatorNo, OperDate, HospitalID);
         }
     }
 }

@@ -56,7 +56,10 @@ namespace AdminBLL.PrePay
 
         private static DataTable CheckInfo(ArrayList al, params SqlParameter[] parameters)
         {
-            string sql = "select "
+            return CBase.myDataTable(CheckInfoSql + OpenRows(al), parameters);
+        }
+
+        private const string CheckInfoSql = "select "
                 + "'InvoiceNoMin'=min(case when HandleType<>3 then convert(int,InvoiceNo) end),"
                 + "'InvoiceNoMax'=max(case when HandleType<>3 then convert(int,InvoiceNo) end),"
                 + "'StartTime'=convert(varchar,min(case when HandleType<>3 then HandleDate end),120),"
@@ -73,10 +76,7 @@ namespace AdminBLL.PrePay
                 + "'RInvoiceNum'=isnull(sum(case when HandleType=3 then 1 else 0 end),0),"
                 + "'RRefundFee'=isnull(sum(case when HandleType=3 then Cost end),0),"
                 + "'RNoInvoiceNum'=isnull(sum(case when HandleType=3 and PrintFlag=0 then 1 else 0 end),0),"
-                + "'RNoInvoiceCost'=isnull(sum(case when HandleType=3 and PrintFlag=0 then Cost end),0)"
-                + OpenRows(al);
-            return CBase.myDataTable(sql, parameters);
-        }
+                + "'RNoInvoiceCost'=isnull(sum(case when HandleType=3 and PrintFlag=0 then Cost end),0)";
 
         /// <summary>
         /// 未结帐记录（作废的除外）按支付方式汇总的金额
@@ -88,16 +88,12 @@ namespace AdminBLL.PrePay
 
         private static DataTable Payment(ArrayList al, params SqlParameter[] parameters)
         {
-            string sql = "select PaymentType,'Fee'=sum(Cost)" + OpenRows(al) + " and HandleType<9 group by PaymentType";
-            return CBase.myDataTable(sql, parameters);
+            return CBase.myDataTable(PaymentSql(OpenRows(al)), parameters);
         }
 
-        /// <summary>
-        /// 操作员截至 OperDate 的未结帐记录按支付方式汇总的金额
-        /// </summary>
-        internal static DataTable OperatorPayment(string OperatorNo, string OperDate, string HospitalID)
+        private static string PaymentSql(string rows)
         {
-            return Payment(OperatorRows(), OperatorParameters(OperatorNo, OperDate, HospitalID));
+            return "select PaymentType,'Fee'=sum(Cost)" + rows + " and HandleType<9 group by PaymentType";
         }
 
         private static ArrayList OperatorRows()
@@ -189,6 +185,37 @@ namespace AdminBLL.PrePay
             ExecuteInTransaction("预交金结帐错误：", GetCheckMaster(strCheckMaster, checkNo, OperatorNo, checkDate, HospitalID)
                 + GetCheckPayment(strCheckPayment, checkNo, OperatorNo, checkDate, HospitalID)
                 + UpdatePrePayList(checkNo, checkDate, OperatorNo, HospitalID));
+            return checkNo + "," + checkDate;
+        }
+
+        /// <summary>
+        /// 结掉操作员全部未结帐的记录：在一个事务中先打上结帐号，再由打上这个结帐号的记录汇总出主表和支付方式，
+        /// 汇总的正是打号的记录；返回 "结帐号,结帐日期"
+        /// </summary>
+        internal static string CheckOutOperator(string OperatorNo, string checkDate, string HospitalID)
+        {
+            string checkNo = BLL.BLL.GetTempID("CheckOutNo", HospitalID);
+            string rows = " from Prepay_List where HospitalID=@HospitalID and CheckoutNo=@CheckoutNo";
+            CBase dbo = new CBase();
+            try
+            {
+                dbo.BeginTransaction();
+                dbo.Execute(UpdatePrePayList(checkNo, checkDate, OperatorNo, HospitalID));
+                DataTable info = dbo.myDataTable(CheckInfoSql + rows, true, new SqlParameter("@HospitalID", HospitalID), new SqlParameter("@CheckoutNo", checkNo));
+                DataTable payment = dbo.myDataTable(PaymentSql(rows), true, new SqlParameter("@HospitalID", HospitalID), new SqlParameter("@CheckoutNo", checkNo));
+                dbo.Execute(GetCheckMaster(GetpcMasterInfo(info.Rows[0]), checkNo, OperatorNo, checkDate, HospitalID)
+                    + GetCheckPayment(GetpcPayment(payment), checkNo, OperatorNo, checkDate, HospitalID));
+                dbo.Commit();
+            }
+            catch
+            {
+                dbo.RollBack();
+                throw;
+            }
+            finally
+            {
+                dbo.Dispose();
+            }
             return checkNo + "," + checkDate;
         }
 

@@ -19,7 +19,7 @@ namespace BLL.Prepay
         public static double GetSumPrePay(string PatientID, string HospitalID)
         {
             double dblPrePayTotalFee = 0;
-            string strsql = "select isnull(sum(Cost),0) from Prepay_List where HandleType='1' and ReturnInvoiceNo is null "
+            string strsql = "select isnull(sum(Cost),0) from Prepay_List where (HandleType='1' or HandleType='3') "
                           + "and PatientID='" + SqlText(PatientID) + "' and HospitalID='" + SqlText(HospitalID) + "' ;";
 
             SqlDataReader dr = DAL.CBase.ExecuteReader(strsql);

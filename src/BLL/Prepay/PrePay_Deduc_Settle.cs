@@ -67,6 +67,9 @@ namespace BLL.Prepay
                 sqlStr += Insert_oBill_Invoice(PatientID, oBillID, oBill_Invoice, DeducNos, SettleInvoiceNo, HospitalID, DeductInvoiceNoCreate);
                 //生成oBill_payMent
                 sqlStr = sqlStr + Insert_oBill_PayMent2(PatientID, oBillID, oBill_Payment, HospitalID);
+                //生成扣款结算明细和付款方式
+                sqlStr = sqlStr + Insert_Deduc_Settle_Detail(PatientID, DeducNos, SettleInvoiceNo, HospitalID, DeductInvoiceNoCreate);
+                sqlStr = sqlStr + Insert_Deduc_Settle_PayMent2(PatientID, SettleInvoiceNo, oBill_Payment, HospitalID);
 
 
                 //更新预交金扣款表
@@ -161,7 +164,10 @@ namespace BLL.Prepay
             sqlStr = sqlStr + "update Prepay_Deduction_Settle_Master set InvoiceNo='" + newInvoiceNo + "',InvoicePrintFlag='1' where InvoiceNo='" + oldInvoiceNo + "' and HospitalID='" + HospitalID + "' ;";
             sqlStr = sqlStr + "update Prepay_Deduction_Settle_Detail set InvoiceNo='" + newInvoiceNo + "' where InvoiceNo='" + oldInvoiceNo + "' and HospitalID='" + HospitalID + "' ;";
             sqlStr = sqlStr + "update Prepay_Deduction_Settle_Payment set InvoiceNo='" + newInvoiceNo + "' where InvoiceNo='" + oldInvoiceNo + "' and HospitalID='" + HospitalID + "' ;";
-            DAL.CBase.ExecuteNonQuery(sqlStr);
+            sqlStr = sqlStr + "update oBill_Invoice set InvoiceNo=@newInvoiceNo where InvoiceNo=@oldInvoiceNo and HospitalID=@HospitalID ;";
+            sqlStr = sqlStr + "update oBill_Recipe_Master set InvoiceNo=@newInvoiceNo where InvoiceNo=@oldInvoiceNo and HospitalID=@HospitalID ;";
+            sqlStr = sqlStr + "update Prepay_List set PatInvoiceNo=@newInvoiceNo where PatInvoiceNo=@oldInvoiceNo and HospitalID=@HospitalID ;";
+            DAL.CBase.ExecuteNonQuery(sqlStr, new SqlParameter("@newInvoiceNo", newInvoiceNo), new SqlParameter("@oldInvoiceNo", oldInvoiceNo), new SqlParameter("@HospitalID", HospitalID));
         }
 
 
@@ -574,10 +580,10 @@ namespace BLL.Prepay
             {
                 string[] arr1 = arrVisitNopRecipeNo[i].Split(',');
                 sqlStr1 = sqlStr1 + " select VisitNo,DiagNo,DiagCode,DiagDesc from oDoct_Diag where VisitNo='" + arr1[0] + "' and HospitalID='" + HospitalID + @"' union ";
-                sqlStr2 = sqlStr2 + @" select RecipeNo,OrderDeptName=(select deptname from G_B_Dept where DeptID=a.OrderDept and HospitalID=a.HospitalID),OrderDept from obill_recipe_master_temp a where a.VisitNo='" + arr1[0] + "' and a.RecipeNo='" + arr1[1] + @"' and a.HospitalID='" + HospitalID + @"' union ";
+                sqlStr2 = sqlStr2 + @" select VisitNo,RecipeNo,OrderDeptName=(select deptname from G_B_Dept where DeptID=a.OrderDept and HospitalID=a.HospitalID),OrderDept from obill_recipe_master_temp a where a.VisitNo='" + arr1[0] + "' and a.RecipeNo='" + arr1[1] + @"' and a.HospitalID='" + HospitalID + @"' union ";
             }
             sqlStr1 = sqlStr1.Substring(0, sqlStr1.Length - 6) + " order by VisitNo desc,DiagNo asc";
-            sqlStr2 = sqlStr2.Substring(0, sqlStr2.Length - 6) + " order by a.VisitNo desc,a.RecipeNo asc ";
+            sqlStr2 = sqlStr2.Substring(0, sqlStr2.Length - 6) + " order by VisitNo desc,RecipeNo asc ";
             DataTable dt = DAL.CBase.myDataTable(sqlStr1);
             if (dt.Rows.Count > 0)
             {
@@ -690,7 +696,7 @@ namespace BLL.Prepay
                     returnStr = returnStr + No + row["RecipeNo"].ToString() + "," + row["PriceClass"].ToString() + "," + row["PriceCode"].ToString() + ","
                         + row["PriceName"].ToString() + "," + row["PriceSpec"].ToString() + "," + row["Unit"].ToString() + ","
                         + row["PerformDept"].ToString() + "," + row["Price"].ToString() + "," + row["Amount"].ToString() + "," + row["ItemSet"].ToString() + ","
-                        + row["Cost"].ToString() + "," + row["Fee"].ToString() + "," + row["InvoiceClass"].ToString() + "," + row["Price"].ToString() + "|";
+                        + row["Cost"].ToString() + "," + row["Fee"].ToString() + "," + row["InvoiceClass"].ToString() + "," + row["RecipeSubNo"].ToString() + "|";
                 }
             }
             if (returnStr != "")

@@ -96,7 +96,7 @@ namespace BLL.Prepay
                 // The self-join finds the refund row (HandleType 3) whose ReturnInvoiceNo points
                 // at this row's invoice number, so a refunded deposit lists the number of the
                 // receipt that reversed it.
-                string[] SqlTable = { "Prepay_List left join (select ReturnInvoiceNo,PatientID,HospitalID from Prepay_List l where l.HandleType='3') Temp on Prepay_List.PatientID=Temp.PatientID and PrePay_List.HospitalID=Temp.HospitalID and Temp.ReturnInvoiceNo=PrePay_List.InvoiceNo " };//表名
+                string[] SqlTable = { "Prepay_List left join (select ReturnInvoiceNo,InvoiceNo as RefundInvoiceNo,PatientID,HospitalID from Prepay_List l where l.HandleType='3') Temp on Prepay_List.PatientID=Temp.PatientID and PrePay_List.HospitalID=Temp.HospitalID and Temp.ReturnInvoiceNo=PrePay_List.InvoiceNo " };//表名
                 string[] Colums = { 
             "HandleDate",
             "Cost",
@@ -113,7 +113,7 @@ namespace BLL.Prepay
 "SettleDate",
             "Memo",
             "InvoiceNo",
-            "Temp.ReturnInvoiceNo",
+            "Temp.RefundInvoiceNo as ReturnInvoiceNo",
             "case AdmissionFlag when '0' then '门诊' else '住院' end as AdmissionFlag",
             "tempRowNumber"
         };//表列
@@ -367,24 +367,25 @@ namespace BLL.Prepay
                 // HandleType 9 marks the row void, which removes it from every sum that filters on
                 // types 1 or 3.
                 string Sql = "update PrePay_List set HandleType=9 ,Memo='" + SqlValue(Memo) + "' where PatientID='" + SqlValue(PatientID) + "' and InvoiceNo='" + SqlValue(KeyInfo) + "' and HospitalID='" + SqlValue(HospitalID) + "'";
-                CBase.ExecuteNonQuery(Sql);
+                dbo.Execute(Sql);
                 // Only deposits (type 1) and deductions of type 1 are compared here. Refunds are
                 // not counted.
                 Sql = "select isnull(sum(cost),0) from PrePay_List where PatientID='" + SqlValue(PatientID) + "' and HospitalID='" + SqlValue(HospitalID) + "' and HandleType='1'"; ;
-                SqlDataReader sdr = CBase.ExecuteReader(Sql);
-                sdr.Read();
-                double a = Convert.ToDouble(sdr[0].ToString());
-                sdr.Dispose();
+                DataTable dt = dbo.myDataTable(Sql, true);
+                double a = Convert.ToDouble(dt.Rows[0][0].ToString());
                 Sql = "select isnull(sum(Fee),0) from Prepay_Deduction where PatientID='" + SqlValue(PatientID) + "' and HospitalID='" + SqlValue(HospitalID) + "' and HandleType='1'"; ;
-                DataTable dt = CBase.myDataTable(Sql);
+                dt = dbo.myDataTable(Sql, true);
                 double b = Convert.ToDouble(dt.Rows[0][0].ToString());
                 if (a < b)
                 {
                     dbo.RollBack();
                     Flag = 3;
                 }
-                dbo.Commit();
-                Flag = 1;
+                else
+                {
+                    dbo.Commit();
+                    Flag = 1;
+                }
             }
             catch
             {
@@ -447,15 +448,17 @@ namespace BLL.Prepay
             try
             {
                 dbo.BeginTransaction();
-                //将历史记录更新为作废
-                string Sql = "update Prepay_List set HandleType='9',Memo='" + SqlValue(Memo) + "' where InvoiceNo='" + SqlValue(InvoiceNo) + "' and PatientID='" + SqlValue(PatientID) + "' and HospitalID='" + SqlValue(HospitalID) + "'";
-                dbo.Execute(Sql);
                 //获取最大发票号
                 MaxInvoiceNo = Econ.Worker_Info.getInvoiceNo(OperatorNo, HospitalID, "Prepay");
 
                 if (MaxInvoiceNo.Length > 0)
-                    Sql = "insert into Prepay_List(InvoiceNo,Cost,PaymentType,Bank,CheckNo,HandleType,PrintFlag,HandleDate,OperatorNo,SettleDate,SettleOperNo,ReturnInvoiceNo,CheckOutNo,CheckOutDate,PatientID,Memo,HospitalID) select '" + SqlValue(MaxInvoiceNo) + "',Cost,PaymentType,Bank,CheckNo,HandleType,PrintFlag,HandleDate,OperatorNo,SettleDate,SettleOperNo,ReturnInvoiceNo,CheckOutNo,CheckOutDate,PatientID,Memo,HospitalID from Prepay_List where PatientID='" + SqlValue(PatientID) + "' and InvoiceNo='" + SqlValue(InvoiceNo) + "' and HospitalID='" + SqlValue(HospitalID) + "' ";
-                dbo.Execute(Sql);
+                {
+                    string Sql = "insert into Prepay_List(InvoiceNo,Cost,PaymentType,Bank,CheckNo,HandleType,PrintFlag,HandleDate,OperatorNo,SettleDate,SettleOperNo,ReturnInvoiceNo,CheckOutNo,CheckOutDate,PatientID,Memo,HospitalID) select '" + SqlValue(MaxInvoiceNo) + "',Cost,PaymentType,Bank,CheckNo,HandleType,PrintFlag,HandleDate,OperatorNo,SettleDate,SettleOperNo,ReturnInvoiceNo,CheckOutNo,CheckOutDate,PatientID,Memo,HospitalID from Prepay_List where PatientID='" + SqlValue(PatientID) + "' and InvoiceNo='" + SqlValue(InvoiceNo) + "' and HospitalID='" + SqlValue(HospitalID) + "' ";
+                    dbo.Execute(Sql);
+                    //将历史记录更新为作废
+                    Sql = "update Prepay_List set HandleType='9',Memo='" + SqlValue(Memo) + "' where InvoiceNo='" + SqlValue(InvoiceNo) + "' and PatientID='" + SqlValue(PatientID) + "' and HospitalID='" + SqlValue(HospitalID) + "'";
+                    dbo.Execute(Sql);
+                }
                 dbo.Commit();
             }
             catch
@@ -480,9 +483,8 @@ namespace BLL.Prepay
             string SqlS = "";
 
             // @admissionflag limits SumPre to prepayments of the same kind (outpatient or
-            // inpatient) as the receipt. Joining Pat_In_Hospital without an admission key can
-            // return one row per admission of the patient.
-            SqlS = "  declare @admissionflag int\r\n                      select @admissionflag=admissionflag from prepay_list where InvoiceNo='" + SqlValue(InvoiceNo) + "' and HospitalID='" + SqlValue(HospitalID) + "' \r\n                      Select PL.InvoiceNo,PL.Cost,PL.PaymentType,PL.Bank,PL.CheckNo,PL.HandleType,PL.HandleDate,\r\n                      PL.PatientID,PL.Memo,pmi.inpno,pmi.Name,PEI.organization,GBH.HospitalName, year(PL.HandleDate) as YearTime,month(PL.HandleDate) as Monthtime,day(PL.HandleDate) as DayTime,\r\n                      GBD.DeptName as DeptName,GBK.Name as GBKName,Native=(select AreaName from G_S_Area where G_S_Area.AreaCode=pmi.Native),pmi.feeType,pmi.CertificateClass,pmi.CertificateNo ,SumPre=(select isnull(sum(Cost),0) from Prepay_List where PatientID=pmi.PatientID and (HandleType<=3) and HospitalID=pmi.HospitalID and AdmissionFlag = @admissionflag),PL.AdmissionFlag \r\n                    from Prepay_List as PL inner join Pat_Master_Info as pmi on PL.Hospitalid=pmi.HospitalID and PL.PatientID=pmi.patientId \r\n                    left join pat_extension_Info as PEI on PL.HospitalID=PEI.HospitalID and PL.PatientId=PEI.PatientID \r\n                    left join G_B_hospital as GBH on PL.HospitalID=GBH.HospitalID \r\n                    left join G_B_Worker as GBK on PL.HospitalID=GBK.HospitalID and PL.OperatorNo=GBK.WorkerID \r\n                    left Join Pat_In_Hospital as PIH  On PL.PatientID=PIH.PatientID And PL.HospitalID=PIH.HospitalID \r\n                    left Join G_B_Dept as GBD on PIH.Dept=GBD.DeptID And PIH.HospitalID=GBD.HospitalID \r\n                    where PL.InvoiceNo='" + SqlValue(InvoiceNo) + "' and PL.HospitalID='" + SqlValue(HospitalID) + "'";
+            // inpatient) as the receipt.
+            SqlS = "  declare @admissionflag int\r\n                      select @admissionflag=admissionflag from prepay_list where InvoiceNo='" + SqlValue(InvoiceNo) + "' and HospitalID='" + SqlValue(HospitalID) + "' \r\n                      Select PL.InvoiceNo,PL.Cost,PL.PaymentType,PL.Bank,PL.CheckNo,PL.HandleType,PL.HandleDate,\r\n                      PL.PatientID,PL.Memo,pmi.inpno,pmi.Name,PEI.organization,GBH.HospitalName, year(PL.HandleDate) as YearTime,month(PL.HandleDate) as Monthtime,day(PL.HandleDate) as DayTime,\r\n                      GBD.DeptName as DeptName,GBK.Name as GBKName,Native=(select AreaName from G_S_Area where G_S_Area.AreaCode=pmi.Native),pmi.feeType,pmi.CertificateClass,pmi.CertificateNo ,SumPre=(select isnull(sum(Cost),0) from Prepay_List where PatientID=pmi.PatientID and (HandleType<=3) and HospitalID=pmi.HospitalID and AdmissionFlag = @admissionflag),PL.AdmissionFlag \r\n                    from Prepay_List as PL inner join Pat_Master_Info as pmi on PL.Hospitalid=pmi.HospitalID and PL.PatientID=pmi.patientId \r\n                    left join pat_extension_Info as PEI on PL.HospitalID=PEI.HospitalID and PL.PatientId=PEI.PatientID \r\n                    left join G_B_hospital as GBH on PL.HospitalID=GBH.HospitalID \r\n                    left join G_B_Worker as GBK on PL.HospitalID=GBK.HospitalID and PL.OperatorNo=GBK.WorkerID \r\n                    left Join Pat_In_Hospital as PIH  On PL.PatientID=PIH.PatientID And PL.HospitalID=PIH.HospitalID And PL.AdmissionID=PIH.AdmissionID \r\n                    left Join G_B_Dept as GBD on PIH.Dept=GBD.DeptID And PIH.HospitalID=GBD.HospitalID \r\n                    where PL.InvoiceNo='" + SqlValue(InvoiceNo) + "' and PL.HospitalID='" + SqlValue(HospitalID) + "'";
             DataTable DT = CBase.myDataTable(SqlS);
 
             return DT;
@@ -723,17 +725,15 @@ namespace BLL.Prepay
             // keeps the original's AdmissionID and AdmissionFlag. The old row's memo is then
             // cleared.
             string SQL = "insert into PrePay_List(InvoiceNo,Cost,PaymentType,Bank,CheckNo,HandleType,PrintFlag,HandleDate,OperatorNo,SettleDate,SettleOperNo,ReturnInvoiceNo,PatInvoiceNo,CheckoutNo,PatientID,Memo,HospitalID,AdmissionID,AdmissionFlag) "
-            + "select '" + SqlValue(InvoiceNo_New) + "',-Cost,PaymentType,Bank,CheckNo,'3','0',getdate(),'" + SqlValue(OperatorNo) + "',null,null,'" + SqlValue(InvoiceNo_Old) + "',null,null,PatientID,'',HospitalID,AdmissionID,AdmissionFlag from PrePay_List where InvoiceNo='" + SqlValue(InvoiceNo_Old) + "' and HospitalID='" + SqlValue(HospitalID) + "';";
+            + "select '" + SqlValue(InvoiceNo_New) + "',-Cost,PaymentType,Bank,CheckNo,'3','0',getdate(),'" + SqlValue(OperatorNo) + "',null,null,'" + SqlValue(InvoiceNo_Old) + "',null,null,PatientID,'" + SqlValue(Memo) + "',HospitalID,AdmissionID,AdmissionFlag from PrePay_List where InvoiceNo='" + SqlValue(InvoiceNo_Old) + "' and HospitalID='" + SqlValue(HospitalID) + "';";
             SQL += ("  update PrePay_List set memo='' where InvoiceNo='" + SqlValue(InvoiceNo_Old) + "' and HospitalID='" + SqlValue(HospitalID) + "' ; ");
             return SQL;
         }
 
         public static string Insert_PrePayList_SQL_New(string old_InvoiceNo, string new_InvoiceNo, string OperatorNo, string HospitalID)
         {
-            // AdmissionID and AdmissionFlag are not listed, so the new row gets the column
-            // defaults for them.
-            string SQL = "insert into PrePay_List(InvoiceNo,Cost,PaymentType,Bank,CheckNo,HandleType,PrintFlag,HandleDate,OperatorNo,SettleDate,SettleOperNo,ReturnInvoiceNo,PatInvoiceNo,CheckoutNo,PatientID,Memo,HospitalID) "
-            + "select '" + SqlValue(new_InvoiceNo) + "',Cost,PaymentType,Bank,CheckNo,'1','1',getdate(),'" + SqlValue(OperatorNo) + "',null,null,null,null,null,PatientID,Memo,HospitalID from PrePay_List where InvoiceNo='" + SqlValue(old_InvoiceNo) + "' and HospitalID='" + SqlValue(HospitalID) + "'";
+            string SQL = "insert into PrePay_List(InvoiceNo,Cost,PaymentType,Bank,CheckNo,HandleType,PrintFlag,HandleDate,OperatorNo,SettleDate,SettleOperNo,ReturnInvoiceNo,PatInvoiceNo,CheckoutNo,PatientID,Memo,HospitalID,AdmissionID,AdmissionFlag) "
+            + "select '" + SqlValue(new_InvoiceNo) + "',Cost,PaymentType,Bank,CheckNo,'1','1',getdate(),'" + SqlValue(OperatorNo) + "',null,null,null,null,null,PatientID,Memo,HospitalID,AdmissionID,AdmissionFlag from PrePay_List where InvoiceNo='" + SqlValue(old_InvoiceNo) + "' and HospitalID='" + SqlValue(HospitalID) + "'";
             return SQL;
         }
 
@@ -763,7 +763,7 @@ namespace BLL.Prepay
             + " where VisitNo='" + SqlValue(strVisitNo) + "' and RecipeNo='" + SqlValue(strRecipeNo) + "' and HospitalID='" + SqlValue(strHospital) + "'";
 
             #region 排序
-            string strorderby;
+            string strorderby = "";
             if (strSortExpression != "")
             {
                 strorderby = " order by " + strSortExpression;
@@ -775,7 +775,7 @@ namespace BLL.Prepay
             DataTable dt = new DataTable();
             try
             {
-                dt = DAL.CBase.myDataTable(Sql);
+                dt = DAL.CBase.myDataTable(Sql + strorderby);
                 return dt;
             }
             catch (Exception ex)

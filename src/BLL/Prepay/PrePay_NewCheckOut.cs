@@ -152,7 +152,7 @@ namespace BLL.Prepay
             {
 
                 strOperEndDate = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
-                strOperBeginDate = DateTime.Now.AddDays(-1).ToString("yyyy-MM-dd HH:mm:ss");
+                strOperBeginDate = DateTime.Now.AddDays(-Convert.ToDouble(CheckoutNo)).ToString("yyyy-MM-dd HH:mm:ss");
 
                 strsql += " and CheckoutDate >= '" + strOperBeginDate + "' and CheckoutDate <= '" + strOperEndDate + "' order by CheckoutDate desc ;";
             }
