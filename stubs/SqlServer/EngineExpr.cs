@@ -349,8 +349,8 @@ namespace SqlServerStandIn
             if (t.Kind == TK.DateTime && op is not (BinaryExpressionType.Add or BinaryExpressionType.Subtract)) throw NotSupportedOp(op, ta, tb);
             Func<object, object, object> fn = t.Kind switch
             {
-                TK.Int => (x, y) => IntOp(op, (int)x, (int)y),
-                TK.BigInt => (x, y) => LongOp(op, (long)x, (long)y),
+                TK.Int => (x, y) => IntegerOp(op, (int)x, (int)y, "int"),
+                TK.BigInt => (x, y) => IntegerOp(op, (long)x, (long)y, "bigint"),
                 TK.Float => (x, y) => FloatOp(op, (double)x, (double)y),
                 TK.DateTime => (x, y) =>
                 {
@@ -372,7 +372,8 @@ namespace SqlServerStandIn
 
         static readonly SqlServerError DivZero = new(8134, "Divide by zero error encountered.");
 
-        static object IntOp(BinaryExpressionType op, int x, int y)
+        /// <summary>Integer arithmetic with SQL Server's overflow and divide-by-zero errors; type is the SQL type's name.</summary>
+        static object IntegerOp<T>(BinaryExpressionType op, T x, T y, string type) where T : System.Numerics.IBinaryInteger<T>
         {
             try
             {
@@ -380,28 +381,12 @@ namespace SqlServerStandIn
                 {
                     BinaryExpressionType.Add => checked(x + y), BinaryExpressionType.Subtract => checked(x - y),
                     BinaryExpressionType.Multiply => checked(x * y),
-                    BinaryExpressionType.Divide => y == 0 ? throw Fresh(DivZero) : checked(x / y),
-                    BinaryExpressionType.Modulo => y == 0 ? throw Fresh(DivZero) : x % y,
+                    BinaryExpressionType.Divide => T.IsZero(y) ? throw Fresh(DivZero) : checked(x / y),
+                    BinaryExpressionType.Modulo => T.IsZero(y) ? throw Fresh(DivZero) : x % y,
                     BinaryExpressionType.BitwiseAnd => x & y, BinaryExpressionType.BitwiseOr => x | y, _ => x ^ y
                 };
             }
-            catch (OverflowException) { throw new SqlServerError(8115, "Arithmetic overflow error converting expression to data type int."); }
-        }
-
-        static object LongOp(BinaryExpressionType op, long x, long y)
-        {
-            try
-            {
-                return op switch
-                {
-                    BinaryExpressionType.Add => checked(x + y), BinaryExpressionType.Subtract => checked(x - y),
-                    BinaryExpressionType.Multiply => checked(x * y),
-                    BinaryExpressionType.Divide => y == 0 ? throw Fresh(DivZero) : checked(x / y),
-                    BinaryExpressionType.Modulo => y == 0 ? throw Fresh(DivZero) : x % y,
-                    BinaryExpressionType.BitwiseAnd => x & y, BinaryExpressionType.BitwiseOr => x | y, _ => x ^ y
-                };
-            }
-            catch (OverflowException) { throw new SqlServerError(8115, "Arithmetic overflow error converting expression to data type bigint."); }
+            catch (OverflowException) { throw new SqlServerError(8115, $"Arithmetic overflow error converting expression to data type {type}."); }
         }
 
         static object FloatOp(BinaryExpressionType op, double x, double y) => op switch
