@@ -116,7 +116,7 @@ namespace PrePay.Tests
         public void Job4_RefundWithFeeSql_AndItsRefusals()
         {
             string h = Db.NewHospital();
-            PrePay_Main.PrePay("100,现金,,,P1,,0,0", "op", h);
+            PrePay_Main.PrePay("100,现金,,,P1,,1,1", "op", h);
             Assert.Equal("此用户最大可退费金额为 100", PrePay_Main.ReturnFee("-1", "150,现金,,,1,退,P1", "op", "0", "m", "100", h));
             Assert.Equal(100d, PrePay_Main.GetLeftFee("P1", h));
 
@@ -126,6 +126,8 @@ namespace PrePay.Tests
             Assert.Equal(-100m, Row(h, "2")["Cost"]);
             Assert.Equal(40m, Row(h, "1")["Cost"]);
             Assert.Equal(40d, PrePay_Main.GetLeftFee("P1", h));
+            // The refund row stays on the inpatient receipt's admission.
+            Assert.Equal(0m, (decimal)JObject.Parse(PrePay_Main.GetPatientInfo("P1", "1", h))["PatientInfo"][0]["Prepays"]);
 
             Db.Exec("insert into Prepay_Deduction(PatientID,DeductionNo,Cost,Fee,HandleType,HospitalID) values('P1',1,100,100,1,'" + h + "')");
             Assert.Equal("当前没有没有可退金额", PrePay_Main.ReturnFee("1", "10,现金,,,1,退,P1", "op", "0", "m", "40", h));
@@ -162,31 +164,33 @@ namespace PrePay.Tests
                 + "insert into G_B_Dept(DeptID,DeptName,HospitalID) values('D2',N'外科','" + h + "');"
                 + "insert into Pat_In_Hospital(PatientID,AdmissionID,HospitalID,Dept,SettleFlag) values('P1',1,'" + h + "','D1',1);"
                 + "insert into Pat_In_Hospital(PatientID,AdmissionID,HospitalID,Dept,SettleFlag) values('P1',2,'" + h + "','D2',0)");
-            PrePay_Main.PrePay("100,现金,,,P1,,0,0", "op", h);
-            PrePay_Main.PrePay("60,现金,,,P1,,2,1", "op", h);
+            PrePay_Main.PrePay("100,现金,,,P1,,1,1", "op", h);
 
             Assert.Equal("1000", PrePay_Main.Print("-1", "op", h));
             Assert.Equal(1, Convert.ToInt32(Row(h, "1000")["PrintFlag"]));
             Assert.Equal(0, Db.Rows("select * from Prepay_List where InvoiceNo='-1' and HospitalID='" + h + "'").Rows.Count);
+            // Unprinted receipts keep internal numbers below zero, apart from the book's numbers.
+            Assert.Equal("-1", PrePay_Main.PrePay("60,现金,,,P1,,2,1", "op", h));
 
             // Void and reprint under the next number of the book: the deposit moves, the balance stays.
             Assert.Equal("1001", PrePay_Main.Print("1000", "op", "重打", "P1", h));
             Assert.Equal(9, Convert.ToInt32(Row(h, "1000")["HandleType"]));
             Assert.Equal(1, Convert.ToInt32(Row(h, "1001")["HandleType"]));
             Assert.Equal(100m, Row(h, "1001")["Cost"]);
+            Assert.Equal(100m, (decimal)JObject.Parse(PrePay_Main.GetPatientInfo("P1", "1", h))["PatientInfo"][0]["Prepays"]);
             Assert.Equal(160d, PrePay_Main.GetLeftFee("P1", h));
 
             // The book is used up: nothing is printed, nothing is voided.
-            Assert.Equal("", PrePay_Main.Print("-2", "op", h));
-            Assert.Equal(0, Convert.ToInt32(Row(h, "-2")["PrintFlag"]));
+            Assert.Equal("", PrePay_Main.Print("-1", "op", h));
+            Assert.Equal(0, Convert.ToInt32(Row(h, "-1")["PrintFlag"]));
             Assert.Equal("", PrePay_Main.Print("1001", "op", "重打", "P1", h));
             Assert.Equal(1, Convert.ToInt32(Row(h, "1001")["HandleType"]));
             Assert.Equal(160d, PrePay_Main.GetLeftFee("P1", h));
 
             Book(h, 2000, 2010);
-            Assert.Equal("2000", PrePay_Main.RePrint("-2", "op", h));
-            Assert.Equal(-60m, Row(h, "-3")["Cost"]);
-            Assert.Equal("-2", Row(h, "-3")["ReturnInvoiceNo"]);
+            Assert.Equal("2000", PrePay_Main.RePrint("-1", "op", h));
+            Assert.Equal(-60m, Row(h, "-2")["Cost"]);
+            Assert.Equal("-1", Row(h, "-2")["ReturnInvoiceNo"]);
             Assert.Equal(1, Convert.ToInt32(Row(h, "2000")["PrintFlag"]));
             Assert.Equal(60m, (decimal)JObject.Parse(PrePay_Main.GetPatientInfo("P1", "2", h))["PatientInfo"][0]["Prepays"]);
 
@@ -196,7 +200,8 @@ namespace PrePay.Tests
             Assert.Equal("病人", info.Rows[0]["Name"]);
             Assert.Equal("外科", info.Rows[0]["DeptName"]);
             Assert.Equal(60m, info.Rows[0]["Cost"]);
-            Assert.Equal(60m, info.Rows[0]["SumPre"]);
+            // SumPre counts the inpatient deposits of both stays.
+            Assert.Equal(160m, info.Rows[0]["SumPre"]);
         }
 
         [Fact]

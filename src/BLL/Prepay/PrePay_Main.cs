@@ -317,7 +317,7 @@ namespace BLL.Prepay
             string Sql = "update PrePay_List set ReturnInvoiceNo='" + SqlValue(FeeInvoiceNo) + "' where InvoiceNo='" + SqlValue(Old_InvoiceNo) + "' and HospitalID='" + SqlValue(HospitalID) + "'";
             CBase.ExecuteNonQuery(Sql);
             // Cost is negated, so a deposit and its refund sum to zero.
-            Sql = "insert into PrePay_List(InvoiceNo,Cost,PaymentType,Bank,CheckNo,HandleType,PrintFlag,HandleDate,OperatorNo,SettleDate,SettleOperNo,ReturnInvoiceNo,PatInvoiceNo,CheckoutNo,PatientID,Memo,HospitalID) select '" + SqlValue(FeeInvoiceNo) + "',-Cost,PaymentType,Bank,CheckNo,'3','" + SqlValue(PrintFlag) + "',getdate(),'" + SqlValue(Operator) + "',null,null,null,null,null,PatientID,'" + SqlValue(Memo) + "',HospitalID from PrePay_List where InvoiceNo='" + SqlValue(Old_InvoiceNo) + "' and HospitalID='" + SqlValue(HospitalID) + "'";
+            Sql = "insert into PrePay_List(InvoiceNo,Cost,PaymentType,Bank,CheckNo,HandleType,PrintFlag,HandleDate,OperatorNo,SettleDate,SettleOperNo,ReturnInvoiceNo,PatInvoiceNo,CheckoutNo,PatientID,Memo,HospitalID,AdmissionID,AdmissionFlag) select '" + SqlValue(FeeInvoiceNo) + "',-Cost,PaymentType,Bank,CheckNo,'3','" + SqlValue(PrintFlag) + "',getdate(),'" + SqlValue(Operator) + "',null,null,null,null,null,PatientID,'" + SqlValue(Memo) + "',HospitalID,AdmissionID,AdmissionFlag from PrePay_List where InvoiceNo='" + SqlValue(Old_InvoiceNo) + "' and HospitalID='" + SqlValue(HospitalID) + "'";
             CBase.ExecuteNonQuery(Sql);
         }
         /// <summary>
@@ -453,7 +453,7 @@ namespace BLL.Prepay
 
                 if (MaxInvoiceNo.Length > 0)
                 {
-                    string Sql = "insert into Prepay_List(InvoiceNo,Cost,PaymentType,Bank,CheckNo,HandleType,PrintFlag,HandleDate,OperatorNo,SettleDate,SettleOperNo,ReturnInvoiceNo,CheckOutNo,CheckOutDate,PatientID,Memo,HospitalID) select '" + SqlValue(MaxInvoiceNo) + "',Cost,PaymentType,Bank,CheckNo,HandleType,PrintFlag,HandleDate,OperatorNo,SettleDate,SettleOperNo,ReturnInvoiceNo,CheckOutNo,CheckOutDate,PatientID,Memo,HospitalID from Prepay_List where PatientID='" + SqlValue(PatientID) + "' and InvoiceNo='" + SqlValue(InvoiceNo) + "' and HospitalID='" + SqlValue(HospitalID) + "' ";
+                    string Sql = "insert into Prepay_List(InvoiceNo,Cost,PaymentType,Bank,CheckNo,HandleType,PrintFlag,HandleDate,OperatorNo,SettleDate,SettleOperNo,ReturnInvoiceNo,CheckOutNo,CheckOutDate,PatientID,Memo,HospitalID,AdmissionID,AdmissionFlag) select '" + SqlValue(MaxInvoiceNo) + "',Cost,PaymentType,Bank,CheckNo,HandleType,PrintFlag,HandleDate,OperatorNo,SettleDate,SettleOperNo,ReturnInvoiceNo,CheckOutNo,CheckOutDate,PatientID,Memo,HospitalID,AdmissionID,AdmissionFlag from Prepay_List where PatientID='" + SqlValue(PatientID) + "' and InvoiceNo='" + SqlValue(InvoiceNo) + "' and HospitalID='" + SqlValue(HospitalID) + "' ";
                     dbo.Execute(Sql);
                     //将历史记录更新为作废
                     Sql = "update Prepay_List set HandleType='9',Memo='" + SqlValue(Memo) + "' where InvoiceNo='" + SqlValue(InvoiceNo) + "' and PatientID='" + SqlValue(PatientID) + "' and HospitalID='" + SqlValue(HospitalID) + "'";
@@ -721,9 +721,8 @@ namespace BLL.Prepay
 
         public static string Insert_PrePayList_SQL(string InvoiceNo_Old, string InvoiceNo_New, string OperatorNo, string Memo, string HospitalID)
         {
-            // Unlike FeeSql, this refund row stores the old invoice in its own ReturnInvoiceNo and
-            // keeps the original's AdmissionID and AdmissionFlag. The old row's memo is then
-            // cleared.
+            // Unlike FeeSql, this refund row stores the old invoice in its own ReturnInvoiceNo. The
+            // old row's memo is then cleared.
             string SQL = "insert into PrePay_List(InvoiceNo,Cost,PaymentType,Bank,CheckNo,HandleType,PrintFlag,HandleDate,OperatorNo,SettleDate,SettleOperNo,ReturnInvoiceNo,PatInvoiceNo,CheckoutNo,PatientID,Memo,HospitalID,AdmissionID,AdmissionFlag) "
             + "select '" + SqlValue(InvoiceNo_New) + "',-Cost,PaymentType,Bank,CheckNo,'3','0',getdate(),'" + SqlValue(OperatorNo) + "',null,null,'" + SqlValue(InvoiceNo_Old) + "',null,null,PatientID,'" + SqlValue(Memo) + "',HospitalID,AdmissionID,AdmissionFlag from PrePay_List where InvoiceNo='" + SqlValue(InvoiceNo_Old) + "' and HospitalID='" + SqlValue(HospitalID) + "';";
             SQL += ("  update PrePay_List set memo='' where InvoiceNo='" + SqlValue(InvoiceNo_Old) + "' and HospitalID='" + SqlValue(HospitalID) + "' ; ");
