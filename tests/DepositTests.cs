@@ -185,6 +185,8 @@ namespace PrePay.Tests
             Assert.Equal(0, Convert.ToInt32(Row(h, "-1")["PrintFlag"]));
             Assert.Equal("", PrePay_Main.Print("1001", "op", "重打", "P1", h));
             Assert.Equal(1, Convert.ToInt32(Row(h, "1001")["HandleType"]));
+            Assert.Equal("", PrePay_Main.RePrint("-1", "op", h));
+            Assert.Equal(0, Db.Rows("select * from Prepay_List where InvoiceNo in ('','-2') and HospitalID='" + h + "'").Rows.Count);
             Assert.Equal(160d, PrePay_Main.GetLeftFee("P1", h));
 
             Book(h, 2000, 2010);

@@ -419,15 +419,15 @@ namespace BLL.Prepay
                 dbo.Execute(Sql);
                 dbo.Commit();
             }
-            catch
+            catch (Exception ex)
             {
                 dbo.RollBack();
+                throw new ApplicationException("星河友情提示：" + ex.Message + "$\n" + ex.InnerException, ex);
             }
             finally
             {
                 dbo.Dispose();
             }
-            // The same empty string is returned on success and on failure.
             return "";
         }
 
@@ -464,6 +464,7 @@ namespace BLL.Prepay
             catch
             {
                 dbo.RollBack();
+                MaxInvoiceNo = "";
             }
             finally
             {
@@ -537,22 +538,26 @@ namespace BLL.Prepay
                 // First a negative refund row is written under the internal number, pointing back
                 // at the old invoice. Then a new printed deposit row is written under the
                 // operator's invoice. The balance is unchanged, and the receipt carries the new
-                // number.
-                Sql += Insert_PrePayList_SQL(old_InvoiceNo, new_InvoiceNo_0, OperatorNo, "", HospitalID);
-                Sql += ";";
-                Sql += Insert_PrePayList_SQL_New(old_InvoiceNo, new_InvoiceNo, OperatorNo, HospitalID);
-                dbo.Execute(Sql);
+                // number. An operator without a free book number gets "" and nothing is written.
+                if (new_InvoiceNo.Length > 0)
+                {
+                    Sql += Insert_PrePayList_SQL(old_InvoiceNo, new_InvoiceNo_0, OperatorNo, "", HospitalID);
+                    Sql += ";";
+                    Sql += Insert_PrePayList_SQL_New(old_InvoiceNo, new_InvoiceNo, OperatorNo, HospitalID);
+                    dbo.Execute(Sql);
+                }
                 dbo.Commit();
             }
             catch (Exception)
             {
                 dbo.RollBack();
+                new_InvoiceNo = "";
             }
             finally
             {
                 dbo.Dispose();
             }
-            // The operator invoice number is returned whether the statements committed or not.
+            // The operator invoice number is returned only when the statements committed.
             return new_InvoiceNo;
         }
 
