@@ -70,6 +70,12 @@ namespace PrePay.Tests
             Assert.Equal(1, strike["ReturnDeductionNo"]);
             Assert.Equal(3, Convert.ToInt32(strike["HandleType"]));
             Assert.Equal(50d, PrePay_Deduc.GetSumoBillPreDedu("P1", h));
+
+            // Recipe 1 struck again: nothing left to reverse; recipe 7 with two rows: two reversals, two numbers.
+            Db.Exec(deduc.Strike(FeeXml("30", "1"), h) + deduc.Deduct(FeeXml("5", "7", "6", "7"), h));
+            Db.Exec(deduc.Strike(FeeXml("11", "7"), h));
+            Assert.Equal(7, Count("Prepay_Deduction", h));
+            Assert.Equal(1, Count("Prepay_Deduction", h, "DeductionNo=7 and Cost=-6"));
         }
 
         [Fact]
@@ -109,6 +115,13 @@ namespace PrePay.Tests
             Assert.Equal("obill", insur["Source"]);
             Assert.Equal("<insur a='1'/>", insur["InsurXml"]);
             Assert.Contains("血常规", (string)insur["ItemList"]);
+
+            // Recipe 2 struck and deducted again (3, 4) among the settled ones, for a patient ID with an apostrophe.
+            h = SeedBill("1");
+            Db.Exec(new Deduc().Strike(FeeXml("20", "2"), h) + new Deduc().Deduct(FeeXml("20", "2"), h));
+            Db.Exec("update Prepay_Deduction set PatientID='P''1' where HospitalID='" + h + "';update oBill_Recipe_Master_Temp set PatientID='P''1' where HospitalID='" + h + "'");
+            Assert.Equal("1|-201,-202|", PrePay_Deduc_Settle.SettleDeduc("P'1", "'-1'", "1,2,3,4", "", "P'1,病人,男,自费", "100,100", "预交金,100", "op", h, "", "1", "<insur/>", "<pat/>", "rb"));
+            Assert.Equal("-202", Value("select InvoiceNo from Prepay_Deduction where DeductionNo=4 and HospitalID='" + h + "'"));
         }
 
         [Fact]
@@ -166,6 +179,10 @@ namespace PrePay.Tests
                 + "insert into Exam_Apply(ExamNo,PatientID,VisitNo,RecipeNo,ResultFlag,HospitalID) values('E1','P1','V1',2,4,'" + h + "')");
             Assert.Equal("检查已做，不允许退费 ", PrePay_Deduc_Settle.ValidDeducRefund("P1", "V1", "2", "2", "op", h));
             Assert.Equal(3, Count("Prepay_Deduction", h));
+
+            Db.Exec("insert into Prepay_Deduction(PatientID,DeductionNo,VisitNo,Cost,Fee,HandleType,RecipeNo,HospitalID) values('P''1',1,'V9',5,5,1,1,'" + h + "')");
+            Assert.Equal("1", PrePay_Deduc_Settle.DeducRefund("P'1", "V9", "1", "1", "op", h));
+            Assert.Equal(-5m, Value("select Cost from Prepay_Deduction where PatientID='P''1' and ReturnDeductionNo=1 and HospitalID='" + h + "'"));
         }
 
         [Fact]

@@ -164,14 +164,15 @@ namespace BLL.Prepay
 
                     foreach (XmlElement fee in xnodeList)
                     {
-                        strsql += "set @rededucno = @rededucno+1 ;";
+                        strsql += "select @rededucno=isnull(max(DeductionNo),0) from Prepay_Deduction where PatientID='" + SqlText(strPatientID) + "' and HospitalID='" + SqlText(HospitalID) + "' ;";
                         strsql += "insert into Prepay_Deduction(PatientID,DeductionNo,VisitNo,Cost,Fee,HandleType,DeductionDate,OperatorNo,RecipeNo,RecipeSubNo,ReturnDeductionNo,HospitalID) select ";
-                        strsql += "patientID,@rededucno,VisitNo,-Cost,-Fee,3,'" + SqlText(fee["operdate"].InnerText.ToString().Trim()) + "',"
+                        strsql += "patientID,@rededucno+ROW_NUMBER() OVER(ORDER BY DeductionNo),VisitNo,-Cost,-Fee,3,'" + SqlText(fee["operdate"].InnerText.ToString().Trim()) + "',"
                                 + "'" + SqlText(fee["operator"].InnerText.ToString().Trim()) + "','" + SqlText(fee["recipeno"].InnerText.ToString().Trim()) + "',";
                         strsql += "null,DeductionNo,'" + SqlText(HospitalID) + "' from Prepay_Deduction where ";
                         strsql += "patientID='" + SqlText(strPatientID) + "' and visitno='" + SqlText(strVisitNo) + "' and "
                                 + "recipeno='" + SqlText(fee["recipeno"].InnerText.ToString().Trim()) + "' and "
-                                + "hospitalID='" + SqlText(HospitalID) + "' ;";
+                                + "hospitalID='" + SqlText(HospitalID) + "' and ReturnDeductionNo is null and DeductionNo not in "
+                                + "(select ReturnDeductionNo from Prepay_Deduction where ReturnDeductionNo is not null and patientID='" + SqlText(strPatientID) + "' and hospitalID='" + SqlText(HospitalID) + "') ;";
                     }
                 }
 

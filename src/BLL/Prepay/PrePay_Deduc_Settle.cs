@@ -36,8 +36,8 @@ namespace BLL.Prepay
             {
                 string sqlStr2 = @"select  " + SettleInvoiceNo + @"-ROW_NUMBER() OVER(ORDER BY DeductionNo) as 'InvoiceNo' 
                                     from  Prepay_Deduction 
-                                    where PatientID='" + PatientID + "' and DeductionNo in (" + DeducNos + ") and HospitalID='" + HospitalID + "' and HandleType=1 and DeductionNo not in (select ReturnDeductionNo from Prepay_Deduction e where e.PatientID='" + PatientID + "' and e.DeductionNo in (" + DeducNos + ") and e.HandleType=3 and e.HospitalID='" + HospitalID + "')  order by DeductionNo asc ;";
-                System.Data.DataTable dt2 = DAL.CBase.myDataTable(sqlStr2);
+                                    where PatientID=@PatientID and DeductionNo in (" + ListNames(DeducNos) + ") and HospitalID=@HospitalID and HandleType=1 and DeductionNo not in (select ReturnDeductionNo from Prepay_Deduction e where e.PatientID=@PatientID and e.DeductionNo in (" + ListNames(DeducNos) + ") and e.HandleType=3 and e.HospitalID=@HospitalID)  order by DeductionNo asc ;";
+                System.Data.DataTable dt2 = DAL.CBase.myDataTable(sqlStr2, ListParams(DeducNos, new SqlParameter("@PatientID", PatientID), new SqlParameter("@HospitalID", HospitalID)));
                 for (int i = 0; i < dt2.Rows.Count; i++)
                 {
                     moreInvoice = moreInvoice + dt2.Rows[i]["InvoiceNo"].ToString() + ",";
@@ -122,7 +122,7 @@ namespace BLL.Prepay
         {
             string sqlStr = "";
 
-            sqlStr = sqlStr + "update Prepay_List set HandleType='5',SettleDate='" + SettleDate + "',SettleOperNo='" + Operator + "',PatInvoiceNo='" + SettleInvoiceNo + "',Memo='" + SettleInvoiceNo + "',PrintFlag=2 where PatientID='" + PatientID + "' and InvoiceNo in (" + InvoiceNo + ") and HospitalID='" + HospitalID + "' ;";
+            sqlStr = sqlStr + "update Prepay_List set HandleType='5',SettleDate='" + SettleDate + "',SettleOperNo='" + Operator + "',PatInvoiceNo='" + SettleInvoiceNo + "',Memo='" + SettleInvoiceNo + "',PrintFlag=2 where PatientID='" + SqlText(PatientID) + "' and InvoiceNo in (" + InvoiceNo + ") and HospitalID='" + HospitalID + "' ;";
             return sqlStr;
         }
         //更新预交金扣款表
@@ -131,16 +131,16 @@ namespace BLL.Prepay
             string sqlStr = "";
             if (InviceNoCreate == 1)//按存在的发票生成扣款发票
             {
-                sqlStr = "update Prepay_Deduction set HandleType='5',SettleDate='" + SettleDate + "',SettleOperNo='" + Operator + "',InvoiceNo='" + SettleInvocieNo + "' where PatientID='" + PatientID + "' and DeductionNo in (" + DeducNo + ") and HospitalID='" + HospitalID + "' ;";
+                sqlStr = "update Prepay_Deduction set HandleType='5',SettleDate='" + SettleDate + "',SettleOperNo='" + Operator + "',InvoiceNo='" + SettleInvocieNo + "' where PatientID='" + SqlText(PatientID) + "' and DeductionNo in (" + SqlList(DeducNo) + ") and HospitalID='" + HospitalID + "' ;";
             }
             else//一次结算生成一个扣款发票
             {
-                sqlStr = "select DeductionNo," + SettleInvocieNo + "-ROW_NUMBER() OVER(ORDER BY DeductionNo) as 'invoiceno' from Prepay_Deduction  where  PatientID='" + PatientID + "' and DeductionNo in (" + DeducNo + ") and HospitalID='" + HospitalID + "' and DeductionNo not in (select ReturnDeductionNo from Prepay_Deduction e where e.PatientID='" + PatientID + "' and e.DeductionNo in (" + DeducNo + ") and e.HandleType=3 and e.HospitalID='" + HospitalID + "') ;";
-                DataTable dt = CBase.myDataTable(sqlStr);
-                sqlStr = "update Prepay_Deduction set HandleType='5',SettleDate='" + SettleDate + "',SettleOperNo='" + Operator + "' where PatientID='" + PatientID + "' and DeductionNo in (" + DeducNo + ") and HospitalID='" + HospitalID + "' ;";
+                sqlStr = "select DeductionNo," + SettleInvocieNo + "-ROW_NUMBER() OVER(ORDER BY DeductionNo) as 'invoiceno' from Prepay_Deduction  where  PatientID=@PatientID and DeductionNo in (" + ListNames(DeducNo) + ") and HospitalID=@HospitalID and HandleType=1 and DeductionNo not in (select ReturnDeductionNo from Prepay_Deduction e where e.PatientID=@PatientID and e.DeductionNo in (" + ListNames(DeducNo) + ") and e.HandleType=3 and e.HospitalID=@HospitalID) ;";
+                DataTable dt = CBase.myDataTable(sqlStr, ListParams(DeducNo, new SqlParameter("@PatientID", PatientID), new SqlParameter("@HospitalID", HospitalID)));
+                sqlStr = "update Prepay_Deduction set HandleType='5',SettleDate='" + SettleDate + "',SettleOperNo='" + Operator + "' where PatientID='" + SqlText(PatientID) + "' and DeductionNo in (" + SqlList(DeducNo) + ") and HospitalID='" + HospitalID + "' ;";
                 foreach (DataRow dr in dt.Rows)
                 {
-                    sqlStr = sqlStr + "update Prepay_Deduction set InvoiceNo='" + dr["invoiceno"] + "' where PatientID='" + PatientID + "' and DeductionNo = " + dr["DeductionNo"] + " and HospitalID='" + HospitalID + "' ;";
+                    sqlStr = sqlStr + "update Prepay_Deduction set InvoiceNo='" + dr["invoiceno"] + "' where PatientID='" + SqlText(PatientID) + "' and DeductionNo = " + dr["DeductionNo"] + " and HospitalID='" + HospitalID + "' ;";
                 }
             }
             return sqlStr;
@@ -151,7 +151,7 @@ namespace BLL.Prepay
             string sqlStr = "";
             string[] arr = PrepayInfo.Split(',');
             //生成保留预交金项
-            sqlStr = "insert into Prepay_List(InvoiceNo,Cost,PaymentType,HandleType,PrintFlag,HandleDate,OperatorNo,PatientID,HospitalID,Memo,AdmissionFlag) values('" + PrePayInvoiceNo + "','" + arr[0] + "','" + arr[1] + "','1','0','" + SettleDate + "','" + Operator + "','" + PatientID + "','" + HospitalID + "','扣款结算保留预交金',0) ;";
+            sqlStr = "insert into Prepay_List(InvoiceNo,Cost,PaymentType,HandleType,PrintFlag,HandleDate,OperatorNo,PatientID,HospitalID,Memo,AdmissionFlag) values('" + PrePayInvoiceNo + "','" + arr[0] + "','" + arr[1] + "','1','0','" + SettleDate + "','" + Operator + "','" + SqlText(PatientID) + "','" + HospitalID + "','扣款结算保留预交金',0) ;";
 
             return sqlStr;
         }
@@ -178,7 +178,7 @@ namespace BLL.Prepay
             if (InvoiceCreateFlag == 1)//一个发票对应一个退款发票
             {
                 string[] arrInvoice = oBill_Invoice.Split(',');
-                sqlStr = "insert into Prepay_Deduction_Settle_Master(InvoiceNo,PatientID,SettleDate,Cost,Fee,FeeFlag,InvoicePrintFlag,OperatorNo,HospitalID) values('" + SettleInvoiceNo + "','" + PatientID + "','" + SettleDate + "','" + arrInvoice[0] + "','" + arrInvoice[1] + "',1,0,'" + Operator + "','" + HospitalID + "') ;";//收费大于0
+                sqlStr = "insert into Prepay_Deduction_Settle_Master(InvoiceNo,PatientID,SettleDate,Cost,Fee,FeeFlag,InvoicePrintFlag,OperatorNo,HospitalID) values('" + SettleInvoiceNo + "','" + SqlText(PatientID) + "','" + SettleDate + "','" + arrInvoice[0] + "','" + arrInvoice[1] + "',1,0,'" + Operator + "','" + HospitalID + "') ;";//收费大于0
             }
             else//一次结算产生一个退款发票
             {
@@ -186,7 +186,7 @@ namespace BLL.Prepay
                         select " + SettleInvoiceNo + @"-ROW_NUMBER() OVER(ORDER BY DeductionNo),PatientID,'" + SettleDate + @"',Cost,Fee,1,0,'" + Operator + @"',HospitalID 
                         from 
                             Prepay_Deduction 
-                        where PatientID='" + PatientID + "' and DeductionNo in (" + DeducNos + @") and HospitalID='" + HospitalID + @"' and HandleType=1 and DeductionNo not in (select ReturnDeductionNo from Prepay_Deduction e where e.PatientID='" + PatientID + @"' and e.DeductionNo in (" + DeducNos + @") and e.HandleType=3 and e.HospitalID='" + HospitalID + @"')  order by DeductionNo asc ;";
+                        where PatientID='" + SqlText(PatientID) + "' and DeductionNo in (" + SqlList(DeducNos) + @") and HospitalID='" + HospitalID + @"' and HandleType=1 and DeductionNo not in (select ReturnDeductionNo from Prepay_Deduction e where e.PatientID='" + SqlText(PatientID) + @"' and e.DeductionNo in (" + SqlList(DeducNos) + @") and e.HandleType=3 and e.HospitalID='" + HospitalID + @"')  order by DeductionNo asc ;";
             }
             return sqlStr;
         }
@@ -201,14 +201,14 @@ namespace BLL.Prepay
                             select InvoiceClass,d.Cost,d.Fee from obill_recipe_detail_temp d    
                              inner join obill_recipe_master_temp m on m.VisitNo=d.VisitNo and m.RecipeNo=d.RecipeNo and m.HospitalID=d.HospitalID 
                              inner join Prepay_Deduction n on  n.HospitalID=d.HospitalID and n.VisitNo=d.VisitNo and n.RecipeNo=d.RecipeNo 
-                             where m.PatientID='" + PatientID + @"' and m.SourceFlag in ('12','22','32') and d.HospitalID='" + HospitalID + @"'  and n.HandleType<5 ) temp group by InvoiceClass ;";
+                             where m.PatientID='" + SqlText(PatientID) + @"' and m.SourceFlag in ('12','22','32') and d.HospitalID='" + HospitalID + @"'  and n.HandleType<5 ) temp group by InvoiceClass ;";
             }
             else
             {
                 sqlStr = "insert into Prepay_Deduction_Settle_Detail(InvoiceNo,FeeClassName,Cost,Fee,HospitalID) select " + SettleInvoice + @"-ROW_NUMBER() OVER(ORDER BY d.DeductionNo),
                     InvoiceClass,sum(f.Cost) as 'Cost',sum(f.Fee) as 'Fee','" + HospitalID + @"' from obill_recipe_detail_temp f 
                     inner join Prepay_Deduction d on f.VisitNo=d.VisitNo and f.RecipeNo=d.RecipeNo and f.HospitalID=d.HospitalID 
-                    where d.PatientID='" + PatientID + @"' and d.DeductionNo in (" + DeducNos + ") and d.HospitalID='" + HospitalID + @"' and d.DeductionNo not in (select ReturnDeductionNo from Prepay_Deduction e where e.PatientID='" + PatientID + @"' and e.DeductionNo in (" + DeducNos + @") and 
+                    where d.PatientID='" + SqlText(PatientID) + @"' and d.DeductionNo in (" + SqlList(DeducNos) + ") and d.HospitalID='" + HospitalID + @"' and d.DeductionNo not in (select ReturnDeductionNo from Prepay_Deduction e where e.PatientID='" + SqlText(PatientID) + @"' and e.DeductionNo in (" + SqlList(DeducNos) + @") and 
                        e.HandleType=3 and e.HospitalID='" + HospitalID + @"')
                     group by d.DeductionNo,InvoiceClass order by d.DeductionNo asc ;";
             }
@@ -225,7 +225,7 @@ namespace BLL.Prepay
             }
             else
             {
-                sqlStr = "insert into Prepay_Deduction_Settle_Payment(InvoiceNo,PaymentType,PaymentNo,Fee,RefundedFee,HospitalID) select 0-ROW_NUMBER() OVER(ORDER BY DeductionNo),'预交金',1,Fee,0,HospitalID from Prepay_Deduction d where PatientID='" + PatientID + "' and DeductionNo in (" + DeducNos + @") and HospitalID='" + HospitalID + @"' and d.HandleType=1 
+                sqlStr = "insert into Prepay_Deduction_Settle_Payment(InvoiceNo,PaymentType,PaymentNo,Fee,RefundedFee,HospitalID) select " + SettleInvoice + "-ROW_NUMBER() OVER(ORDER BY DeductionNo),'预交金',1,Fee,0,HospitalID from Prepay_Deduction d where PatientID='" + PatientID + "' and DeductionNo in (" + DeducNos + @") and HospitalID='" + HospitalID + @"' and d.HandleType=1 
                        and d.DeductionNo not in (select ReturnDeductionNo from Prepay_Deduction e where e.PatientID='" + PatientID + "' and e.DeductionNo in (" + DeducNos + @") and 
                        e.HandleType=3 and e.HospitalID='" + HospitalID + @"') order by DeductionNo asc ;";
             }
@@ -250,14 +250,14 @@ namespace BLL.Prepay
         {
             string sqlStr = "";
             sqlStr = @"delete obill_recipe_detail_temp from obill_recipe_detail_temp t inner join obill_recipe_master_temp m on t.VisitNo=m.VisitNo and t.RecipeNo=m.RecipeNo and t.HospitalID=m.HospitalID 
-                    where m.SourceFlag in (12,22,32) and m.PatientID='" + PatientID + @"' and m.HospitalID='" + HospitalID + @"' and 
+                    where m.SourceFlag in (12,22,32) and m.PatientID='" + SqlText(PatientID) + @"' and m.HospitalID='" + HospitalID + @"' and 
                     exists (
-                        select VisitNo from prepay_deduction d where t.VisitNo=d.VisitNo and t.RecipeNo=d.RecipeNo and t.HospitalID=d.HospitalID and d.DeductionNo in (" + DeducNos + @") and 
-                        d.HospitalID='" + HospitalID + @"' and d.PatientID='" + PatientID + @"'
+                        select VisitNo from prepay_deduction d where t.VisitNo=d.VisitNo and t.RecipeNo=d.RecipeNo and t.HospitalID=d.HospitalID and d.DeductionNo in (" + SqlList(DeducNos) + @") and 
+                        d.HospitalID='" + HospitalID + @"' and d.PatientID='" + SqlText(PatientID) + @"'
                     ) ;";
-            sqlStr = sqlStr + @"delete obill_recipe_master_temp from obill_recipe_master_temp t where t.patientID='" + PatientID + @"' and t.HospitalID='" + HospitalID + @"' and t.SourceFlag in (12,22,32) and 
+            sqlStr = sqlStr + @"delete obill_recipe_master_temp from obill_recipe_master_temp t where t.patientID='" + SqlText(PatientID) + @"' and t.HospitalID='" + HospitalID + @"' and t.SourceFlag in (12,22,32) and 
                     exists (
-                        select VisitNo from prepay_deduction d where d.patientID=t.patientID and d.DeductionNo in (" + DeducNos + @") and d.HospitalID='" + HospitalID + @"' and 
+                        select VisitNo from prepay_deduction d where d.patientID=t.patientID and d.DeductionNo in (" + SqlList(DeducNos) + @") and d.HospitalID='" + HospitalID + @"' and 
                         d.VisitNo=t.VisitNo and d.RecipeNo=t.RecipeNo and d.HospitalID=t.HospitalID 
                     ) ;";
             return sqlStr;
@@ -267,7 +267,7 @@ namespace BLL.Prepay
         {
             string sqlStr = "";
             string[] arrMaster = oBill_Master.Split(',');
-            sqlStr = "insert into obill_master(oBillID,PatientID,Name,Sex,FeeType,FeeDate,OperatorNo,HospitalID) values('" + oBillID + "','" + PatientID + "','" + arrMaster[1] + "','" + arrMaster[2] + "','" + arrMaster[3] + "','" + SettleDate + "','" + Operator + "','" + HospitalID + "') ;";
+            sqlStr = "insert into obill_master(oBillID,PatientID,Name,Sex,FeeType,FeeDate,OperatorNo,HospitalID) values('" + oBillID + "','" + SqlText(PatientID) + "','" + arrMaster[1] + "','" + arrMaster[2] + "','" + arrMaster[3] + "','" + SettleDate + "','" + Operator + "','" + HospitalID + "') ;";
             return sqlStr;
         }
         //插入obill_Recipe_Master
@@ -280,14 +280,14 @@ namespace BLL.Prepay
                             select m.VisitNo,m.RecipeNo,VisitDate,m.PatientID,OrderDept,OrderDoctor,ItemSet,'" + oBillID + @"','" + SettleInvoiceNo + @"',m.HospitalID 
                             from oBill_Recipe_Master_Temp m inner join PrePay_Deduction d 
                                 on m.PatientID=d.PatientID and m.VisitNo=d.VisitNo and m.RecipeNo=d.RecipeNo and m.HospitalID=d.HospitalID 
-                            where d.DeductionNo in (" + DeducNos + @") and m.SourceFlag in (12,22,32) and d.PatientID='" + PatientID + @"' and d.HospitalID='" + HospitalID + @"' and d.HandleType<5 and isnull(d.sourceFlag,0)<>3  ;";
+                            where d.DeductionNo in (" + SqlList(DeducNos) + @") and m.SourceFlag in (12,22,32) and d.PatientID='" + SqlText(PatientID) + @"' and d.HospitalID='" + HospitalID + @"' and d.HandleType<5 and isnull(d.sourceFlag,0)<>3  ;";
             }
             else
             {
                 sqlStr = sqlStr + @"insert into oBill_Recipe_Master(VisitNo,RecipeNo,VisitDate,PatientID,OrderDept,OrderDoctor,ItemSet,oBillID,InvoiceNo,HospitalID) 
                          select m.VisitNo,m.RecipeNo,VisitDate,m.PatientID,OrderDept,OrderDoctor,ItemSet,'" + oBillID + @"'," + SettleInvoiceNo + @"-ROW_NUMBER() OVER(ORDER BY DeductionNo),m.HospitalID 
                         from oBill_Recipe_Master_Temp m inner join PrePay_Deduction d 
-                            on m.PatientID=d.PatientID and m.VisitNo=d.VisitNo and m.RecipeNo=d.RecipeNo and m.HospitalID=d.HospitalID where d.DeductionNo in (" + DeducNos + @") and m.SourceFlag in (12,22,32) and d.PatientID='" + PatientID + @"' and d.HospitalID='" + HospitalID + @"'and d.HandleType<5 and isnull(d.sourceFlag,0)<>3   ;";
+                            on m.PatientID=d.PatientID and m.VisitNo=d.VisitNo and m.RecipeNo=d.RecipeNo and m.HospitalID=d.HospitalID where d.DeductionNo in (" + SqlList(DeducNos) + @") and m.SourceFlag in (12,22,32) and d.PatientID='" + SqlText(PatientID) + @"' and d.HospitalID='" + HospitalID + @"'and d.HandleType<5 and isnull(d.sourceFlag,0)<>3   ;";
             }
 
             return sqlStr;
@@ -301,7 +301,7 @@ namespace BLL.Prepay
                             Price,Amount,ItemSet,Cost,Fee,InvoiceClass,'" + oBillID + @"',t.HospitalID from obill_recipe_detail_temp d inner join 
                             (
                                 select m.PatientID,m.VisitNo,m.RecipeNo,m.HospitalID from obill_recipe_master_temp m inner join prepay_deduction pd on m.PatientID=pd.PatientID and m.VisitNo=pd.VisitNo and 
-                                m.RecipeNo=pd.RecipeNo and m.HospitalID=pd.HospitalID where pd.DeductionNo in (" + DeducNos + @") and (m.SourceFlag='12' or m.SourceFlag='22' or m.SourceFlag='32') and m.PatientID='" + PatientID + @"' and m.HospitalID='" + HospitalID + @"' and pd.HandleType<5 and isnull(pd.sourceFlag,0)<>3  ) t on d.VisitNo=t.VisitNo and d.RecipeNo=t.RecipeNo and d.HospitalID=t.HospitalID where t.PatientID='" + PatientID + @"' and d.HospitalID='" + HospitalID + @"' ;";
+                                m.RecipeNo=pd.RecipeNo and m.HospitalID=pd.HospitalID where pd.DeductionNo in (" + SqlList(DeducNos) + @") and (m.SourceFlag='12' or m.SourceFlag='22' or m.SourceFlag='32') and m.PatientID='" + SqlText(PatientID) + @"' and m.HospitalID='" + HospitalID + @"' and pd.HandleType<5 and isnull(pd.sourceFlag,0)<>3  ) t on d.VisitNo=t.VisitNo and d.RecipeNo=t.RecipeNo and d.HospitalID=t.HospitalID where t.PatientID='" + SqlText(PatientID) + @"' and d.HospitalID='" + HospitalID + @"' ;";
             return sqlStr;
         }
         //插入Obill_invoice
@@ -321,7 +321,7 @@ namespace BLL.Prepay
                         select '" + oBillID + "', " + SettleInvoice + @"-ROW_NUMBER() OVER(ORDER BY DeductionNo),Cost,Fee,1,0,1,HospitalID 
                         from 
                             Prepay_Deduction 
-                        where PatientID='" + PatientID + "' and DeductionNo in (" + DeductsNo + ") and HospitalID='" + HospitalID + @"' and HandleType=1 and DeductionNo not in (select ReturnDeductionNo from Prepay_Deduction e where e.PatientID='" + PatientID + "' and e.DeductionNo in (" + DeductsNo + @") and e.HandleType=3 and e.HospitalID='" + HospitalID + @"')  order by DeductionNo asc ;";
+                        where PatientID='" + SqlText(PatientID) + "' and DeductionNo in (" + SqlList(DeductsNo) + ") and HospitalID='" + HospitalID + @"' and HandleType=1 and DeductionNo not in (select ReturnDeductionNo from Prepay_Deduction e where e.PatientID='" + SqlText(PatientID) + "' and e.DeductionNo in (" + SqlList(DeductsNo) + @") and e.HandleType=3 and e.HospitalID='" + HospitalID + @"')  order by DeductionNo asc ;";
             }
             return sqlStr;
         }
@@ -494,16 +494,16 @@ namespace BLL.Prepay
 
             string RecordDate = System.DateTime.Now.ToString("yyy-MM-dd HH:mm:ss");
             sqlStr = @"declare @maxdeduc int;
-                    select @maxdeduc=max(isnull(DeductionNo,0)) from prepay_deduction where patientID='" + PatientID + @"' and hospitalID='" + HospitalID + @"'
+                    select @maxdeduc=max(isnull(DeductionNo,0)) from prepay_deduction where patientID=@PatientID and hospitalID=@HospitalID
                     insert into Prepay_Deduction(PatientID,DeductionNo,VisitNo,Cost,Fee,HandleType,DeductionDate,OperatorNo,RecipeNo,HospitalID,ReturnDeductionNo) 
-                    select PatientID,@maxdeduc+ROW_NUMBER() OVER (ORDER BY DeductionNo asc),VisitNo,-Cost,-Fee,3,'" + RecordDate + "','" + Operator + "',RecipeNo,HospitalID,DeductionNo from \r\n" +
-                      "Prepay_Deduction where PatientID='" + PatientID + "' and DeductionNo in (" + deductionNo + ") and HospitalID='" + HospitalID + "' ;";
-            sqlStr += "update Prepay_Deduction set HandleType=3 where PatientID='" + PatientID + "' and DeductionNo in (" + deductionNo + ") and HospitalID='" + HospitalID + "' ;";
+                    select PatientID,@maxdeduc+ROW_NUMBER() OVER (ORDER BY DeductionNo asc),VisitNo,-Cost,-Fee,3,'" + RecordDate + "',@Operator,RecipeNo,HospitalID,DeductionNo from \r\n" +
+                      "Prepay_Deduction where PatientID=@PatientID and DeductionNo in (" + ListNames(deductionNo) + ") and HospitalID=@HospitalID ;";
+            sqlStr += "update Prepay_Deduction set HandleType=3 where PatientID=@PatientID and DeductionNo in (" + ListNames(deductionNo) + ") and HospitalID=@HospitalID ;";
             DAL.CBase dbo = new DAL.CBase();
             try
             {
                 dbo.BeginTransaction();
-                dbo.Execute(sqlStr);
+                dbo.Execute(sqlStr, ListParams(deductionNo, new SqlParameter("@PatientID", PatientID), new SqlParameter("@Operator", Operator), new SqlParameter("@HospitalID", HospitalID)));
                 dbo.Commit();//提交事务
             }
             catch (Exception err)
@@ -663,8 +663,8 @@ namespace BLL.Prepay
         {
             string returnStr = "";
             string HanderOrderDate = System.DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
-            string sqlStr = @"select b.VisitNo,b.PriceClass,b.PriceCode,b.PriceSpec,b.Unit,b.RecipeNo,b.Amount,b.ItemSet,b.[No] as 'RecipeSubNo',b.Cost,b.Fee,b.Price,b.PriceName,b.PerformDept,b.InvoiceClass from (select * from (select * from Prepay_Deduction where PatientID='" + PatientID + "'   and HospitalID='" + HospitalID + "') p where  DeductionNo in (" + DeductsNo + ") and HandleType=1 and DeductionNo not in (select ReturnDeductionNo from  (select * from Prepay_Deduction where PatientID='" + PatientID + "'   and HospitalID='" + HospitalID + @"') e where e.DeductionNo in (" + DeductsNo + ") and e.HandleType=3 )) as a inner join obill_recipe_detail_temp b on a.VisitNo=b.VisitNo and a.RecipeNo=b.RecipeNo and a.HospitalID=b.HospitalID order by b.VisitNo,b.RecipeNo,b.[No]";
-            System.Data.DataTable dt = DAL.CBase.myDataTable(sqlStr);
+            string sqlStr = @"select b.VisitNo,b.PriceClass,b.PriceCode,b.PriceSpec,b.Unit,b.RecipeNo,b.Amount,b.ItemSet,b.[No] as 'RecipeSubNo',b.Cost,b.Fee,b.Price,b.PriceName,b.PerformDept,b.InvoiceClass from (select * from (select * from Prepay_Deduction where PatientID=@PatientID   and HospitalID=@HospitalID) p where  DeductionNo in (" + ListNames(DeductsNo) + ") and HandleType=1 and DeductionNo not in (select ReturnDeductionNo from  (select * from Prepay_Deduction where PatientID=@PatientID   and HospitalID=@HospitalID) e where e.DeductionNo in (" + ListNames(DeductsNo) + ") and e.HandleType=3 )) as a inner join obill_recipe_detail_temp b on a.VisitNo=b.VisitNo and a.RecipeNo=b.RecipeNo and a.HospitalID=b.HospitalID order by b.VisitNo,b.RecipeNo,b.[No]";
+            System.Data.DataTable dt = DAL.CBase.myDataTable(sqlStr, ListParams(DeductsNo, new SqlParameter("@PatientID", PatientID), new SqlParameter("@HospitalID", HospitalID)));
 
             //保险直接传项目信息到保险端的新方法
             Array arr_VisitNos = dt.AsEnumerable().Select(row => row["VisitNo"]).Distinct().ToArray();
@@ -720,8 +720,8 @@ namespace BLL.Prepay
             }
             try
             {
-                string sqlHandleType = "select 1 from PrePay_List where HandleType=1 and InvoiceNo in (" + InvoiceNos + ") and HospitalID='" + HospitalID + "'";
-                if (DAL.CBase.myDataTable(sqlHandleType).Rows.Count != arrInvoiceNos.Length)
+                string sqlHandleType = "select 1 from PrePay_List where HandleType=1 and InvoiceNo in (" + ListNames(InvoiceNos) + ") and HospitalID=@HospitalID";
+                if (DAL.CBase.myDataTable(sqlHandleType, ListParams(InvoiceNos, new SqlParameter("@HospitalID", HospitalID))).Rows.Count != arrInvoiceNos.Length)
                 {
                     return "选中的预交金已被结算或作废，请重试";
                 }
@@ -763,7 +763,7 @@ namespace BLL.Prepay
                         newPrePayInvoiceNo = (int.Parse(newPrePayInvoiceNo) - 1).ToString();
                         sqlHandleType = sqlHandleType + @"insert into Prepay_List(InvoiceNo,Cost,PaymentType,HandleType,PrintFlag,HandleDate,OperatorNo,ReturnInvoiceNo,PatientID,HospitalID,Memo,AdmissionFlag) 
                         select '" + newPrePayInvoiceNo + "',-Cost,PaymentType,'3','0','" + RecordDate + "','" + Operator + "',InvoiceNo,PatientID,HospitalID,'门诊预交金转为住院时退费',0 from\r\n" +
-                        "Prepay_List where InvoiceNo=" + arrInvoiceNos[i] + " and HospitalID='" + HospitalID + "' ;";
+                        "Prepay_List where InvoiceNo=@No" + i + " and HospitalID='" + HospitalID + "' ;";
                     }
                 }
                 else
@@ -780,16 +780,44 @@ namespace BLL.Prepay
                         newPrePayInvoiceNo = (int.Parse(newPrePayInvoiceNo) - 1).ToString();
                         sqlHandleType = sqlHandleType + @"insert into Prepay_List(InvoiceNo,Cost,PaymentType,HandleType,PrintFlag,HandleDate,OperatorNo,ReturnInvoiceNo,PatientID,HospitalID,Memo,AdmissionFlag,AdmissionID) 
                         select '" + newPrePayInvoiceNo + "',-Cost,PaymentType,'3','0','" + RecordDate + "','" + Operator + @"',InvoiceNo,PatientID,HospitalID,'住院预交金转为门诊时退费',1,'" + AdmissionID + @"' from
-                        Prepay_List where InvoiceNo=" + arrInvoiceNos[i] + " and HospitalID='" + HospitalID + "' ;";
+                        Prepay_List where InvoiceNo=@No" + i + " and HospitalID='" + HospitalID + "' ;";
                     }
                 }
-                DAL.CBase.ExecuteNonQuery(sqlHandleType);
+                DAL.CBase.ExecuteNonQuery(sqlHandleType, ListParams(InvoiceNos));
             }
             catch (Exception e2)
             {
                 return e2.Message.ToString();
             }
             return returnStr;
+        }
+
+        /// <summary>
+        /// 转义SQL字符串中的单引号
+        /// </summary>
+        /// <param name="value"></param>
+        /// <returns></returns>
+        private static string SqlText(string value)
+        {
+            return value == null ? null : value.Replace("'", "''");
+        }
+
+        //逗号分隔的编号列表：逐个转义并加引号
+        private static string SqlList(string list)
+        {
+            return "'" + string.Join("','", list.Split(',').Select(SqlText)) + "'";
+        }
+
+        //逗号分隔的编号列表的参数名：@No0,@No1...
+        private static string ListNames(string list)
+        {
+            return string.Join(",", list.Split(',').Select((v, i) => "@No" + i));
+        }
+
+        //逗号分隔的编号列表逐个作为参数 @No0,@No1...，其后接其余参数
+        private static SqlParameter[] ListParams(string list, params SqlParameter[] more)
+        {
+            return list.Split(',').Select((v, i) => new SqlParameter("@No" + i, v)).Concat(more).ToArray();
         }
     }
 }
