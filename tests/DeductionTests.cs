@@ -116,12 +116,17 @@ namespace PrePay.Tests
             Assert.Equal("<insur a='1'/>", insur["InsurXml"]);
             Assert.Contains("血常规", (string)insur["ItemList"]);
 
-            // Recipe 2 struck and deducted again (3, 4) among the settled ones, for a patient ID with an apostrophe.
+            // Recipe 2 struck and deducted again (3, 4) among the settled ones, recipe 1 of two invoice classes,
+            // for a patient ID with an apostrophe.
             h = SeedBill("1");
             Db.Exec(new Deduc().Strike(FeeXml("20", "2"), h) + new Deduc().Deduct(FeeXml("20", "2"), h));
-            Db.Exec("update Prepay_Deduction set PatientID='P''1' where HospitalID='" + h + "';update oBill_Recipe_Master_Temp set PatientID='P''1' where HospitalID='" + h + "'");
+            Db.Exec("update Prepay_Deduction set PatientID='P''1' where HospitalID='" + h + "';update oBill_Recipe_Master_Temp set PatientID='P''1' where HospitalID='" + h + "';"
+                + "update oBill_Recipe_Detail_Temp set InvoiceClass=N'治疗费' where PriceCode='X2' and HospitalID='" + h + "'");
             Assert.Equal("1|-201,-202|", PrePay_Deduc_Settle.SettleDeduc("P'1", "'-1'", "1,2,3,4", "", "P'1,病人,男,自费", "100,100", "预交金,100", "op", h, "", "1", "<insur/>", "<pat/>", "rb"));
             Assert.Equal("-202", Value("select InvoiceNo from Prepay_Deduction where DeductionNo=4 and HospitalID='" + h + "'"));
+            Assert.Equal(2, Count("Prepay_Deduction_Settle_Detail", h, "InvoiceNo='-201'"));
+            Assert.Equal(20m, Value("select sum(Cost) from Prepay_Deduction_Settle_Detail where InvoiceNo='-202' and HospitalID='" + h + "'"));
+            Assert.Equal(3, Count("Prepay_Deduction_Settle_Detail", h));
         }
 
         [Fact]

@@ -50,6 +50,7 @@ namespace SqlServerStandIn
     sealed class WindowDef
     {
         public List<(Expr e, bool desc)> Order = new();
+        public bool Dense;                    // DENSE_RANK: rows with equal keys share a number
     }
 
     /// <summary>One query level while binding names: its FROM sources and, when grouped, its GROUP BY keys.</summary>
@@ -557,9 +558,9 @@ namespace SqlServerStandIn
             }
             if (fc.OverClause != null)
             {
-                if (name != "row_number") throw NotSupported(fc);
+                if (name != "row_number" && name != "dense_rank") throw NotSupported(fc);
                 if (sc == null) throw new SqlServerError(4108, "Windowed functions can only appear in the SELECT or ORDER BY clauses.");
-                var w = new WindowDef();
+                var w = new WindowDef { Dense = name == "dense_rank" };
                 if (fc.OverClause.Partitions.Count > 0) throw NotSupported(fc.OverClause);
                 if (fc.OverClause.OrderByClause == null)
                     throw new SqlServerError(4112, "The function 'ROW_NUMBER' must have an OVER clause with ORDER BY.");

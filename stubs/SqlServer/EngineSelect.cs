@@ -1,5 +1,5 @@
 // Stand-in for Microsoft SQL Server (see ../../README.md): not the real server. Queries of the T-SQL engine:
-// FROM with inner/left joins and derived tables, WHERE, GROUP BY (WITH ROLLUP), HAVING, ROW_NUMBER, ORDER BY, TOP,
+// FROM with inner/left joins and derived tables, WHERE, GROUP BY (WITH ROLLUP), HAVING, ROW_NUMBER, DENSE_RANK, ORDER BY, TOP,
 // DISTINCT, UNION [ALL] and FOR XML PATH.
 using System.Text;
 using Microsoft.SqlServer.TransactSql.ScriptDom;
@@ -206,7 +206,13 @@ namespace SqlServerStandIn
                 var items = frames.Select(f => (f, key: def.Order.Select(o => o.e.Eval(f)).ToArray())).ToList();
                 Sort(items, it => it.key, def.Order.Select(o => o.desc).ToArray());
                 long num = 0;
-                foreach (var (f, _) in items) f.Win[w] = ++num;
+                object[] last = null;
+                foreach (var (f, key) in items)
+                {
+                    if (!def.Dense || last == null || key.Where((k, i) => Val.CmpNullsFirst(k, last[i]) != 0).Any()) num++;
+                    f.Win[w] = num;
+                    last = key;
+                }
             }
         }
 

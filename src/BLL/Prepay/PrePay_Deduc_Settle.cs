@@ -205,10 +205,10 @@ namespace BLL.Prepay
             }
             else
             {
-                sqlStr = "insert into Prepay_Deduction_Settle_Detail(InvoiceNo,FeeClassName,Cost,Fee,HospitalID) select " + SettleInvoice + @"-ROW_NUMBER() OVER(ORDER BY d.DeductionNo),
+                sqlStr = "insert into Prepay_Deduction_Settle_Detail(InvoiceNo,FeeClassName,Cost,Fee,HospitalID) select " + SettleInvoice + @"-DENSE_RANK() OVER(ORDER BY d.DeductionNo),
                     InvoiceClass,sum(f.Cost) as 'Cost',sum(f.Fee) as 'Fee','" + HospitalID + @"' from obill_recipe_detail_temp f 
                     inner join Prepay_Deduction d on f.VisitNo=d.VisitNo and f.RecipeNo=d.RecipeNo and f.HospitalID=d.HospitalID 
-                    where d.PatientID='" + SqlText(PatientID) + @"' and d.DeductionNo in (" + SqlList(DeducNos) + ") and d.HospitalID='" + HospitalID + @"' and d.DeductionNo not in (select ReturnDeductionNo from Prepay_Deduction e where e.PatientID='" + SqlText(PatientID) + @"' and e.DeductionNo in (" + SqlList(DeducNos) + @") and 
+                    where d.PatientID='" + SqlText(PatientID) + @"' and d.DeductionNo in (" + SqlList(DeducNos) + ") and d.HospitalID='" + HospitalID + @"' and d.HandleType=1 and d.DeductionNo not in (select ReturnDeductionNo from Prepay_Deduction e where e.PatientID='" + SqlText(PatientID) + @"' and e.DeductionNo in (" + SqlList(DeducNos) + @") and 
                        e.HandleType=3 and e.HospitalID='" + HospitalID + @"')
                     group by d.DeductionNo,InvoiceClass order by d.DeductionNo asc ;";
             }
