@@ -127,6 +127,7 @@ namespace PrePay.Tests
             Assert.Equal(2, Count("Prepay_Deduction_Settle_Detail", h, "InvoiceNo='-201'"));
             Assert.Equal(20m, Value("select sum(Cost) from Prepay_Deduction_Settle_Detail where InvoiceNo='-202' and HospitalID='" + h + "'"));
             Assert.Equal(3, Count("Prepay_Deduction_Settle_Detail", h));
+            Assert.Equal(3, Count("oBill_Recipe_Detail", h));
         }
 
         [Fact]

@@ -280,14 +280,14 @@ namespace BLL.Prepay
                             select m.VisitNo,m.RecipeNo,VisitDate,m.PatientID,OrderDept,OrderDoctor,ItemSet,'" + oBillID + @"','" + SettleInvoiceNo + @"',m.HospitalID 
                             from oBill_Recipe_Master_Temp m inner join PrePay_Deduction d 
                                 on m.PatientID=d.PatientID and m.VisitNo=d.VisitNo and m.RecipeNo=d.RecipeNo and m.HospitalID=d.HospitalID 
-                            where d.DeductionNo in (" + SqlList(DeducNos) + @") and m.SourceFlag in (12,22,32) and d.PatientID='" + SqlText(PatientID) + @"' and d.HospitalID='" + HospitalID + @"' and d.HandleType<5 and isnull(d.sourceFlag,0)<>3  ;";
+                            where d.DeductionNo in (" + SqlList(DeducNos) + @") and m.SourceFlag in (12,22,32) and d.PatientID='" + SqlText(PatientID) + @"' and d.HospitalID='" + HospitalID + @"' and d.HandleType=1 and d.DeductionNo not in (select ReturnDeductionNo from Prepay_Deduction e where e.PatientID='" + SqlText(PatientID) + @"' and e.DeductionNo in (" + SqlList(DeducNos) + @") and e.HandleType=3 and e.HospitalID='" + HospitalID + @"') and isnull(d.sourceFlag,0)<>3  ;";
             }
             else
             {
                 sqlStr = sqlStr + @"insert into oBill_Recipe_Master(VisitNo,RecipeNo,VisitDate,PatientID,OrderDept,OrderDoctor,ItemSet,oBillID,InvoiceNo,HospitalID) 
                          select m.VisitNo,m.RecipeNo,VisitDate,m.PatientID,OrderDept,OrderDoctor,ItemSet,'" + oBillID + @"'," + SettleInvoiceNo + @"-ROW_NUMBER() OVER(ORDER BY DeductionNo),m.HospitalID 
                         from oBill_Recipe_Master_Temp m inner join PrePay_Deduction d 
-                            on m.PatientID=d.PatientID and m.VisitNo=d.VisitNo and m.RecipeNo=d.RecipeNo and m.HospitalID=d.HospitalID where d.DeductionNo in (" + SqlList(DeducNos) + @") and m.SourceFlag in (12,22,32) and d.PatientID='" + SqlText(PatientID) + @"' and d.HospitalID='" + HospitalID + @"'and d.HandleType<5 and isnull(d.sourceFlag,0)<>3   ;";
+                            on m.PatientID=d.PatientID and m.VisitNo=d.VisitNo and m.RecipeNo=d.RecipeNo and m.HospitalID=d.HospitalID where d.DeductionNo in (" + SqlList(DeducNos) + @") and m.SourceFlag in (12,22,32) and d.PatientID='" + SqlText(PatientID) + @"' and d.HospitalID='" + HospitalID + @"'and d.HandleType=1 and d.DeductionNo not in (select ReturnDeductionNo from Prepay_Deduction e where e.PatientID='" + SqlText(PatientID) + @"' and e.DeductionNo in (" + SqlList(DeducNos) + @") and e.HandleType=3 and e.HospitalID='" + HospitalID + @"') and isnull(d.sourceFlag,0)<>3   ;";
             }
 
             return sqlStr;
@@ -301,7 +301,7 @@ namespace BLL.Prepay
                             Price,Amount,ItemSet,Cost,Fee,InvoiceClass,'" + oBillID + @"',t.HospitalID from obill_recipe_detail_temp d inner join 
                             (
                                 select m.PatientID,m.VisitNo,m.RecipeNo,m.HospitalID from obill_recipe_master_temp m inner join prepay_deduction pd on m.PatientID=pd.PatientID and m.VisitNo=pd.VisitNo and 
-                                m.RecipeNo=pd.RecipeNo and m.HospitalID=pd.HospitalID where pd.DeductionNo in (" + SqlList(DeducNos) + @") and (m.SourceFlag='12' or m.SourceFlag='22' or m.SourceFlag='32') and m.PatientID='" + SqlText(PatientID) + @"' and m.HospitalID='" + HospitalID + @"' and pd.HandleType<5 and isnull(pd.sourceFlag,0)<>3  ) t on d.VisitNo=t.VisitNo and d.RecipeNo=t.RecipeNo and d.HospitalID=t.HospitalID where t.PatientID='" + SqlText(PatientID) + @"' and d.HospitalID='" + HospitalID + @"' ;";
+                                m.RecipeNo=pd.RecipeNo and m.HospitalID=pd.HospitalID where pd.DeductionNo in (" + SqlList(DeducNos) + @") and (m.SourceFlag='12' or m.SourceFlag='22' or m.SourceFlag='32') and m.PatientID='" + SqlText(PatientID) + @"' and m.HospitalID='" + HospitalID + @"' and pd.HandleType=1 and pd.DeductionNo not in (select ReturnDeductionNo from Prepay_Deduction e where e.PatientID='" + SqlText(PatientID) + @"' and e.DeductionNo in (" + SqlList(DeducNos) + @") and e.HandleType=3 and e.HospitalID='" + HospitalID + @"') and isnull(pd.sourceFlag,0)<>3  ) t on d.VisitNo=t.VisitNo and d.RecipeNo=t.RecipeNo and d.HospitalID=t.HospitalID where t.PatientID='" + SqlText(PatientID) + @"' and d.HospitalID='" + HospitalID + @"' ;";
             return sqlStr;
         }
         //插入Obill_invoice
