@@ -57,6 +57,7 @@ namespace PrePay.Tests
         public void Job15_DeductionCheckout_ThenCancelLeavesRowsAsBefore()
         {
             string h = SeedSettled();
+            Assert.Equal(0, PrePay_CheckOut.GetPrepayCheckInfo("op", h).Rows[0]["未打的作废发票总数"]);
             PrePay_Deduc_Settle.UpdatePrintInvoiceNo("-200", "8801", h);
             // A refund dated after the checkout time: the checkout stamps it, so it must count it.
             Db.Exec("insert into Prepay_List(InvoiceNo,Cost,PaymentType,HandleType,PrintFlag,HandleDate,OperatorNo,PatientID,HospitalID,AdmissionFlag) values('-9',-250,N'现金',3,0,'" + DateTime.Now.AddMinutes(1).ToString("yyyy-MM-dd HH:mm:ss") + "','op','P1','" + h + "',0)");
@@ -69,6 +70,8 @@ namespace PrePay.Tests
             Assert.Equal(new object[] { "化验收入", 80m, "治疗收入", 20m, "合计", 100m },
                 classes.Rows.Cast<DataRow>().SelectMany(r => new[] { r["会计科目名称"], r["费用"] }).ToArray());
 
+            // Several hundred voided settlements: the checkout stamps them all, though their quoted list passes 8000 characters.
+            Db.Exec(string.Concat(Enumerable.Range(1, 350).Select(i => "insert into Prepay_Deduction_Settle_Master(InvoiceNo,FeeFlag,OperatorNo,HospitalID) values('" + i.ToString("D20") + "',5,'op','" + h + "');")));
             string result = PrePay_CheckOut.CheckOut("8801,2026-12-01 08:00:00,-200,2026-12-01 08:00:00,1,0,0,1,100,100,0,100,100", "A1,80,80|A2,20,20", "预交金,100", "op", h);
             string[] parts = result.Split('|');
             string checkNo = parts[0].Split(',')[0], checkDate = parts[0].Split(',')[1], prepayNo = parts[1].Split(',')[0];
@@ -77,6 +80,7 @@ namespace PrePay.Tests
             Assert.False(PrePay_CheckOut.ValidCheckOut("op", h));
             Assert.Equal(3, Count("Prepay_List", h, "CheckoutNo='2'"));
             Assert.Equal(1, Count("oBill_Invoice", h, "CheckoutNo='1'"));
+            Assert.Equal(351, Count("Prepay_Deduction_Settle_Master", h, "CheckoutNo='1'"));
             Assert.Equal("1|2", PrePay_CheckOut.GetLastCheckOutNo("op", h));
             Assert.Equal("操作员", PrePay_CheckOut.GetCheckOutMasterInfoByNo("1", h).Rows[0]["结帐员姓名"]);
             Assert.Equal("A2", PrePay_CheckOut.GetCheckOutDetailInfoByNo("1", h).Rows[0]["会计科目代码"]);
@@ -98,6 +102,18 @@ namespace PrePay.Tests
             Assert.Equal(0, Count("Prepay_Deduction_Settle_Master", h, "CheckoutNo is not null") + Count("oBill_Invoice", h, "CheckoutNo is not null")
                 + Count("Prepay_List", h, "CheckoutNo is not null") + Count("Prepay_Checkout", h) + Count("Prepay_Deduction_Checkout_Master", h)
                 + Count("Prepay_Deduction_Checkout_Detail", h) + Count("Prepay_Checkout_Payment", h));
+
+            // Values with an apostrophe (checkout K'9 of operator O'Neil) go into the checkout batch and its queries as text.
+            Db.Exec(PrePay_CheckOut.GetCheckMaster("8802,2026-12-01 08:00:00,8802,2026-12-01 08:00:00,1,0,0,0,0,0,0,5,5", "K'9", "O'Neil", checkDate, h)
+                + PrePay_CheckOut.GetCheckDetail("A1,5,5", "K'9", "O'Neil", checkDate, h) + PrePay_CheckOut.GetCheckPayment("现金,5", "K'9", "O'Neil", checkDate, h));
+            Assert.Equal("K'9|", PrePay_CheckOut.GetLastCheckOutNo("O'Neil", h));
+            Assert.False(PrePay_CheckOut.ValidCheckOut("O'Neil", h));
+            Assert.Equal(0m, PrePay_CheckOut.GetPrepayCheckInfo("O'Neil", h).Rows[0]["总收入"]);
+            Assert.Equal(9, PrePay_CheckOut.GetAccountClassDt("O'Neil", h).Columns.Count + PrePay_CheckOut.GetPrepayment("O'Neil", h).Columns.Count);
+            Assert.Equal(5m, PrePay_CheckOut.GetCheckOutDetailInfoByNo_Dynamic("K'9", h).Rows[0]["化验收入_应收"]);
+            Assert.Equal(5m, PrePay_CheckOut.GetCheckOutPaymentInfoByNo_Dynamic("K'9", h).Rows[0]["现金"]);
+            Assert.Equal("1", PrePay_CheckOut.CancelCheckOut("K'9", checkDate, "", "O'Neil", h));
+            Assert.Equal(0, Count("Prepay_Deduction_Checkout_Master", h) + Count("Prepay_Deduction_Checkout_Detail", h) + Count("Prepay_Deduction_Checkout_Payment", h));
         }
 
         [Fact]
@@ -175,7 +191,7 @@ namespace PrePay.Tests
         public void Job17_DepositCheckoutRecords_InsertFindDelete()
         {
             string h = SeedDeposits();
-            Db.Exec("insert into Prepay_Deduction(PatientID,DeductionNo,VisitNo,Cost,Fee,HandleType,SettleOperNo,HospitalID) values('P1',1,'V1',20,20,1,'op','" + h + "')");
+            Db.Exec("insert into Prepay_Deduction(PatientID,DeductionNo,VisitNo,Cost,Fee,HandleType,OperatorNo,HospitalID) values('P1',1,'V1',20,20,1,'op','" + h + "')");
             string hosp = "HospitalID='" + h + "'";
             DateTime now = DateTime.Now;
             Hashtable master = new Hashtable { { "CheckoutNo", "C1" }, { "CheckoutDate", now }, { "Cost", 150m }, { "OperatorNo", "op" }, { "HospitalID", h } };
@@ -194,7 +210,8 @@ namespace PrePay.Tests
             Assert.Equal("中行，C9；", paid.Select("支付方式='支票'")[0]["支付说明"]);
 
             Assert.True(PrePay_CheckOut_Query.DeteleCheckOut(h, "C1", "op"));
-            Assert.Equal(0, Count("Prepay_List", h, "CheckoutNo is not null") + Count("Prepay_Checkout", h) + Count("Prepay_Checkout_Payment", h));
+            Assert.Equal(0, Count("Prepay_List", h, "CheckoutNo is not null") + Count("Prepay_Checkout", h) + Count("Prepay_Checkout_Payment", h)
+                + Count("Prepay_Deduction", h, "(CheckoutNo is not null or HandleType<>1)"));
 
             master["CheckoutNo"] = "C2";
             Assert.True(PrePay_CheckOut_Query.InsertCheckOut_AMD_PrePay(h, "op", "C2", "Prepay_Checkout", master, "'现金',0|", receipts, now));
@@ -216,7 +233,9 @@ namespace PrePay.Tests
             DataRow time59 = First(PrePay_CheckOut_Query.GetData_Query_ByPrepay_Time59(new ArrayList { "I.HospitalID='" + h + "'" })).Rows[0];
             Assert.NotEqual(DBNull.Value, time59["开始日期"]);
             Assert.Equal(4, First(PrePay_CheckOut_Query.GetData_QuerySub_ByPrepay(new ArrayList { "L.HospitalID='" + h + "'" })).Rows.Count);
-            Assert.Equal("操作员", First(PrePay_CheckOut_Query.GetData_Query_ByNoCheckOut(new ArrayList { "D.HospitalID='" + h + "'" })).Rows[0]["扣款员"]);
+            DataRow byNoCheckOut = First(PrePay_CheckOut_Query.GetData_Query_ByNoCheckOut(new ArrayList { "D.HospitalID='" + h + "'" })).Rows[0];
+            Assert.Equal("操作员", byNoCheckOut["扣款员"]);
+            Assert.Equal(new object[] { 18m, 50m }, new[] { byNoCheckOut["应付费用"], byNoCheckOut["预交金余额"] });
             DataRow noCheckOut = PrePay_CheckOut_Query.GetData_Query_ByNoCheckOut2(h, "").Rows[0];
             Assert.Equal(18m, noCheckOut["应付费用"]);
             Assert.Equal(50m, noCheckOut["预交金余额"]);

@@ -298,7 +298,7 @@ namespace BLL.Prepay
                     strSQL1 = strSQL1 + "  WHERE ( CheckoutNo='' OR CheckOutNo is Null ) ";
                     strSQL1 = strSQL1 + " AND DeductionNo ='" + SqlText(DeductionNo[i].ToString()) + "'";
                     strSQL1 = strSQL1 + " AND HospitalID ='" + SqlText(HId) + "'";
-                    strSQL1 = strSQL1 + " AND SettleOperNo ='" + SqlText(OperatorNo) + "'";
+                    strSQL1 = strSQL1 + " AND OperatorNo ='" + SqlText(OperatorNo) + "'";
                     strSQL1 += " ;";
 
 
@@ -429,6 +429,7 @@ namespace BLL.Prepay
 
                 strSQL += Update_checkout_Prepay_list(chkNo, hID, operatorID);
 
+                strSQL += Update_checkout_Prepay_Deduction(chkNo, hID);
 
                 tran.Execute(strSQL);
                 tran.Commit();
@@ -817,12 +818,12 @@ namespace BLL.Prepay
                        + @" '结束日期'=MAX(D.DeductionDate),"
                        + @" '费用'=ISNULL(SUM(D.Cost),0), "
                        + @" '应付费用'=ISNULL(SUM(D.Fee),0),"
-                       + @" '预交金余额'=ISNULL(SUM(L.Cost),0),"
+                       + @" '预交金余额'=ISNULL(MAX(L.Cost),0),"
                        + @" GBK.Name AS '扣款员' "
                        + @" FROM "
                        + @" prepay_deduction AS D INNER JOIN Pat_master_info AS I "
                        + @" ON D.PatientID=I.PatientID AND D.HospitalID=I.HospitalID "
-                       + @" inner join prepay_list AS L "
+                       + @" inner join (select PatientID,HospitalID,'Cost'=SUM(case when HandleType='1' OR HandleType='3' then Cost else 0 end) from prepay_list GROUP BY PatientID,HospitalID) AS L "
                        + @" ON D.PatientID=L.PatientID AND D.HospitalID=L.HospitalID "
                        + @" Left JOIN Pat_In_Hospital  AS X "
                        + @" ON  I.PatientID=X.PatientID  AND I.HospitalID=X.HospitalID "
