@@ -262,6 +262,11 @@ namespace BLL.Prepay
             CBase.ExecuteNonQuery(sql, new SqlParameter("@PrepayCheckoutNo", pCheckNo), new SqlParameter("@CheckoutNo", dCheckNo), new SqlParameter("@OperatorNo", OperatorNo), new SqlParameter("@HospitalID", HospitalID));
         }
 
+        /// <summary>
+        /// 转义SQL字符串中的单引号
+        /// </summary>
+        /// <param name="value"></param>
+        /// <returns></returns>
         private static string SqlText(string value)
         {
             return value == null ? null : value.Replace("'", "''");
