@@ -164,7 +164,6 @@ namespace BLL.Prepay
 
                     foreach (XmlElement fee in xnodeList)
                     {
-                        strsql += "select @rededucno=isnull(max(DeductionNo),0) from Prepay_Deduction where PatientID='" + SqlText(strPatientID) + "' and HospitalID='" + SqlText(HospitalID) + "' ;";
                         strsql += "insert into Prepay_Deduction(PatientID,DeductionNo,VisitNo,Cost,Fee,HandleType,DeductionDate,OperatorNo,RecipeNo,RecipeSubNo,ReturnDeductionNo,HospitalID) select ";
                         strsql += "patientID,@rededucno+ROW_NUMBER() OVER(ORDER BY DeductionNo),VisitNo,-Cost,-Fee,3,'" + SqlText(fee["operdate"].InnerText.ToString().Trim()) + "',"
                                 + "'" + SqlText(fee["operator"].InnerText.ToString().Trim()) + "','" + SqlText(fee["recipeno"].InnerText.ToString().Trim()) + "',";
@@ -173,6 +172,7 @@ namespace BLL.Prepay
                                 + "recipeno='" + SqlText(fee["recipeno"].InnerText.ToString().Trim()) + "' and "
                                 + "hospitalID='" + SqlText(HospitalID) + "' and ReturnDeductionNo is null and DeductionNo not in "
                                 + "(select ReturnDeductionNo from Prepay_Deduction where ReturnDeductionNo is not null and patientID='" + SqlText(strPatientID) + "' and hospitalID='" + SqlText(HospitalID) + "') ;";
+                        strsql += "select @rededucno=isnull(max(DeductionNo),0) from Prepay_Deduction where PatientID='" + SqlText(strPatientID) + "' and HospitalID='" + SqlText(HospitalID) + "' ;";
                     }
                 }
 
