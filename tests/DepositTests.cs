@@ -284,6 +284,20 @@ namespace PrePay.Tests
                 Assert.Equal(50m, report.GetRefundFeeDt(h).Rows[0]["退预缴金金额"]);
             }
             Assert.Empty(new PrePay_PatList(DateTime.Today.AddDays(1), DateTime.Today.AddDays(1), op).GetCollectFee());
+
+            // Settlements with a supplement of 50 and a refund of 40, here and in another hospital;
+            // a start date left at its default is no bound.
+            string other = Db.NewHospital();
+            foreach (string x in new[] { h, other })
+            {
+                Db.Exec("insert into Prepay_List(InvoiceNo,Cost,HandleType,PatientID,HospitalID,PatInvoiceNo) values('5',200,5,'P1','" + x + "','S1');"
+                    + "insert into Prepay_List(InvoiceNo,Cost,HandleType,PatientID,HospitalID,PatInvoiceNo) values('6',300,5,'P1','" + x + "','S2');"
+                    + "insert into Pat_Cost_Settle_Master(InvoiceNo,HospitalID,Payment,SettleDate) values('S1','" + x + "',250,getdate());"
+                    + "insert into Pat_Cost_Settle_Master(InvoiceNo,HospitalID,Payment,SettleDate) values('S2','" + x + "',260,getdate())");
+            }
+            PrePay_PatList unbounded = new PrePay_PatList(default, DateTime.Today, null);
+            Assert.Equal(200m, unbounded.GetCollectFeeDt(h).Rows.Cast<DataRow>().Single()["收预缴金金额"]);
+            Assert.Equal(90m, unbounded.GetRefundFeeDt(h).Rows.Cast<DataRow>().Single()["退预缴金金额"]);
         }
     }
 }

@@ -6,6 +6,7 @@ using DAL;
 using BLL;
 using AdminBLL;
 using System.Data;
+using System.Data.SqlClient;
 
 namespace PrePayBLL
 {
@@ -96,13 +97,17 @@ namespace PrePayBLL
             // settlement master by invoice number.
             string sql = "  select * from Prepay_List  where HandleType in ('1','5') and hospitalID='"+EscapeSql(hospitalID)+"' ";
             string whereString = "";
+            // The settlement branch takes the same bounds on SettleDate, both inclusive.
+            string settleWhere = "";
             if (_startDate > Convert.ToDateTime("2000-01-01"))
             {
                 whereString = whereString + " and  HandleDate>'" + _startDate + "'";
+                settleWhere += " and pcsm.SettleDate>='" + _startDate + "'";
             }
             if (_stopDate > Convert.ToDateTime("2000-01-01"))
             {
                 whereString +=" and  HandleDate<'" + _stopDate + "'";
+                settleWhere += " and pcsm.SettleDate<='" + _stopDate + "'";
             }
 
             if (_collector != null && _collector != "")
@@ -121,7 +126,7 @@ namespace PrePayBLL
                 select PatientID,PatInvoiceNo,HospitalID,SUM(Cost) as cost from Prepay_List
                 where HandleType=5   group by PatientID,HospitalID,PatInvoiceNo
                 ) pl inner join Pat_Cost_Settle_Master pcsm on pcsm.InvoiceNo=pl.PatInvoiceNo and pl.HospitalID=pcsm.HospitalID
-                where pcsm.SettleDate between '" + _startDate + "' and '" + _stopDate + "' and pl.Cost-pcsm.Payment<0";
+                where pl.HospitalID=@HospitalID and pl.Cost-pcsm.Payment<0" + settleWhere;
 
             // This operator filter applies only to the settlement branch, because the string is
             // still open inside it. The first branch was already filtered through whereString.
@@ -138,7 +143,7 @@ namespace PrePayBLL
             group by M.PatientID,P.Name,PAI.Fee";
             try
             {
-                return CBase.myDataTable(safeSql);
+                return CBase.myDataTable(safeSql, new SqlParameter("@HospitalID", hospitalID));
             }
             catch (Exception)
             {
@@ -181,13 +186,16 @@ namespace PrePayBLL
         {
             string sql = "  select * from Prepay_List  where HandleType='3' and hospitalID='"+EscapeSql(hospitalID)+"' ";
             string whereString = "";
+            string settleWhere = "";
             if (_startDate > Convert.ToDateTime("2000-01-01"))
             {
                 whereString =whereString+" and  HandleDate>'" + _startDate + "'";
+                settleWhere += " and pcsm.SettleDate>='" + _startDate + "'";
             }
             if (_stopDate > Convert.ToDateTime("2000-01-01"))
             {
                 whereString = whereString + " and  HandleDate<'" + _stopDate + "'";
+                settleWhere += " and pcsm.SettleDate<='" + _stopDate + "'";
             }
             if (_collector != null && _collector != "")
             {
@@ -205,7 +213,7 @@ namespace PrePayBLL
             select PatientID,PatInvoiceNo,HospitalID,SUM(Cost) as cost from Prepay_List
             where HandleType=5   group by PatientID,HospitalID,PatInvoiceNo
             ) pl inner join Pat_Cost_Settle_Master pcsm on pcsm.InvoiceNo=pl.PatInvoiceNo and pl.HospitalID=pcsm.HospitalID
-            where pcsm.SettleDate between '" + _startDate + "' and '" + _stopDate + "' and pl.Cost-pcsm.Payment>=0";
+            where pl.HospitalID=@HospitalID and pl.Cost-pcsm.Payment>=0" + settleWhere;
 
             if (_collector != null && _collector != "")
             {
@@ -217,7 +225,7 @@ namespace PrePayBLL
             group by M.PatientID,P.Name,PAI.Fee";
             try
             {
-                return CBase.myDataTable(safeSql);
+                return CBase.myDataTable(safeSql, new SqlParameter("@HospitalID", hospitalID));
             }
             catch (Exception)
             {
