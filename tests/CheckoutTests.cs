@@ -7,7 +7,7 @@ using Xunit;
 
 namespace PrePay.Tests
 {
-    /// <summary>Jobs 15-20: shift closes (checkouts) of deposits and settled deductions, and their queries.</summary>
+    /// <summary>Shift closes (checkouts) of deposits and settled deductions, and their queries.</summary>
     public class CheckoutTests
     {
         private static object Value(string sql) => Db.Scalar(sql);
@@ -54,7 +54,7 @@ namespace PrePay.Tests
         }
 
         [Fact]
-        public void Job15_DeductionCheckout_ThenCancelLeavesRowsAsBefore()
+        public void DeductionCheckout_ThenCancelLeavesRowsAsBefore()
         {
             string h = SeedSettled();
             Assert.Equal(0, PrePay_CheckOut.GetPrepayCheckInfo("op", h).Rows[0]["未打的作废发票总数"]);
@@ -117,7 +117,7 @@ namespace PrePay.Tests
         }
 
         [Fact]
-        public void Job16_DepositCheckout_ThenCancel()
+        public void DepositCheckout_ThenCancel()
         {
             string h = SeedDeposits();
             ArrayList al = new ArrayList { "OperatorNo='op'" };
@@ -163,7 +163,7 @@ namespace PrePay.Tests
         }
 
         [Fact]
-        public void Job17_DepositCheckoutStatement()
+        public void DepositCheckoutStatement()
         {
             string h = SeedDeposits();
             Db.Exec("insert into Prepay_Deduction(PatientID,DeductionNo,VisitNo,Cost,Fee,HandleType,OperatorNo,HospitalID) values('P1',1,'V1',20,20,1,'op','" + h + "')");
@@ -188,7 +188,7 @@ namespace PrePay.Tests
         }
 
         [Fact]
-        public void Job17_DepositCheckoutRecords_InsertFindDelete()
+        public void DepositCheckoutRecords_InsertFindDelete()
         {
             string h = SeedDeposits();
             Db.Exec("insert into Prepay_Deduction(PatientID,DeductionNo,VisitNo,Cost,Fee,HandleType,OperatorNo,HospitalID) values('P1',1,'V1',20,20,1,'op','" + h + "')");
@@ -223,7 +223,7 @@ namespace PrePay.Tests
         }
 
         [Fact]
-        public void Job18_QueriesByPatient()
+        public void QueriesByPatient()
         {
             string h = SeedDeposits();
             Db.Exec("insert into Prepay_Deduction(PatientID,DeductionNo,VisitNo,Cost,Fee,HandleType,DeductionDate,OperatorNo,RecipeNo,HospitalID) values('P1',1,'V1',20,18,1,getdate(),'op',1,'" + h + "')");
@@ -243,7 +243,7 @@ namespace PrePay.Tests
         }
 
         [Fact]
-        public void Job19_DeductionCheckoutStatementAndRecords()
+        public void DeductionCheckoutStatementAndRecords()
         {
             string h = SeedSettled();
             ArrayList al = new ArrayList { "HospitalID='" + h + "'", "OperatorNo='op'" };
@@ -274,7 +274,7 @@ namespace PrePay.Tests
         }
 
         [Fact]
-        public void Job20_InpatientListAndDepartments()
+        public void InpatientListAndDepartments()
         {
             string h = Db.NewHospital();
             Db.Exec("insert into G_B_Dept(DeptID,DeptName,HospitalID) values('D1',N'内科','" + h + "');"

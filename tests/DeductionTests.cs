@@ -8,7 +8,7 @@ using Xunit;
 
 namespace PrePay.Tests
 {
-    /// <summary>Jobs 9-14: outpatient deductions from the deposit, their settlement, cancellation and refund.</summary>
+    /// <summary>Outpatient deductions from the deposit, their settlement, cancellation and refund.</summary>
     public class DeductionTests
     {
         private class Deduc : PrePay_Deduc
@@ -56,7 +56,7 @@ namespace PrePay.Tests
             PrePay_Deduc_Settle.SettleDeduc("P1", "'-1'", "1,2", prePayInfo, "P1,病人,男,自费", "100,100", payment, "op", h, "", insurType, "<insur a='1'/>", "<pat/>", "rb");
 
         [Fact]
-        public void Job9_DeductionsFromFeeXml_AndTheirStrike()
+        public void DeductionsFromFeeXml_AndTheirStrike()
         {
             string h = Db.NewHospital();
             Deduc deduc = new Deduc();
@@ -79,7 +79,7 @@ namespace PrePay.Tests
         }
 
         [Fact]
-        public void Job10_SettleOneInvoicePerSettlement()
+        public void SettleOneInvoicePerSettlement()
         {
             string h = SeedBill("0");
             Assert.Equal("1|-200|-2", Settle(h));
@@ -104,7 +104,7 @@ namespace PrePay.Tests
         }
 
         [Fact]
-        public void Job10_SettleOneInvoicePerDeduction_WithInsurance()
+        public void SettleOneInvoicePerDeduction_WithInsurance()
         {
             string h = SeedBill("1");
             Assert.Equal("1|-201,-202|", Settle(h, "", "预交金,100", "1"));
@@ -131,7 +131,7 @@ namespace PrePay.Tests
         }
 
         [Fact]
-        public void Job10_FailingSettlementWritesNothing()
+        public void FailingSettlementWritesNothing()
         {
             string h = SeedBill("0");
             Assert.Throws<ApplicationException>(() => Settle(h, "400,现金", "预交金,abc"));
@@ -141,7 +141,7 @@ namespace PrePay.Tests
         }
 
         [Fact]
-        public void Job11_CancelSettlementRestoresDeductions()
+        public void CancelSettlementRestoresDeductions()
         {
             string h = SeedBill("0");
             Settle(h);
@@ -170,7 +170,7 @@ namespace PrePay.Tests
         }
 
         [Fact]
-        public void Job12_RefundDeduction_AndRefusalsAfterDispensingOrExam()
+        public void RefundDeduction_AndRefusalsAfterDispensingOrExam()
         {
             string h = SeedBill();
             Assert.Equal("1", PrePay_Deduc_Settle.DeducRefund("P1", "V1", "1", "1", "op", h));
@@ -192,7 +192,7 @@ namespace PrePay.Tests
         }
 
         [Fact]
-        public void Job13_InsuranceItemLists()
+        public void InsuranceItemLists()
         {
             string h = SeedBill();
             Db.Exec("insert into oDoct_Diag(VisitNo,DiagNo,DiagCode,DiagDesc,HospitalID) values('V1',1,'J06',N'感冒','" + h + "')");
@@ -214,7 +214,7 @@ namespace PrePay.Tests
         }
 
         [Fact]
-        public void Job14_MoveDepositsBothWays_AndRefusals()
+        public void MoveDepositsBothWays_AndRefusals()
         {
             string h = Db.NewHospital();
             PrePay_Main.PrePay("100,现金,,,P1,,0,0", "op", h);

@@ -9,7 +9,7 @@ using Xunit;
 
 namespace PrePay.Tests
 {
-    /// <summary>Jobs 1-8 and 21: deposits of one patient, from collection to receipts and reports.</summary>
+    /// <summary>Deposits of one patient, from collection to receipts and reports.</summary>
     public class DepositTests
     {
         /// <summary>Outpatient deposits 300 and refund -50 (plus a voided 999), deduction 100;
@@ -36,7 +36,7 @@ namespace PrePay.Tests
             Db.Exec("insert into G_Worker_Invoice(HospitalID,WorkerID,InvoiceType,StartNo,EndNo,CurrentNo) values('" + h + "','op','Prepay'," + start + "," + end + "," + start + ")");
 
         [Fact]
-        public void Job1_PatientSummary()
+        public void PatientSummary()
         {
             string h = SeedBalances();
             JToken outp = JObject.Parse(PrePay_Main.GetPatientInfo("P1", "0", h))["PatientInfo"][0];
@@ -58,10 +58,10 @@ namespace PrePay.Tests
         }
 
         [Fact]
-        public void Job2_DepositBalances()
+        public void DepositBalances()
         {
             string h = SeedBalances();
-            // Deposits and their refunds net out, as in PM.GetLeftFee.
+            // Deposits and their refunds net out, as in PrePay_Main.GetLeftFee.
             Assert.Equal(1050d, PrePay_Deduc.GetSumPrePay("P1", h));
             Assert.Equal(100d, PrePay_Deduc.GetSumoBillPreDedu("P1", h));
             Assert.Equal(40d, PrePay_Deduc.GetSumiBillPrePay("P1", h));
@@ -71,7 +71,7 @@ namespace PrePay.Tests
         }
 
         [Fact]
-        public void Job3_CollectDeposit()
+        public void CollectDeposit()
         {
             string h = Db.NewHospital();
             Assert.Equal("-1", PrePay_Main.PrePay("100.00,现金,,,P1,门诊,0,0", "op", h));
@@ -91,7 +91,7 @@ namespace PrePay.Tests
         }
 
         [Fact]
-        public void Job4_RefundReceipts_AllAtOnce_ThenWithNewDeposit()
+        public void RefundReceipts_AllAtOnce_ThenWithNewDeposit()
         {
             string h = Db.NewHospital();
             PrePay_Main.PrePay("100,现金,,,P1,,0,0", "op", h);
@@ -113,7 +113,7 @@ namespace PrePay.Tests
         }
 
         [Fact]
-        public void Job4_RefundWithFeeSql_AndItsRefusals()
+        public void RefundWithFeeSql_AndItsRefusals()
         {
             string h = Db.NewHospital();
             PrePay_Main.PrePay("100,现金,,,P1,,1,1", "op", h);
@@ -134,7 +134,7 @@ namespace PrePay.Tests
         }
 
         [Fact]
-        public void Job5_VoidDeposits()
+        public void VoidDeposits()
         {
             string h = Db.NewHospital();
             PrePay_Main.PrePay("100,现金,,,P1,,0,0", "op", h);
@@ -156,7 +156,7 @@ namespace PrePay.Tests
         }
 
         [Fact]
-        public void Job6_PrintReceipts()
+        public void PrintReceipts()
         {
             string h = Db.NewHospital();
             Book(h, 1000, 1001);
@@ -207,7 +207,7 @@ namespace PrePay.Tests
         }
 
         [Fact]
-        public void Job7_GridSqlRunsAndPages()
+        public void GridSqlRunsAndPages()
         {
             string h = Db.NewHospital();
             PrePay_Main.PrePay("100,现金,,,P1,,0,0", "op", h);
@@ -238,7 +238,7 @@ namespace PrePay.Tests
         }
 
         [Fact]
-        public void Job8_RecipeDrugDetail()
+        public void RecipeDrugDetail()
         {
             string h = Db.NewHospital();
             Db.Exec("insert into G_B_Dept(DeptID,DeptName,HospitalID) values('D" + h + "',N'西药房','" + h + "');"
@@ -255,7 +255,7 @@ namespace PrePay.Tests
         }
 
         [Fact]
-        public void Job21_DepositReports_WithAndWithoutOperator()
+        public void DepositReports_WithAndWithoutOperator()
         {
             string h = Db.NewHospital();
             string op = "pl" + h;
