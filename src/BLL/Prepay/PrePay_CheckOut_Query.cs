@@ -334,13 +334,13 @@ namespace BLL.Prepay
         protected static string Insert_Prepay_CheckOut_Payment(string hID, string chkNo, string DetailInfo)
         {
             string strSQL0 = String.Empty;
-            string[] dataTime = DetailInfo.Split('|');
-            if (dataTime[0] != null || dataTime[0] != "")
+            string[] rows = DetailInfo.Split('|');
+            if (rows[0] != null || rows[0] != "")
             {
-                for (int j = 0; j < dataTime.Length - 1; j++)
+                for (int j = 0; j < rows.Length - 1; j++)
                 {
                     strSQL0 += " INSERT INTO prepay_Checkout_Payment(CheckoutNo,PaymentType,Fee,HospitalID) VALUES( ";
-                    strSQL0 += "'" + SqlText(chkNo) + "'," + dataTime[j] + ",'" + SqlText(hID) + "' )";
+                    strSQL0 += "'" + SqlText(chkNo) + "'," + rows[j] + ",'" + SqlText(hID) + "' )";
                     strSQL0 += "; ";
                 }
             }
@@ -1397,13 +1397,13 @@ namespace BLL.Prepay
         protected static string Insert_Prepay_DeductionCheckOut_Payment(string hID, string chkNo, string DetailInfo)
         {
             string strSQL0 = String.Empty;
-            string[] dataTime = DetailInfo.Split('|');
-            if (dataTime[0] != null || dataTime[0] != "")
+            string[] rows = DetailInfo.Split('|');
+            if (rows[0] != null || rows[0] != "")
             {
-                for (int j = 0; j < dataTime.Length - 1; j++)
+                for (int j = 0; j < rows.Length - 1; j++)
                 {
                     strSQL0 += " INSERT INTO Prepay_Deduction_Checkout_Payment( CheckoutNo,PaymentType,Fee,HospitalID) VALUES( ";
-                    strSQL0 += "'" + SqlText(chkNo) + "'," + dataTime[j] + ",'" + SqlText(hID) + "' )";
+                    strSQL0 += "'" + SqlText(chkNo) + "'," + rows[j] + ",'" + SqlText(hID) + "' )";
                     strSQL0 += "; ";
                 }
             }
@@ -1421,13 +1421,13 @@ namespace BLL.Prepay
         public static string Insert_Prepay_DeductionCheckOut_DetailInfo(string hID, string chkNo, string DetailInfo)
         {
             string strSQL0 = String.Empty;
-            string[] dataTime = DetailInfo.Split('|');
-            if (dataTime[0] != null || dataTime[0] != "")
+            string[] rows = DetailInfo.Split('|');
+            if (rows[0] != null || rows[0] != "")
             {
-                for (int j = 0; j < dataTime.Length - 1; j++)
+                for (int j = 0; j < rows.Length - 1; j++)
                 {
                     strSQL0 += "INSERT INTO Prepay_Deduction_Checkout_Detail(CheckoutNo,AccountantClass,Cost,Fee,HospitalID) VALUES( ";
-                    strSQL0 += "'" + SqlText(chkNo) + "'," + dataTime[j] + ",'" + SqlText(hID) + "' )";
+                    strSQL0 += "'" + SqlText(chkNo) + "'," + rows[j] + ",'" + SqlText(hID) + "' )";
                     strSQL0 += "; ";
                 }
             }

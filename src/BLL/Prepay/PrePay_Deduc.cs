@@ -195,12 +195,12 @@ namespace BLL.Prepay
         /// <returns></returns>
         private string GettNodeVal(XmlDocument xmldoc, string childNode)
         {
-            XmlNode nodeList = xmldoc.SelectSingleNode(childNode);
-            if (nodeList == null)
+            XmlNode node = xmldoc.SelectSingleNode(childNode);
+            if (node == null)
             {
                 return "";
             }
-            return nodeList.InnerText.ToString().Trim();
+            return node.InnerText.ToString().Trim();
 
         }
 
@@ -214,18 +214,18 @@ namespace BLL.Prepay
         /// <returns></returns>
         private string GetFeeNodeAttrVal(XmlDocument doc, string parentNode, string childNode, string childNodeAttr)
         {
-            XmlNode nodeList = doc.SelectSingleNode(parentNode + "/" + childNode);
+            XmlNode node = doc.SelectSingleNode(parentNode + "/" + childNode);
 
-            if (nodeList == null)
+            if (node == null)
             {
                 return "";
             }
 
-            if (nodeList.Attributes[childNodeAttr] == null)
+            if (node.Attributes[childNodeAttr] == null)
             {
                 return "";
             }
-            return nodeList.Attributes[childNodeAttr].Value.ToString().Trim();
+            return node.Attributes[childNodeAttr].Value.ToString().Trim();
 
         }
 

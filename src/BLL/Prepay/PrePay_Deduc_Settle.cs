@@ -236,12 +236,12 @@ namespace BLL.Prepay
         public static string Insert_Deduc_Settle_PayMent2(string PatientID, string SettleInvoice, string oBill_Payment, string HospitalID)
         {
             string sqlStr = "";
-            string[] arrInvoice1 = oBill_Payment.Split('|');
-            string[] arrInvoice2 = null;
-            for (int i = 0; i < arrInvoice1.Length; i++)
+            string[] arrPayments = oBill_Payment.Split('|');
+            string[] arrPayment = null;
+            for (int i = 0; i < arrPayments.Length; i++)
             {
-                arrInvoice2 = arrInvoice1[i].Split(',');
-                sqlStr = sqlStr + "insert into Prepay_Deduction_Settle_Payment(InvoiceNo,PaymentType,PaymentNo,Fee,RefundedFee,HospitalID) values('" + SettleInvoice + "','" + arrInvoice2[0] + "'," + (i + 1).ToString() + ",'" + arrInvoice2[1] + "',0,'" + HospitalID + "') ;";//收费大于0 
+                arrPayment = arrPayments[i].Split(',');
+                sqlStr = sqlStr + "insert into Prepay_Deduction_Settle_Payment(InvoiceNo,PaymentType,PaymentNo,Fee,RefundedFee,HospitalID) values('" + SettleInvoice + "','" + arrPayment[0] + "'," + (i + 1).ToString() + ",'" + arrPayment[1] + "',0,'" + HospitalID + "') ;";//收费大于0 
             }
             return sqlStr;
         }
@@ -341,13 +341,13 @@ namespace BLL.Prepay
         //插入oBill_Payment2
         public static string Insert_oBill_PayMent2(string PatientID, string oBillID, string oBill_Payment, string HospitalID)
         {
-            string[] arrInvoice1 = oBill_Payment.Split('|');
-            string[] arrInvoice2 = null;
+            string[] arrPayments = oBill_Payment.Split('|');
+            string[] arrPayment = null;
             string sqlStr = "";
-            for (int i = 0; i < arrInvoice1.Length; i++)
+            for (int i = 0; i < arrPayments.Length; i++)
             {
-                arrInvoice2 = arrInvoice1[i].Split(',');
-                sqlStr = sqlStr + "insert into obill_payment(oBillID,PaymentType,PaymentNo,Fee,HospitalID) values('" + oBillID + "','" + arrInvoice2[0] + "','" + (i + 1).ToString() + "','" + arrInvoice2[1] + "','" + HospitalID + "') ;";//收费大于0   
+                arrPayment = arrPayments[i].Split(',');
+                sqlStr = sqlStr + "insert into obill_payment(oBillID,PaymentType,PaymentNo,Fee,HospitalID) values('" + oBillID + "','" + arrPayment[0] + "','" + (i + 1).ToString() + "','" + arrPayment[1] + "','" + HospitalID + "') ;";//收费大于0   
             }
             return sqlStr;
         }
@@ -572,7 +572,7 @@ namespace BLL.Prepay
         }
         public static string GetInsurNeedData(string VisitNoRecipeNo, string HospitalID)
         {
-            string sqlStr0 = "";
+            string returnStr = "";
             string[] arrVisitNopRecipeNo = VisitNoRecipeNo.Split('|');
             string sqlStr1 = "";
             string sqlStr2 = "";
@@ -587,26 +587,26 @@ namespace BLL.Prepay
             DataTable dt = DAL.CBase.myDataTable(sqlStr1);
             if (dt.Rows.Count > 0)
             {
-                sqlStr0 = sqlStr0 + dt.Rows[0]["DiagCode"] + "," + dt.Rows[0]["DiagDesc"] + ",";
+                returnStr = returnStr + dt.Rows[0]["DiagCode"] + "," + dt.Rows[0]["DiagDesc"] + ",";
             }
             else
             {
-                sqlStr0 = sqlStr0 + ",,";
+                returnStr = returnStr + ",,";
             }
             dt = DAL.CBase.myDataTable(sqlStr2);
             if (dt.Rows.Count > 0)
             {
-                sqlStr0 = sqlStr0 + dt.Rows[0]["OrderDept"] + "," + dt.Rows[0]["OrderDeptName"];
+                returnStr = returnStr + dt.Rows[0]["OrderDept"] + "," + dt.Rows[0]["OrderDeptName"];
             }
             else
             {
-                sqlStr0 = sqlStr0 + ",";
+                returnStr = returnStr + ",";
             }
-            return sqlStr0;
+            return returnStr;
         }
         public static string GetInsurRecipeInfo(string PatientID, string DeductsNo, string HospitalID, string PriceFlag)
         {
-            string sqlStr0 = "";
+            string returnStr = "";
             string sqlStr = "";
             string HanderOrderDate = System.DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
 
@@ -624,7 +624,7 @@ namespace BLL.Prepay
             {
                 if (arrayList_VisitNos.Count == 1)
                 {
-                    sqlStr0 = sqlStr0 + dr["PriceClass"].ToString() + "," + dr["PriceCode"].ToString() + ","
+                    returnStr = returnStr + dr["PriceClass"].ToString() + "," + dr["PriceCode"].ToString() + ","
                         + dr["PriceSpec"].ToString() + "," + dr["Unit"].ToString() + "," +
                         dr["RecipeNo"].ToString() + dr["RecipeSubNo"].ToString() + "," + dr["Amount"].ToString() + ","
                         + dr["RecipeNo"].ToString() + "," + HanderOrderDate + ","
@@ -641,16 +641,16 @@ namespace BLL.Prepay
                             No = noIntNo.ToString();
                         }
                     }
-                    sqlStr0 = sqlStr0 + dr["PriceClass"].ToString() + "," + dr["PriceCode"].ToString() + ","
+                    returnStr = returnStr + dr["PriceClass"].ToString() + "," + dr["PriceCode"].ToString() + ","
                         + dr["PriceSpec"].ToString() + "," + dr["Unit"].ToString() + "," +
                         No + dr["RecipeNo"].ToString() + dr["RecipeSubNo"].ToString() + "," + dr["Amount"].ToString() + ","
                         + dr["RecipeNo"].ToString() + "," + HanderOrderDate + ","
                         + dr["Cost"].ToString() + "," + dr["Fee"].ToString() + "," + PriceFlag + "," + dr["Price"].ToString() + "|";
                 }
             }
-            if (sqlStr0 != "")
+            if (returnStr != "")
             {
-                return sqlStr0.Substring(0, sqlStr0.Length - 1);
+                return returnStr.Substring(0, returnStr.Length - 1);
             }
             return "";
         }
@@ -720,13 +720,13 @@ namespace BLL.Prepay
             }
             try
             {
-                string sqlHandleType = "select 1 from PrePay_List where HandleType=1 and InvoiceNo in (" + ListNames(InvoiceNos) + ") and HospitalID=@HospitalID";
-                if (DAL.CBase.myDataTable(sqlHandleType, ListParams(InvoiceNos, new SqlParameter("@HospitalID", HospitalID))).Rows.Count != arrInvoiceNos.Length)
+                string sqlStr = "select 1 from PrePay_List where HandleType=1 and InvoiceNo in (" + ListNames(InvoiceNos) + ") and HospitalID=@HospitalID";
+                if (DAL.CBase.myDataTable(sqlStr, ListParams(InvoiceNos, new SqlParameter("@HospitalID", HospitalID))).Rows.Count != arrInvoiceNos.Length)
                 {
                     return "选中的预交金已被结算或作废，请重试";
                 }
-                sqlHandleType = "select dbo.fGetPatPrepay('" + PatientID + "','" + AdmissionID + "','" + HospitalID + "')";
-                DataTable dt = DAL.CBase.myDataTable(sqlHandleType);
+                sqlStr = "select dbo.fGetPatPrepay('" + PatientID + "','" + AdmissionID + "','" + HospitalID + "')";
+                DataTable dt = DAL.CBase.myDataTable(sqlStr);
                 if (float.Parse(newPrePayFee) > float.Parse(dt.Rows[0][0].ToString()))
                 {
                     return "转换金额大于病人预交金可用余额(" + dt.Rows[0][0].ToString() + ")";
@@ -751,39 +751,39 @@ namespace BLL.Prepay
                     {
                         return "该病人未入院，请先入院再操作";
                     }
-                    sqlHandleType = "insert into Prepay_List(InvoiceNo,Cost,PaymentType,HandleType,PrintFlag,HandleDate,OperatorNo,PatientID,HospitalID,Memo,AdmissionID,AdmissionFlag) values('" + newPrePayInvoiceNo + "'," + newPrePayFee + ",'预交金','1','0','" + RecordDate + "','" + Operator + "','" + PatientID + "','" + HospitalID + "','门诊预交金转为住院'," + tmpAdmissionID + ",1) ;";
+                    sqlStr = "insert into Prepay_List(InvoiceNo,Cost,PaymentType,HandleType,PrintFlag,HandleDate,OperatorNo,PatientID,HospitalID,Memo,AdmissionID,AdmissionFlag) values('" + newPrePayInvoiceNo + "'," + newPrePayFee + ",'预交金','1','0','" + RecordDate + "','" + Operator + "','" + PatientID + "','" + HospitalID + "','门诊预交金转为住院'," + tmpAdmissionID + ",1) ;";
                     if (float.Parse(oldPrePayFee) - float.Parse(newPrePayFee) > 0)
                     {
                         newPrePayInvoiceNo = (int.Parse(newPrePayInvoiceNo) - 1).ToString();
                         returnStr = returnStr + newPrePayInvoiceNo + "|";
-                        sqlHandleType = sqlHandleType + "insert into Prepay_List(InvoiceNo,Cost,PaymentType,HandleType,PrintFlag,HandleDate,OperatorNo,PatientID,HospitalID,Memo,AdmissionFlag) values('" + newPrePayInvoiceNo + "',convert(decimal(15,2)," + (float.Parse(oldPrePayFee) - float.Parse(newPrePayFee)).ToString() + "),'预交金','1','0','" + RecordDate + "','" + Operator + "','" + PatientID + "','" + HospitalID + "','门诊预交金转为住院时剩余',0) ;";
+                        sqlStr = sqlStr + "insert into Prepay_List(InvoiceNo,Cost,PaymentType,HandleType,PrintFlag,HandleDate,OperatorNo,PatientID,HospitalID,Memo,AdmissionFlag) values('" + newPrePayInvoiceNo + "',convert(decimal(15,2)," + (float.Parse(oldPrePayFee) - float.Parse(newPrePayFee)).ToString() + "),'预交金','1','0','" + RecordDate + "','" + Operator + "','" + PatientID + "','" + HospitalID + "','门诊预交金转为住院时剩余',0) ;";
                     }
                     for (int i = 0; i < arrInvoiceNos.Length; i++)
                     {
                         newPrePayInvoiceNo = (int.Parse(newPrePayInvoiceNo) - 1).ToString();
-                        sqlHandleType = sqlHandleType + @"insert into Prepay_List(InvoiceNo,Cost,PaymentType,HandleType,PrintFlag,HandleDate,OperatorNo,ReturnInvoiceNo,PatientID,HospitalID,Memo,AdmissionFlag) 
+                        sqlStr = sqlStr + @"insert into Prepay_List(InvoiceNo,Cost,PaymentType,HandleType,PrintFlag,HandleDate,OperatorNo,ReturnInvoiceNo,PatientID,HospitalID,Memo,AdmissionFlag) 
                         select '" + newPrePayInvoiceNo + "',-Cost,PaymentType,'3','0','" + RecordDate + "','" + Operator + "',InvoiceNo,PatientID,HospitalID,'门诊预交金转为住院时退费',0 from\r\n" +
                         "Prepay_List where InvoiceNo=@No" + i + " and HospitalID='" + HospitalID + "' ;";
                     }
                 }
                 else
                 {
-                    sqlHandleType = "insert into Prepay_List(InvoiceNo,Cost,PaymentType,HandleType,PrintFlag,HandleDate,OperatorNo,PatientID,HospitalID,Memo,AdmissionFlag) values('" + newPrePayInvoiceNo + "'," + newPrePayFee + ",'预交金','1','0','" + RecordDate + "','" + Operator + "','" + PatientID + "','" + HospitalID + "','住院预交金转为门诊',0) ;";
+                    sqlStr = "insert into Prepay_List(InvoiceNo,Cost,PaymentType,HandleType,PrintFlag,HandleDate,OperatorNo,PatientID,HospitalID,Memo,AdmissionFlag) values('" + newPrePayInvoiceNo + "'," + newPrePayFee + ",'预交金','1','0','" + RecordDate + "','" + Operator + "','" + PatientID + "','" + HospitalID + "','住院预交金转为门诊',0) ;";
                     if (float.Parse(oldPrePayFee) - float.Parse(newPrePayFee) > 0)
                     {
                         newPrePayInvoiceNo = (int.Parse(newPrePayInvoiceNo) - 1).ToString();
                         returnStr = returnStr + newPrePayInvoiceNo + "|";
-                        sqlHandleType = sqlHandleType + "insert into Prepay_List(InvoiceNo,Cost,PaymentType,HandleType,PrintFlag,HandleDate,OperatorNo,PatientID,HospitalID,Memo,AdmissionID,AdmissionFlag) values('" + newPrePayInvoiceNo + "',convert(decimal(15,2)," + (float.Parse(oldPrePayFee) - float.Parse(newPrePayFee)).ToString() + "),'预交金','1','0','" + RecordDate + "','" + Operator + "','" + PatientID + "','" + HospitalID + "','住院预交金转为门诊时剩余'," + AdmissionID + ",1) ;";
+                        sqlStr = sqlStr + "insert into Prepay_List(InvoiceNo,Cost,PaymentType,HandleType,PrintFlag,HandleDate,OperatorNo,PatientID,HospitalID,Memo,AdmissionID,AdmissionFlag) values('" + newPrePayInvoiceNo + "',convert(decimal(15,2)," + (float.Parse(oldPrePayFee) - float.Parse(newPrePayFee)).ToString() + "),'预交金','1','0','" + RecordDate + "','" + Operator + "','" + PatientID + "','" + HospitalID + "','住院预交金转为门诊时剩余'," + AdmissionID + ",1) ;";
                     }
                     for (int i = 0; i < arrInvoiceNos.Length; i++)
                     {
                         newPrePayInvoiceNo = (int.Parse(newPrePayInvoiceNo) - 1).ToString();
-                        sqlHandleType = sqlHandleType + @"insert into Prepay_List(InvoiceNo,Cost,PaymentType,HandleType,PrintFlag,HandleDate,OperatorNo,ReturnInvoiceNo,PatientID,HospitalID,Memo,AdmissionFlag,AdmissionID) 
+                        sqlStr = sqlStr + @"insert into Prepay_List(InvoiceNo,Cost,PaymentType,HandleType,PrintFlag,HandleDate,OperatorNo,ReturnInvoiceNo,PatientID,HospitalID,Memo,AdmissionFlag,AdmissionID) 
                         select '" + newPrePayInvoiceNo + "',-Cost,PaymentType,'3','0','" + RecordDate + "','" + Operator + @"',InvoiceNo,PatientID,HospitalID,'住院预交金转为门诊时退费',1,'" + AdmissionID + @"' from
                         Prepay_List where InvoiceNo=@No" + i + " and HospitalID='" + HospitalID + "' ;";
                     }
                 }
-                DAL.CBase.ExecuteNonQuery(sqlHandleType, ListParams(InvoiceNos));
+                DAL.CBase.ExecuteNonQuery(sqlStr, ListParams(InvoiceNos));
             }
             catch (Exception e2)
             {

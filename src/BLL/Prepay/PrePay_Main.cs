@@ -372,11 +372,11 @@ namespace BLL.Prepay
                 // not counted.
                 Sql = "select isnull(sum(cost),0) from PrePay_List where PatientID='" + SqlValue(PatientID) + "' and HospitalID='" + SqlValue(HospitalID) + "' and HandleType='1'"; ;
                 DataTable dt = dbo.myDataTable(Sql, true);
-                double a = Convert.ToDouble(dt.Rows[0][0].ToString());
+                double PrePayFee = Convert.ToDouble(dt.Rows[0][0].ToString());
                 Sql = "select isnull(sum(Fee),0) from Prepay_Deduction where PatientID='" + SqlValue(PatientID) + "' and HospitalID='" + SqlValue(HospitalID) + "' and HandleType='1'"; ;
                 dt = dbo.myDataTable(Sql, true);
-                double b = Convert.ToDouble(dt.Rows[0][0].ToString());
-                if (a < b)
+                double DeducFee = Convert.ToDouble(dt.Rows[0][0].ToString());
+                if (PrePayFee < DeducFee)
                 {
                     dbo.RollBack();
                     Flag = 3;

@@ -137,14 +137,14 @@ namespace BLL.Prepay
         /// <returns></returns>
         public static string GetLastCheckOutNo(string operatorNo, string hospitalID)
         {
-            string CheckoutNo = GetCancelCheckParam(hospitalID);
+            string strCancelDays = GetCancelCheckParam(hospitalID);
             string strOperBeginDate = "";
             string strOperEndDate = "";
 
             string strsql = @"select top 1 CheckoutNo from Prepay_Checkout where OperatorNo='"
                         + SqlText(operatorNo) + "' and HospitalID='" + SqlText(hospitalID) + @"' and isnull(TallyDate,'')='' and isnull(TallyOperator,'')=''  ";
 
-            if (CheckoutNo == "" || CheckoutNo == "-1")
+            if (strCancelDays == "" || strCancelDays == "-1")
             {
                 strsql += " order by CheckoutDate desc ;";
             }
@@ -152,7 +152,7 @@ namespace BLL.Prepay
             {
 
                 strOperEndDate = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
-                strOperBeginDate = DateTime.Now.AddDays(-Convert.ToDouble(CheckoutNo)).ToString("yyyy-MM-dd HH:mm:ss");
+                strOperBeginDate = DateTime.Now.AddDays(-Convert.ToDouble(strCancelDays)).ToString("yyyy-MM-dd HH:mm:ss");
 
                 strsql += " and CheckoutDate >= '" + strOperBeginDate + "' and CheckoutDate <= '" + strOperEndDate + "' order by CheckoutDate desc ;";
             }
