@@ -248,12 +248,9 @@ namespace BLL.Prepay
 
         public static string UpdateSettleMaster(string checkNo, string operatorNo, string checkDate, string checkInvoiceNo, string HospitalID)
         {
-            string sql = "";
-            string sql1 = "";
-            sql1 = "update Prepay_Deduction_Settle_Master set CheckoutNo='" + SqlText(checkNo) + "',CheckoutDate='" + SqlText(checkDate) + "' where InvoiceNo in (" + checkInvoiceNo + ") and HospitalID='" + SqlText(HospitalID) + "' ;";
-            sql = sql + sql1;
-            string str2 = "update obill_Invoice set CheckoutNo='" + SqlText(checkNo) + "',CheckoutDate='" + SqlText(checkDate) + "' where InvoiceNo in (" + checkInvoiceNo + ") and HospitalID='" + SqlText(HospitalID) + "' ;";
-            return (sql + str2);
+            string sql = "update Prepay_Deduction_Settle_Master set CheckoutNo='" + SqlText(checkNo) + "',CheckoutDate='" + SqlText(checkDate) + "' where InvoiceNo in (" + checkInvoiceNo + ") and HospitalID='" + SqlText(HospitalID) + "' ;";
+            sql += "update obill_Invoice set CheckoutNo='" + SqlText(checkNo) + "',CheckoutDate='" + SqlText(checkDate) + "' where InvoiceNo in (" + checkInvoiceNo + ") and HospitalID='" + SqlText(HospitalID) + "' ;";
+            return sql;
         }
 
         public static void UpdatePrepcyCheckDeduc(string pCheckNo, string dCheckNo, string OperatorNo, string HospitalID)

@@ -1512,13 +1512,8 @@ namespace BLL.Prepay
             string prevTime, nextTime, strSQL;
 
             SqlDataReader dr;
-            DateTime time;
-            time = CurrentTime.AddDays(-1);
-            prevTime = time.ToString();
-            nextTime = string.Empty;
+            prevTime = CurrentTime.AddDays(-1).ToString();
             nextTime = CurrentTime.ToString();
-            strchkNo = "";
-            strSQL = "";
             strSQL = " SELECT  TOP 1 CheckOutNo FROM Prepay_Deduction_Checkout_Master  ";
             strSQL = strSQL + " WHERE operatorNo='" + SqlText(oPID) + "'";
             strSQL = strSQL + " AND HospitalId='" + SqlText(hID) + "'";
@@ -1783,12 +1778,11 @@ namespace BLL.Prepay
         /// <returns>返回科室表</returns>
         public static DataTable getDeptTable(ArrayList al)
         {
-            string[] strtable1 = { "G_B_Dept" };
-            string[] strselInfo1 = { "*" };
-            ArrayList strcondition1 = al;
+            string[] strTable = { "G_B_Dept" };
+            string[] strInfo = { "*" };
             try
             {
-                DataSet ds = DBSelect.SeletMutDS(strtable1, strselInfo1, strcondition1, "", true);
+                DataSet ds = DBSelect.SeletMutDS(strTable, strInfo, al, "", true);
                 return ds.Tables[0];
 
             }

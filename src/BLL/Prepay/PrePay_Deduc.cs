@@ -122,8 +122,8 @@ namespace BLL.Prepay
 
                         strsql += "set @deducno = @deducno+1 ;";
                         strsql += "insert into Prepay_Deduction(PatientID,DeductionNo,VisitNo,Cost,Fee,HandleType,DeductionDate,OperatorNo,RecipeNo,RecipeSubNo,HospitalID) values(";
-                        strsql += "'" + SqlText(strPatientID) + "',@deducno,'" + SqlText(strVisitNo) + "','" + SqlText(fee["cost"].InnerText.ToString().Trim()) + "','" + SqlText(fee["fee"].InnerText.ToString().Trim()) + "',"
-                                + "1,'" + SqlText(fee["operdate"].InnerText.ToString().Trim()) + "','" + SqlText(fee["operator"].InnerText.ToString().Trim()) + "','" + SqlText(fee["recipeno"].InnerText.ToString().Trim()) + "',"
+                        strsql += "'" + SqlText(strPatientID) + "',@deducno,'" + SqlText(strVisitNo) + "','" + SqlText(fee["cost"].InnerText.Trim()) + "','" + SqlText(fee["fee"].InnerText.Trim()) + "',"
+                                + "1,'" + SqlText(fee["operdate"].InnerText.Trim()) + "','" + SqlText(fee["operator"].InnerText.Trim()) + "','" + SqlText(fee["recipeno"].InnerText.Trim()) + "',"
                                 + "null,'" + SqlText(HospitalID) + "') ;";
                     }
                 }
@@ -132,7 +132,7 @@ namespace BLL.Prepay
             {
                 throw new Exception(er.ToString());
             }
-            return strsql.ToString();
+            return strsql;
 
         }
 
@@ -165,11 +165,11 @@ namespace BLL.Prepay
                     foreach (XmlElement fee in xnodeList)
                     {
                         strsql += "insert into Prepay_Deduction(PatientID,DeductionNo,VisitNo,Cost,Fee,HandleType,DeductionDate,OperatorNo,RecipeNo,RecipeSubNo,ReturnDeductionNo,HospitalID) select ";
-                        strsql += "patientID,@rededucno+ROW_NUMBER() OVER(ORDER BY DeductionNo),VisitNo,-Cost,-Fee,3,'" + SqlText(fee["operdate"].InnerText.ToString().Trim()) + "',"
-                                + "'" + SqlText(fee["operator"].InnerText.ToString().Trim()) + "','" + SqlText(fee["recipeno"].InnerText.ToString().Trim()) + "',";
+                        strsql += "patientID,@rededucno+ROW_NUMBER() OVER(ORDER BY DeductionNo),VisitNo,-Cost,-Fee,3,'" + SqlText(fee["operdate"].InnerText.Trim()) + "',"
+                                + "'" + SqlText(fee["operator"].InnerText.Trim()) + "','" + SqlText(fee["recipeno"].InnerText.Trim()) + "',";
                         strsql += "null,DeductionNo,'" + SqlText(HospitalID) + "' from Prepay_Deduction where ";
                         strsql += "patientID='" + SqlText(strPatientID) + "' and visitno='" + SqlText(strVisitNo) + "' and "
-                                + "recipeno='" + SqlText(fee["recipeno"].InnerText.ToString().Trim()) + "' and "
+                                + "recipeno='" + SqlText(fee["recipeno"].InnerText.Trim()) + "' and "
                                 + "hospitalID='" + SqlText(HospitalID) + "' and ReturnDeductionNo is null and DeductionNo not in "
                                 + "(select ReturnDeductionNo from Prepay_Deduction where ReturnDeductionNo is not null and patientID='" + SqlText(strPatientID) + "' and hospitalID='" + SqlText(HospitalID) + "') ;";
                         strsql += "select @rededucno=isnull(max(DeductionNo),0) from Prepay_Deduction where PatientID='" + SqlText(strPatientID) + "' and HospitalID='" + SqlText(HospitalID) + "' ;";
@@ -200,7 +200,7 @@ namespace BLL.Prepay
             {
                 return "";
             }
-            return node.InnerText.ToString().Trim();
+            return node.InnerText.Trim();
 
         }
 
@@ -225,7 +225,7 @@ namespace BLL.Prepay
             {
                 return "";
             }
-            return node.Attributes[childNodeAttr].Value.ToString().Trim();
+            return node.Attributes[childNodeAttr].Value.Trim();
 
         }
 

@@ -310,9 +310,8 @@ namespace BLL.Prepay
             string sqlStr = "";
             if (InviceNoCreate == 1)
             {
-                string[] arr1 = new string[] { oBill_Invoice };
-                string[] arr2 = arr1[0].Split(',');
-                Hashtable ht = Get_oBill_Invoice_Ht(oBillID, SettleInvoice, arr2[0], arr2[1], "1", HospitalID);
+                string[] arrInvoice = oBill_Invoice.Split(',');
+                Hashtable ht = Get_oBill_Invoice_Ht(oBillID, SettleInvoice, arrInvoice[0], arrInvoice[1], "1", HospitalID);
                 sqlStr = sqlStr + DataOper.InsertTableSQL("oBill_Invoice", ht);
             }
             else
@@ -632,13 +631,12 @@ namespace BLL.Prepay
                 }
                 else
                 {
-                    string No = "1"; int noIntNo;
+                    string No = "1";
                     for (int i = 0; i < arrayList_VisitNos.Count; i++)
                     {
                         if (dr["VisitNo"].ToString() == arrayList_VisitNos[i].ToString())
                         {
-                            noIntNo = i + 1;
-                            No = noIntNo.ToString();
+                            No = (i + 1).ToString();
                         }
                     }
                     returnStr = returnStr + dr["PriceClass"].ToString() + "," + dr["PriceCode"].ToString() + ","
@@ -684,13 +682,12 @@ namespace BLL.Prepay
                 }
                 else
                 {
-                    string No = "1"; int noIntNo;
+                    string No = "1";
                     for (int i = 0; i < arrayList_VisitNos.Count; i++)
                     {
                         if (row["VisitNo"].ToString() == arrayList_VisitNos[i].ToString())
                         {
-                            noIntNo = i + 1;
-                            No = noIntNo.ToString();
+                            No = (i + 1).ToString();
                         }
                     }
                     returnStr = returnStr + No + row["RecipeNo"].ToString() + "," + row["PriceClass"].ToString() + "," + row["PriceCode"].ToString() + ","
@@ -787,7 +784,7 @@ namespace BLL.Prepay
             }
             catch (Exception e2)
             {
-                return e2.Message.ToString();
+                return e2.Message;
             }
             return returnStr;
         }

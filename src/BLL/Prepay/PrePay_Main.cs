@@ -589,8 +589,7 @@ namespace BLL.Prepay
             {
                 dbo.BeginTransaction();
                 InvoiceNo = GetPrePayInovoiceNo(dbo, HospitalID, true);
-                Hashtable ht = new Hashtable();
-                ht = GetPrePayHt(InvoiceNo, Info, OperatorNo, HospitalID);
+                Hashtable ht = GetPrePayHt(InvoiceNo, Info, OperatorNo, HospitalID);
                 dbo.Execute(DAL.DataOper.InsertTableSQL("Prepay_List", ht));
                 dbo.Commit();
             }
@@ -684,8 +683,7 @@ namespace BLL.Prepay
         public static string Insert_PrePayList(CBase dbo, string Info, string OperatorNo, string HospitalID)
         {
             string strInvoiceNo = GetPrePayInovoiceNo(dbo, HospitalID, true);
-            Hashtable ht = new Hashtable();
-            ht = GetPrePayHt(strInvoiceNo, Info, OperatorNo, HospitalID);
+            Hashtable ht = GetPrePayHt(strInvoiceNo, Info, OperatorNo, HospitalID);
             dbo.Execute(DAL.DataOper.InsertTableSQL("Prepay_List", ht));
             return strInvoiceNo;
         }
@@ -776,11 +774,9 @@ namespace BLL.Prepay
             }
             #endregion
 
-            DataTable dt = new DataTable();
             try
             {
-                dt = DAL.CBase.myDataTable(Sql + strorderby);
-                return dt;
+                return DAL.CBase.myDataTable(Sql + strorderby);
             }
             catch (Exception ex)
             {
