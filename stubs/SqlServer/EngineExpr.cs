@@ -120,7 +120,7 @@ namespace SqlServerStandIn
         /// <summary>Converts a value of one type to another; identity when no conversion is needed.</summary>
         static Func<object, object> Converter(SqlType from, SqlType to)
         {
-            if (to.Kind == TK.Null || (from.Kind == to.Kind && to.Kind != TK.Decimal && !(to.IsString && to.Length > 0)))
+            if (to.Kind == TypeKind.Null || (from.Kind == to.Kind && to.Kind != TypeKind.Decimal && !(to.IsString && to.Length > 0)))
                 return v => v;
             return v => Val.To(v, to, from);
         }
@@ -184,7 +184,7 @@ namespace SqlServerStandIn
                 case IntegerLiteral il:
                     {
                         var v = decimal.Parse(il.Value, CultureInfo.InvariantCulture);
-                        if (v <= int.MaxValue) return Lit((int)v, new SqlType(TK.Int, 0, Math.Max(1, il.Value.TrimStart('0').Length))); // a literal meets decimals as decimal(digits,0)
+                        if (v <= int.MaxValue) return Lit((int)v, new SqlType(TypeKind.Int, 0, Math.Max(1, il.Value.TrimStart('0').Length))); // a literal meets decimals as decimal(digits,0)
                         if (v <= long.MaxValue) return Lit((long)v, SqlType.BigInt);
                         return Lit(v, SqlType.Dec(il.Value.Length, 0));
                     }
@@ -211,7 +211,7 @@ namespace SqlServerStandIn
                         var a = Expr(u.Expression, sc);
                         if (u.UnaryExpressionType == UnaryExpressionType.Positive) return a;
                         if (u.UnaryExpressionType != UnaryExpressionType.Negative) throw NotSupported(u);
-                        if (!a.Type.IsNumeric || a.Type.Kind == TK.Bit) return Arith(BinaryExpressionType.Subtract, Lit(0, SqlType.Int), a);
+                        if (!a.Type.IsNumeric || a.Type.Kind == TypeKind.Bit) return Arith(BinaryExpressionType.Subtract, Lit(0, SqlType.Int), a);
                         return new Expr(a.Type, f => a.Eval(f) switch
                         {
                             null => null, int i => i == int.MinValue ? throw new SqlServerError(8115, "Arithmetic overflow error converting expression to data type int.") : -i,
@@ -304,7 +304,7 @@ namespace SqlServerStandIn
 
         /// <summary>The type an operand is converted to before an operation of type t: strings take the other side's type.</summary>
         static SqlType OperandType(SqlType own, SqlType t) =>
-            own.IsString || own.Kind == TK.Null ? t : t.Kind == TK.Decimal ? own.AsDecimal() : t;
+            own.IsString || own.Kind == TypeKind.Null ? t : t.Kind == TypeKind.Decimal ? own.AsDecimal() : t;
 
         static SqlType DecResult(BinaryExpressionType op, SqlType a, SqlType b)
         {
@@ -329,11 +329,11 @@ namespace SqlServerStandIn
         Expr Arith(BinaryExpressionType op, Expr a, Expr b)
         {
             SqlType ta = a.Type, tb = b.Type;
-            bool sa = ta.IsString || ta.Kind == TK.Null, sb = tb.IsString || tb.Kind == TK.Null;
+            bool sa = ta.IsString || ta.Kind == TypeKind.Null, sb = tb.IsString || tb.Kind == TypeKind.Null;
             if (op == BinaryExpressionType.Add && sa && sb && (ta.IsString || tb.IsString))
             {
                 int len = ta.Length < 0 || tb.Length < 0 || ta.Length + tb.Length > 8000 ? -1 : ta.Length + tb.Length;
-                var rt = SqlType.Str(ta.Kind == TK.NVarChar || tb.Kind == TK.NVarChar, len);
+                var rt = SqlType.Str(ta.Kind == TypeKind.NVarChar || tb.Kind == TypeKind.NVarChar, len);
                 return new Expr(rt, f =>
                 {
                     var x = a.Eval(f); if (x == null) return null;
@@ -342,18 +342,18 @@ namespace SqlServerStandIn
                 });
             }
             var t = ta.Kind >= tb.Kind ? ta : tb;
-            if (t.Kind is TK.Null or TK.Bit or TK.TinyInt or TK.SmallInt or TK.Int) t = SqlType.Int;
+            if (t.Kind is TypeKind.Null or TypeKind.Bit or TypeKind.TinyInt or TypeKind.SmallInt or TypeKind.Int) t = SqlType.Int;
             if (t.IsString) throw NotSupportedOp(op, ta, tb);
             SqlType oa = OperandType(ta, t), ob = OperandType(tb, t);
             var ca = Converter(ta, oa); var cb = Converter(tb, ob);
-            SqlType rtype = t.Kind == TK.Decimal ? DecResult(op, oa, ob) : t;
-            if (t.Kind == TK.DateTime && op is not (BinaryExpressionType.Add or BinaryExpressionType.Subtract)) throw NotSupportedOp(op, ta, tb);
+            SqlType rtype = t.Kind == TypeKind.Decimal ? DecResult(op, oa, ob) : t;
+            if (t.Kind == TypeKind.DateTime && op is not (BinaryExpressionType.Add or BinaryExpressionType.Subtract)) throw NotSupportedOp(op, ta, tb);
             Func<object, object, object> fn = t.Kind switch
             {
-                TK.Int => (x, y) => IntegerOp(op, (int)x, (int)y, "int"),
-                TK.BigInt => (x, y) => IntegerOp(op, (long)x, (long)y, "bigint"),
-                TK.Float => (x, y) => FloatOp(op, (double)x, (double)y),
-                TK.DateTime => (x, y) =>
+                TypeKind.Int => (x, y) => IntegerOp(op, (int)x, (int)y, "int"),
+                TypeKind.BigInt => (x, y) => IntegerOp(op, (long)x, (long)y, "bigint"),
+                TypeKind.Float => (x, y) => FloatOp(op, (double)x, (double)y),
+                TypeKind.DateTime => (x, y) =>
                 {
                     double dx = ((DateTime)x - Val.Base).TotalDays, dy = ((DateTime)y - Val.Base).TotalDays;
                     return Val.RoundDt(Val.Base.AddDays(op == BinaryExpressionType.Add ? dx + dy : dx - dy));
@@ -420,7 +420,7 @@ namespace SqlServerStandIn
 
         static SqlType CmpType(SqlType a, SqlType b)
         {
-            if ((a.IsString || a.Kind == TK.Null) && (b.IsString || b.Kind == TK.Null)) return SqlType.NVarCharMax;
+            if ((a.IsString || a.Kind == TypeKind.Null) && (b.IsString || b.Kind == TypeKind.Null)) return SqlType.NVarCharMax;
             return a.Kind >= b.Kind ? a : b;
         }
 
@@ -607,13 +607,13 @@ namespace SqlServerStandIn
             var arg = star ? null : Expr(fc.Parameters[0], sc);
             sc.InAgg = false;
             var at = arg?.Type ?? SqlType.Int;
-            if (name == "sum" && (at.IsString || at.Kind is TK.DateTime or TK.Bit))
+            if (name == "sum" && (at.IsString || at.Kind is TypeKind.DateTime or TypeKind.Bit))
                 throw new SqlServerError(8117, $"Operand data type {at.Name} is invalid for {name} operator.");
             SqlType rt = name switch
             {
                 "count" => SqlType.Int,
-                "sum" => at.Kind == TK.Decimal ? SqlType.Dec(38, at.Scale) : at.Kind == TK.Float || at.Kind == TK.BigInt ? at : SqlType.Int,
-                _ => at.Kind == TK.Null ? SqlType.Int : at
+                "sum" => at.Kind == TypeKind.Decimal ? SqlType.Dec(38, at.Scale) : at.Kind == TypeKind.Float || at.Kind == TypeKind.BigInt ? at : SqlType.Int,
+                _ => at.Kind == TypeKind.Null ? SqlType.Int : at
             };
             return new Expr(rt, f =>
             {
@@ -631,7 +631,7 @@ namespace SqlServerStandIn
                     case "max": return vals.Count == 0 ? null : vals.Aggregate((x, y) => Val.Cmp(x, y) >= 0 ? x : y);
                 }
                 if (vals.Count == 0) return null;
-                if (rt.Kind == TK.Float) return vals.Sum(v => (double)v);
+                if (rt.Kind == TypeKind.Float) return vals.Sum(v => (double)v);
                 try
                 {
                     decimal sum = 0;
@@ -697,7 +697,7 @@ namespace SqlServerStandIn
             {
                 case "isnull":
                     Args(2);
-                    return Coalesce(a, a[0].Type.Kind == TK.Null ? a[1].Type : a[0].Type);
+                    return Coalesce(a, a[0].Type.Kind == TypeKind.Null ? a[1].Type : a[0].Type);
                 case "getdate":
                     Args(0);
                     return new Expr(SqlType.DateTime, _ => Val.RoundDt(DateTime.Now));

@@ -5,43 +5,43 @@ using System.Globalization;
 namespace SqlServerStandIn
 {
     /// <summary>Type kinds, in ascending order of SQL Server's data type precedence.</summary>
-    enum TK { Null, VarChar, NVarChar, Bit, TinyInt, SmallInt, Int, BigInt, Decimal, Float, DateTime }
+    enum TypeKind { Null, VarChar, NVarChar, Bit, TinyInt, SmallInt, Int, BigInt, Decimal, Float, DateTime }
 
     /// <summary>A SQL type: kind, length for strings (-1 = max), precision and scale for decimals.</summary>
     sealed class SqlType
     {
-        public readonly TK Kind;
+        public readonly TypeKind Kind;
         public readonly int Length;
         public readonly byte Precision, Scale;   // Precision of an Int: an integer literal's digit count
 
-        public SqlType(TK kind, int length = 0, int precision = 0, int scale = 0)
+        public SqlType(TypeKind kind, int length = 0, int precision = 0, int scale = 0)
         {
             Kind = kind; Length = length; Precision = (byte)precision; Scale = (byte)scale;
         }
 
-        public static readonly SqlType Null = new(TK.Null), Bit = new(TK.Bit), TinyInt = new(TK.TinyInt),
-            SmallInt = new(TK.SmallInt), Int = new(TK.Int), BigInt = new(TK.BigInt), Float = new(TK.Float),
-            DateTime = new(TK.DateTime), NVarCharMax = new(TK.NVarChar, -1);
+        public static readonly SqlType Null = new(TypeKind.Null), Bit = new(TypeKind.Bit), TinyInt = new(TypeKind.TinyInt),
+            SmallInt = new(TypeKind.SmallInt), Int = new(TypeKind.Int), BigInt = new(TypeKind.BigInt), Float = new(TypeKind.Float),
+            DateTime = new(TypeKind.DateTime), NVarCharMax = new(TypeKind.NVarChar, -1);
 
-        public static SqlType Dec(int p, int s) => new(TK.Decimal, 0, Math.Min(p, 38), Math.Min(s, 38));
-        public static SqlType Str(bool unicode, int len) => new(unicode ? TK.NVarChar : TK.VarChar, len);
+        public static SqlType Dec(int p, int s) => new(TypeKind.Decimal, 0, Math.Min(p, 38), Math.Min(s, 38));
+        public static SqlType Str(bool unicode, int len) => new(unicode ? TypeKind.NVarChar : TypeKind.VarChar, len);
 
-        public bool IsString => Kind == TK.VarChar || Kind == TK.NVarChar;
-        public bool IsIntegral => Kind >= TK.Bit && Kind <= TK.BigInt;
-        public bool IsNumeric => Kind >= TK.Bit && Kind <= TK.Float;
+        public bool IsString => Kind == TypeKind.VarChar || Kind == TypeKind.NVarChar;
+        public bool IsIntegral => Kind >= TypeKind.Bit && Kind <= TypeKind.BigInt;
+        public bool IsNumeric => Kind >= TypeKind.Bit && Kind <= TypeKind.Float;
 
         /// <summary>The type as an exact decimal (integers become decimal(10,0) and so on).</summary>
         public SqlType AsDecimal() => Kind switch
         {
-            TK.Decimal => this, TK.BigInt => Dec(19, 0), TK.Int or TK.Null => Dec(Precision > 0 ? Precision : 10, 0),
-            TK.SmallInt => Dec(5, 0), TK.TinyInt => Dec(3, 0), TK.Bit => Dec(1, 0), _ => Dec(38, 10)
+            TypeKind.Decimal => this, TypeKind.BigInt => Dec(19, 0), TypeKind.Int or TypeKind.Null => Dec(Precision > 0 ? Precision : 10, 0),
+            TypeKind.SmallInt => Dec(5, 0), TypeKind.TinyInt => Dec(3, 0), TypeKind.Bit => Dec(1, 0), _ => Dec(38, 10)
         };
 
         public string Name => Kind switch
         {
-            TK.VarChar => "varchar", TK.NVarChar => "nvarchar", TK.Bit => "bit", TK.TinyInt => "tinyint",
-            TK.SmallInt => "smallint", TK.Int or TK.Null => "int", TK.BigInt => "bigint", TK.Decimal => "numeric",
-            TK.Float => "float", _ => "datetime"
+            TypeKind.VarChar => "varchar", TypeKind.NVarChar => "nvarchar", TypeKind.Bit => "bit", TypeKind.TinyInt => "tinyint",
+            TypeKind.SmallInt => "smallint", TypeKind.Int or TypeKind.Null => "int", TypeKind.BigInt => "bigint", TypeKind.Decimal => "numeric",
+            TypeKind.Float => "float", _ => "datetime"
         };
 
         public ResultColumn ToColumn(string name)
@@ -49,12 +49,12 @@ namespace SqlServerStandIn
             var c = new ResultColumn { Name = name };
             switch (Kind)
             {
-                case TK.VarChar: case TK.NVarChar: c.Kind = ColumnKind.NVarChar; break;
-                case TK.BigInt: c.Kind = ColumnKind.BigInt; break;
-                case TK.Decimal: c.Kind = ColumnKind.Decimal; c.Precision = Precision; c.Scale = Scale; break;
-                case TK.Float: c.Kind = ColumnKind.Float; break;
-                case TK.DateTime: c.Kind = ColumnKind.DateTime; break;
-                case TK.Bit: c.Kind = ColumnKind.Bit; break;
+                case TypeKind.VarChar: case TypeKind.NVarChar: c.Kind = ColumnKind.NVarChar; break;
+                case TypeKind.BigInt: c.Kind = ColumnKind.BigInt; break;
+                case TypeKind.Decimal: c.Kind = ColumnKind.Decimal; c.Precision = Precision; c.Scale = Scale; break;
+                case TypeKind.Float: c.Kind = ColumnKind.Float; break;
+                case TypeKind.DateTime: c.Kind = ColumnKind.DateTime; break;
+                case TypeKind.Bit: c.Kind = ColumnKind.Bit; break;
                 default: c.Kind = ColumnKind.Int; break;
             }
             return c;
@@ -63,14 +63,14 @@ namespace SqlServerStandIn
         /// <summary>The type a CASE, UNION or COALESCE of two types yields.</summary>
         public static SqlType Unify(SqlType a, SqlType b)
         {
-            if (a.Kind == TK.Null) return b;
-            if (b.Kind == TK.Null) return a;
+            if (a.Kind == TypeKind.Null) return b;
+            if (b.Kind == TypeKind.Null) return a;
             if (a.IsString && b.IsString)
-                return Str(a.Kind == TK.NVarChar || b.Kind == TK.NVarChar,
+                return Str(a.Kind == TypeKind.NVarChar || b.Kind == TypeKind.NVarChar,
                     a.Length < 0 || b.Length < 0 ? -1 : Math.Max(a.Length, b.Length));
             var hi = a.Kind >= b.Kind ? a : b;
-            if (hi.Kind == TK.Int) return Int;   // drops an integer literal's digit count
-            if (hi.Kind != TK.Decimal || !a.IsNumeric || !b.IsNumeric) return hi;
+            if (hi.Kind == TypeKind.Int) return Int;   // drops an integer literal's digit count
+            if (hi.Kind != TypeKind.Decimal || !a.IsNumeric || !b.IsNumeric) return hi;
             SqlType x = a.AsDecimal(), y = b.AsDecimal();
             int s = Math.Max(x.Scale, y.Scale), i = Math.Max(x.Precision - x.Scale, y.Precision - y.Scale);
             return Dec(Math.Min(38, i + s), s);
@@ -132,9 +132,9 @@ namespace SqlServerStandIn
         }
 
         static SqlServerError Fail245(string s, SqlType from, SqlType to) =>
-            new(245, $"Conversion failed when converting the {(from?.Kind == TK.NVarChar ? "nvarchar" : "varchar")} value '{s}' to data type {to.Name}.");
+            new(245, $"Conversion failed when converting the {(from?.Kind == TypeKind.NVarChar ? "nvarchar" : "varchar")} value '{s}' to data type {to.Name}.");
 
-        static string NameOf(object v, SqlType from) => from != null && from.Kind != TK.Null ? from.Name : v switch
+        static string NameOf(object v, SqlType from) => from != null && from.Kind != TypeKind.Null ? from.Name : v switch
         {
             string => "varchar", long => "bigint", decimal => "numeric", double => "float", DateTime => "datetime", bool => "bit", _ => "int"
         };
@@ -145,13 +145,13 @@ namespace SqlServerStandIn
             if (v == null) return null;
             switch (t.Kind)
             {
-                case TK.Null: return v;
-                case TK.VarChar: case TK.NVarChar:
+                case TypeKind.Null: return v;
+                case TypeKind.VarChar: case TypeKind.NVarChar:
                     {
                         var s = v as string ?? Str(v);
                         return t.Length > 0 && s.Length > t.Length ? s.Substring(0, t.Length) : s;
                     }
-                case TK.Bit:
+                case TypeKind.Bit:
                     if (v is bool) return v;
                     if (v is string bs)
                     {
@@ -162,7 +162,7 @@ namespace SqlServerStandIn
                         return bd != 0 ? True : False;
                     }
                     return ToDecimal(v, from) != 0 ? True : False;
-                case TK.TinyInt: case TK.SmallInt: case TK.Int: case TK.BigInt:
+                case TypeKind.TinyInt: case TypeKind.SmallInt: case TypeKind.Int: case TypeKind.BigInt:
                     {
                         long n;
                         if (v is string s)
@@ -178,13 +178,13 @@ namespace SqlServerStandIn
                             var dec = ToDecimal(v, from);
                             n = dec >= long.MinValue && dec <= long.MaxValue ? (long)decimal.Truncate(dec) : throw Overflow(v, from, t);
                         }
-                        long lo = t.Kind switch { TK.TinyInt => 0, TK.SmallInt => short.MinValue, TK.Int => int.MinValue, _ => long.MinValue };
-                        long hi = t.Kind switch { TK.TinyInt => 255, TK.SmallInt => short.MaxValue, TK.Int => int.MaxValue, _ => long.MaxValue };
+                        long lo = t.Kind switch { TypeKind.TinyInt => 0, TypeKind.SmallInt => short.MinValue, TypeKind.Int => int.MinValue, _ => long.MinValue };
+                        long hi = t.Kind switch { TypeKind.TinyInt => 255, TypeKind.SmallInt => short.MaxValue, TypeKind.Int => int.MaxValue, _ => long.MaxValue };
                         if (n < lo || n > hi)
                             throw v is string os ? new SqlServerError(248, $"The conversion of the varchar value '{os}' overflowed an {t.Name} column.") : Overflow(v, from, t);
-                        return t.Kind == TK.BigInt ? n : (object)(int)n;
+                        return t.Kind == TypeKind.BigInt ? n : (object)(int)n;
                     }
-                case TK.Decimal:
+                case TypeKind.Decimal:
                     {
                         decimal d;
                         if (v is string s)
@@ -197,7 +197,7 @@ namespace SqlServerStandIn
                         if (Math.Abs(d) >= Pow10(t.Precision - t.Scale)) throw Overflow(v, from, t);
                         return Rescale(d, t.Scale);
                     }
-                case TK.Float:
+                case TypeKind.Float:
                     switch (v)
                     {
                         case double: return v;
@@ -224,7 +224,7 @@ namespace SqlServerStandIn
         static decimal Pow10(int n) { decimal r = 1; for (int i = 0; i < n && i < 28; i++) r *= 10; return n > 28 ? decimal.MaxValue : r; }
 
         static SqlServerError Overflow(object v, SqlType from, SqlType to) =>
-            new(8115, $"Arithmetic overflow error converting {(v is string ? "varchar" : from == null || from.Kind == TK.Null ? "expression" : from.Name)} to data type {to.Name}.");
+            new(8115, $"Arithmetic overflow error converting {(v is string ? "varchar" : from == null || from.Kind == TypeKind.Null ? "expression" : from.Name)} to data type {to.Name}.");
 
         static decimal ToDecimal(object v, SqlType from) => v switch
         {
@@ -334,7 +334,7 @@ namespace SqlServerStandIn
         /// <summary>Storage length of a string in a column: characters for nvarchar, bytes (2 for non-ASCII) for varchar.</summary>
         public static int StoredLength(string s, SqlType t)
         {
-            if (t.Kind == TK.NVarChar) return s.Length;
+            if (t.Kind == TypeKind.NVarChar) return s.Length;
             int n = 0;
             foreach (var ch in s) n += ch < 0x80 ? 1 : 2;
             return n;
