@@ -14,7 +14,7 @@ namespace SqlServerStandIn
         // Message types (packet header) and tokens.
         const byte SqlBatch = 0x01, Rpc = 0x03, Reply = 0x04, Attention = 0x06, TransactionManager = 0x0E, Login7 = 0x10, PreLogin = 0x12;
         const byte ColMetadata = 0x81, Row = 0xD1, LoginAck = 0xAD, ReturnStatus = 0x79, Done = 0xFD, DoneProc = 0xFE, DoneInProc = 0xFF;
-        const ushort DoneMore = 0x01, DoneError = 0x02, DoneCount = 0x10, DoneAttn = 0x20;
+        internal const ushort DoneMore = 0x01, DoneError = 0x02, DoneCount = 0x10, DoneAttn = 0x20;
         const ushort CmdSelect = 0xC1, CmdInsert = 0xC3;
         // Chinese_PRC_CI_AS: LCID 0x0804, ignore case/kana/width, code page 936 for varchar parameters.
         internal static readonly byte[] Collation = { 0x04, 0x08, 0xD0, 0x00, 0x00 };
@@ -415,7 +415,7 @@ namespace SqlServerStandIn
         }
 
         /// <summary>Makes the DONE written at <paramref name="at"/> the final one of the reply.</summary>
-        public void ClearDoneMore(int at) => buffer.GetBuffer()[at + 1] &= unchecked((byte)~0x01);
+        public void ClearDoneMore(int at) => buffer.GetBuffer()[at + 1] &= unchecked((byte)~TdsConnection.DoneMore);
 
         public void Error(SqlServerError e)
         {
